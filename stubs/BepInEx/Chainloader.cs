@@ -1,0 +1,4 @@
+namespace BepInEx.Bootstrap
+{
+    public static partial class Chainloader { }
+}

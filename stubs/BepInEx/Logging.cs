@@ -1,0 +1,4 @@
+namespace BepInEx.Logging
+{
+    public partial class ManualLogSource { }
+}

@@ -1,0 +1,6 @@
+namespace UnityEngine
+{
+    public partial class Canvas : Behaviour { }
+    public enum RenderMode { }
+    public static partial class RectTransformUtility { }
+}

@@ -1,0 +1,5 @@
+namespace UnityEngine
+{
+    public static partial class Debug { }
+    public partial class Logger { }
+}
