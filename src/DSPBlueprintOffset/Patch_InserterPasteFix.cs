@@ -419,7 +419,7 @@ namespace DSPBlueprintOffset
             PrebuildData pd = factory.prebuildPool[index];
             if (pd.id != index || pd.isDestroyed || pd.itemRequired <= 0) return false;
             int protoId = pd.protoId, count = pd.itemRequired, inc = 0;
-            package.TakeTailItems(ref protoId, ref count, out inc, false);
+            package.TakeTailItems(ref protoId, ref count, ref inc, false);
             if (count <= 0) return false;
             // Writes through the pool, not the copy pd, so the lowered requirement persists.
             factory.prebuildPool[index].itemRequired -= count;

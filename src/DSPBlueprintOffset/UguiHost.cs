@@ -44,6 +44,8 @@ namespace DSPBlueprintOffset
         internal const int FHoverCoord = 6;
         internal const int FMainToolbox = 7;
         internal const int FeatureCount = 8;
+        // 调用方使用的短名。
+        internal const int Compass = FCompass, Power = FPowerDisplay, HoverBuild = FHoverBuild;
 
         /// <summary>
         /// True means the feature draws with IMGUI. All flags start false, so every feature uses

@@ -91,10 +91,10 @@ namespace DSPBlueprintOffset
         }
 
         /// <summary>
-        /// Rich text is off, so markup in the string shows literally. Text that overflows
+        /// Rich text is off unless asked for, so markup in the string shows literally. Text that overflows
         /// vertically is cut off. Without wrap, lines run past the rect's width.
         /// </summary>
-        public static Text NewText(Transform parent, string name, float x, float y, float w, float h, int size, Color color, TextAnchor anchor, bool bold, Font font, bool wrap = false)
+        public static Text NewText(Transform parent, string name, float x, float y, float w, float h, int size, Color color, TextAnchor anchor, bool bold, Font font, bool wrap = false, bool rich = false)
         {
             Text t = NewRect(parent, name, x, y, w, h).gameObject.AddComponent<Text>();
             t.font = font;
@@ -103,7 +103,7 @@ namespace DSPBlueprintOffset
             t.alignment = anchor;
             t.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
             t.raycastTarget = false;
-            t.supportRichText = false;
+            t.supportRichText = rich;
             t.horizontalOverflow = wrap ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow;
             t.verticalOverflow = VerticalWrapMode.Truncate;
             return t;
@@ -140,6 +140,20 @@ namespace DSPBlueprintOffset
             // through SetBg is overwritten on the next hover or press.
             hover.Base = bgColor;
             return btn;
+        }
+
+        /// <summary>
+        /// Sets a pill's background color and its PillHover base, then repaints it.
+        /// </summary>
+        public static void SetPillColor(Button b, Color c)
+        {
+            if (b == null) return;
+            Image bg = b.GetComponent<Image>();
+            if (bg != null) bg.color = c;
+            PillHover hover = b.GetComponent<PillHover>();
+            if (hover == null) return;
+            hover.Base = c;
+            hover.Refresh();
         }
 
         /// <summary>
@@ -405,7 +419,7 @@ namespace DSPBlueprintOffset
         /// <summary>
         /// Draws a rounded rectangle into a new texture. The caller owns the texture.
         /// </summary>
-        public static Texture2D GenRounded(int w, int h, float radius, Color fill, Color outline, float outlineWidth)
+        public static Texture2D GenRounded(int w, int h, float radius, Color fill, Color outline, float outlineWidth = 0f)
         {
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp;
