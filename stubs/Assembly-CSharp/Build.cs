@@ -132,6 +132,8 @@ public partial class PlayerController : MonoBehaviour
     public Component rigid;
     public CommandState cmd;
     public float vertSpeed;
+    /// <summary>Colliders within this distance of the player are kept live each frame.</summary>
+    public float NearColliderRange = 150f;
 
     public void Init(Player player)
     {
@@ -170,6 +172,8 @@ public partial class PlayerController : MonoBehaviour
         if (actionWalk != null) actionWalk.AlwaysUpdate();
         PlanetData planet = player.planetData;
         RaycastLogic ray = planet != null && planet.physics != null ? planet.physics.raycastLogic : null;
+        if (planet != null && planet.physics != null && planet.physics.nearColliderLogic != null)
+            planet.physics.nearColliderLogic.ActiveCollidersInArea(player.position, NearColliderRange);
         if (ray != null) ray.GameTick();
         if (actionBuild != null) actionBuild.GameTick(time);
         if (player.gizmo != null) player.gizmo.GameTick(ray);
@@ -486,12 +490,17 @@ public static partial class StandInWorld
         }
         player.position = StartPosition(planet);
         player.uPosition = new VectorLF3(player.position.x, player.position.y, player.position.z);
+        if (ColliderPool.instance == null)
+        {
+            ColliderPool pool = new GameObject("ColliderPool").AddComponent<ColliderPool>();
+            if (ColliderPool.instance == null) ColliderPool.instance = pool;
+        }
         GameObject go = new GameObject("Player");
         player.controller = go.AddComponent<PlayerController>();
         player.controller.Init(player);
-        // Items the jobs place: belts, sorters, a storage box, miners, stations, power, buildings.
-        int[] ids = { 2001, 2002, 2003, 2011, 2012, 2013, 2101, 2102, 2301, 2316, 2103, 2104, 2201, 2202, 2203, 2303, 2302, 3007, 3009, 1099 };
-        int[] counts = { 1000, 500, 300, 200, 100, 50, 50, 20, 50, 20, 10, 10, 50, 50, 20, 20, 20, 20, 50, 1000 };
+        // Items the jobs place: belts, sorters, storage boxes, stations, power, miners, buildings, the dark-fog pen's beacon and turrets.
+        int[] ids = { 2001, 2002, 2003, 2011, 2012, 2013, 2101, 2102, 2103, 2104, 2201, 2202, 2212, 2203, 2301, 2316, 2302, 2303, 2401, 3002 };
+        int[] counts = { 600, 300, 100, 100, 50, 50, 20, 10, 10, 5, 60, 20, 20, 20, 20, 30, 20, 20, 5, 50 };
         for (int i = 0; i < ids.Length; i++)
             if (LDB.items.Select(ids[i]) != null) player.TryAddItemToPackage(ids[i], counts[i], 0, false, 0, false);
         return player;

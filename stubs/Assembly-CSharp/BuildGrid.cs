@@ -146,7 +146,7 @@ public partial class PlanetAuxData
     /// <summary>
     /// Belt path from begin to end on the grid (see PlanetGrid.SnapLineNonAlloc); geodesic takes
     /// the straight great-circle path instead, stepping one grid cell. Heights go linearly from
-    /// begin's to end's (begin_flat keeps begin's); forceVertical makes a vertical column when the
+    /// begin's to end's (begin_flat: begin lies on the ground); forceVertical makes a vertical column when the
     /// two ends share a node. maxGridSlope gets the largest height change per cell.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -180,7 +180,7 @@ public partial class PlanetAuxData
             count = mainGrid.SnapLineNonAlloc(begin.normalized, end.sqrMagnitude > 1e-12f ? end.normalized : begin.normalized, path, snaps, out swerve);
         }
         float slope = 0f;
-        float hEnd = begin_flat ? hB : hE;
+        float hEnd = hE;
         for (int i = 0; i < count; i++)
         {
             float t = count > 1 ? i / (float)(count - 1) : 0f;
@@ -520,6 +520,27 @@ public partial class BlueprintData
             b.localOffset_y = Round4((BlueprintUtils.GetLatitudeRad(n) - minLat) / latPer);
             b.localOffset_z = Round4(Mathf.Max(0f, (e.pos.magnitude - radius - 0.2f) / 1.3333334f));
             b.localOffset_x2 = b.localOffset_x; b.localOffset_y2 = b.localOffset_y; b.localOffset_z2 = b.localOffset_z;
+            if (e.inserterId > 0 && factory.factorySystem != null && factory.factorySystem.inserterPool != null && e.inserterId < factory.factorySystem.inserterPool.Length)
+            {
+                // a sorter spans its two ends: pos .. pos2, or (when the factory keeps no pos2) its pick and insert targets
+                InserterComponent ic = factory.factorySystem.inserterPool[e.inserterId];
+                Vector3 p1 = e.pos, p2 = ic.pos2;
+                if (p2.sqrMagnitude < 1f && ic.pickTarget > 0 && ic.insertTarget > 0 && ic.pickTarget < factory.entityPool.Length && ic.insertTarget < factory.entityPool.Length
+                    && factory.entityPool[ic.pickTarget].id == ic.pickTarget && factory.entityPool[ic.insertTarget].id == ic.insertTarget)
+                {
+                    p1 = factory.entityPool[ic.pickTarget].pos.normalized * e.pos.magnitude;
+                    p2 = factory.entityPool[ic.insertTarget].pos.normalized * e.pos.magnitude;
+                }
+                if (p2.sqrMagnitude > 1f)
+                {
+                    Vector3 n1 = p1.normalized, n2 = p2.normalized;
+                    b.localOffset_x = Round4((BlueprintUtils.GetLongitudeRad(n1) - minLng) / lngPer);
+                    b.localOffset_y = Round4((BlueprintUtils.GetLatitudeRad(n1) - minLat) / latPer);
+                    b.localOffset_x2 = Round4((BlueprintUtils.GetLongitudeRad(n2) - minLng) / lngPer);
+                    b.localOffset_y2 = Round4((BlueprintUtils.GetLatitudeRad(n2) - minLat) / latPer);
+                    b.localOffset_z2 = Round4(Mathf.Max(0f, (p2.magnitude - radius - 0.2f) / 1.3333334f));
+                }
+            }
             Quaternion flat = Quaternion.Inverse(Maths.SphericalRotation(n, 0f)) * e.rot;
             b.yaw = Mathf.Repeat(flat.eulerAngles.y, 360f);
             b.yaw2 = b.yaw;
@@ -527,6 +548,15 @@ public partial class BlueprintData
             b.modelIndex = (short)e.modelIndex;
             list.Add(b);
             byEntity[id] = b;
+        }
+        // sorter links inside the selection
+        foreach (int id in entityIds)
+        {
+            EntityData e = factory.entityPool[id];
+            if (e.inserterId <= 0 || factory.factorySystem == null || factory.factorySystem.inserterPool == null || e.inserterId >= factory.factorySystem.inserterPool.Length) continue;
+            BlueprintBuilding b = byEntity[id], o;
+            if (byEntity.TryGetValue(factory.factorySystem.inserterPool[e.inserterId].insertTarget, out o)) b.outputObj = o;
+            if (byEntity.TryGetValue(factory.factorySystem.inserterPool[e.inserterId].pickTarget, out o)) b.inputObj = o;
         }
         bp.buildings = list.ToArray();
         BlueprintArea area = new BlueprintArea();

@@ -205,7 +205,7 @@ public partial class PlanetPhysics
                 if (f.veinPool[i].id != i || f.veinPool[i].colliderId != 0) continue;
                 ColliderData col = new ColliderData();
                 col.shape = EColliderShape.Sphere; col.radius = 0.8f; col.pos = f.veinPool[i].pos;
-                col.q = Quaternion.identity; col.idType = IdTypeVein; col.objId = i; col.isForBuild = true;
+                col.q = Quaternion.identity; col.idType = IdTypeVein; col.objId = i; col.isForBuild = false;
                 f.veinPool[i].colliderId = AddColliderData(col);
             }
         }

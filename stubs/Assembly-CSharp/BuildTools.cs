@@ -180,9 +180,9 @@ public partial class BuildTool
     public void UpdateRaycast()
     {
         castGround = false; castObjectId = 0; cursorValid = false;
-        if (player != null && player.inhandItemId > 0)
+        if (player != null)
         {
-            handItem = LDB.items.Select(player.inhandItemId);
+            handItem = player.inhandItemId > 0 ? LDB.items.Select(player.inhandItemId) : null;
             handPrefabDesc = handItem != null ? handItem.prefabDesc : null;
         }
         if (planet == null || planet.physics == null || planet.physics.raycastLogic == null) return;
@@ -373,7 +373,6 @@ public partial class BuildTool
                 continue;
             }
             if (bp.desc.isInserter || o.desc.isInserter) continue;
-            if (isBelt || o.desc.isBelt) continue;
             Vector3 oc, oe; Quaternion oq;
             PreviewBox(o, out oc, out oq, out oe);
             if (BoxesOverlap(c, q, e * 0.98f, oc, oq, oe * 0.98f)) return EBuildCondition.Collide;
@@ -393,7 +392,6 @@ public partial class BuildTool
                 if (d.magnitude < BeltTooCloseDist) return EBuildCondition.TooClose;
                 continue;
             }
-            if (isBelt || pool[k].beltId > 0) continue;
             if (bp.desc.isInserter || pool[k].inserterId > 0) continue;
             ColliderData col = BoxOf(DescOfModel(pool[k].modelIndex));
             Vector3 oc = pool[k].pos + pool[k].rot * col.pos;
@@ -411,7 +409,7 @@ public partial class BuildTool
             if (od == null) { ItemProto ip = LDB.items.Select(pbs[k].protoId); od = ip != null ? ip.prefabDesc : null; }
             if (od == null) continue;
             if (isBelt && od.isBelt) { if (d.magnitude < BeltTooCloseDist) return EBuildCondition.TooClose; continue; }
-            if (isBelt || od.isBelt || od.isInserter || bp.desc.isInserter) continue;
+            if (od.isInserter || bp.desc.isInserter) continue;
             ColliderData col = BoxOf(od);
             if (BoxesOverlap(c, q, e * 0.98f, pbs[k].pos + pbs[k].rot * col.pos, pbs[k].rot * col.q, col.ext * 0.98f)) return EBuildCondition.Collide;
         }
@@ -652,7 +650,7 @@ public partial class BuildTool_Path : BuildTool
         if (planet != null && planet.aux != null)
         {
             float slope = maxGridSlope;
-            pathPointCount = planet.aux.SnapLineNonAlloc(begin, end, path, geodesic, true, pathPoints, forceVertical, ref slope, false);
+            pathPointCount = planet.aux.SnapLineNonAlloc(begin, end, path, geodesic, startObjectId == 0, pathPoints, forceVertical, ref slope, false);
             maxGridSlope = slope;
         }
         if (pathPointCount <= 0) { pathPoints[0] = begin; pathPointCount = 1; }
@@ -784,10 +782,12 @@ public partial class BuildTool_BlueprintCopy : BuildTool
         ids.Sort();
         int seg = planet != null && planet.aux != null && planet.aux.mainGrid != null ? planet.aux.mainGrid.segment : 200;
         blueprint = BlueprintData.FromEntities(factory, ids, seg, planet != null ? planet.realRadius : 200f);
+        // a sorter whose two ends coincide has broken connection data
         for (int i = 0; i < blueprint.buildings.Length; i++)
         {
             BlueprintBuilding b = blueprint.buildings[i];
-            if (b.isInserter && (b.inputObj == null && b.outputObj == null)) { }
+            if (b.isInserter && b.localOffset_x == b.localOffset_x2 && b.localOffset_y == b.localOffset_y2 && b.localOffset_z == b.localOffset_z2)
+                hasErrorInserterData = true;
         }
     }
 }
@@ -909,15 +909,7 @@ public partial class BuildTool_BlueprintPaste : BuildTool
                 if (b.inputObj != null && b.inputObj.index >= 0 && b.inputObj.index < nb) bp.input = bpPool[d * nb + b.inputObj.index];
             }
         if (planet != null && dots > 0)
-        {
-            BuildPreview[] arr = bpPool;
-            for (int d = 0; d < dots; d++)
-            {
-                BuildPreview[] one = new BuildPreview[nb];
-                Array.Copy(arr, d * nb, one, 0, nb);
-                BlueprintUtils.RefreshBuildPreview(planet, blueprint, one, new Vector3[] { dotsSnapped[d] }, 1, bpGratBoxConditionArr, yaw, segment);
-            }
-        }
+            BlueprintUtils.RefreshBuildPreview(planet, blueprint, bpPool, dotsSnapped, dots, bpGratBoxConditionArr, yaw, segment);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
