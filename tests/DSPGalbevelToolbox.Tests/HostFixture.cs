@@ -15,6 +15,14 @@ namespace DSPGalbevelToolbox.Tests
             Host.HostProgram.Start(Root);
         }
 
+        /// <summary>Releases every key and loads the stand-in world afresh; the plug-ins keep running.</summary>
+        public void Reset()
+        {
+            UnityEngine.EngineHost.ReleaseAll();
+            StandInWorld.Load();
+            UnityEngine.EngineHost.RunFrame();
+        }
+
         public string ConfigText(string file) => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", file));
     }
 

@@ -11,7 +11,7 @@ namespace DSPGalbevelToolbox.Tests
     public class HostStartTests
     {
         private readonly HostFixture _host;
-        public HostStartTests(HostFixture host) { _host = host; }
+        public HostStartTests(HostFixture host) { _host = host; _host.Reset(); }
 
         [Fact]
         public void EveryPluginStartsAndLogsItsStartUpLine()
