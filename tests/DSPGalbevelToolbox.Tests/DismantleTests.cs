@@ -10,12 +10,14 @@ namespace DSPGalbevelToolbox.Tests
 {
     /// <summary>Filtered batch dismantle (D1, D2) and the planet x-ray with its underground cleanup (D3, D4).</summary>
     [Collection("host")]
-    public class DismantleTests
+    public class DismantleTests : System.IDisposable
     {
         private readonly HostFixture _host;
-        public DismantleTests(HostFixture host)
+        public DismantleTests(HostFixture host) { _host = host; Dispose(); }
+
+        /// <summary>Drops the filter window (its open state sets the input flags every frame), turns x-ray off, reloads the world.</summary>
+        public void Dispose()
         {
-            _host = host;
             FilterWindow.Shutdown();
             if (HideSurfaceFeature.XrayOn) Host.HostProgram.Press("LeftControl + LeftShift + X");
             _host.Reset();
@@ -63,7 +65,9 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrames(2);
             Assert.Null(GameObject.Find("FD_FilterButton"));
             OpenFilterWindow();
-            Assert.Equal(menu.uxGroup.transform, GameObject.Find("FD_FilterButton").transform.parent);
+            var btn = (RectTransform)GameObject.Find("FD_FilterButton").transform;
+            Assert.Equal(menu.uxGroup.transform, btn.parent);
+            Assert.Equal(((RectTransform)menu.uxSingleButton.transform).anchoredPosition + new Vector2(-52f, 0f), btn.anchoredPosition);
 
             var expected = new Dictionary<int, int>();
             for (int i = 1; i < Factory.entityCursor; i++)
@@ -86,26 +90,34 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrames(30);
         }
 
+        private static int[] IdsOf(params int[] protoIds)
+        {
+            PlanetFactory f = Factory;
+            return Enumerable.Range(1, f.entityCursor - 1).Where(i => f.entityPool[i].id == i && protoIds.Contains(f.entityPool[i].protoId)).Reverse().ToArray();
+        }
+
         [Fact]
-        public void D2_DismantleSelectedTypesRefundsBuildingsContentsCargoAndStationStockIntoThePackage()
+        public void D2_DismantleSelectedTypesInPhaseOrderRefundsContentsCargoAndStationStockIntoThePackage()
         {
             OpenFilterWindow();
-            int before1001 = Count(1001), before1002 = Count(1002), before1101 = Count(1101), beforeBox = Count(2101), beforeBelt = Count(2001);
-            int others = LiveEntities() - LiveEntities(2101) - LiveEntities(2001) - LiveEntities(2103);
-            Click("viewport/content/row_2101");
-            Click("viewport/content/row_2001");
-            Click("viewport/content/row_2103");
+            int before1001 = Count(1001), before1002 = Count(1002), before1101 = Count(1101), beforeBox = Count(2101), beforeBelt = Count(2001), beforeSorter = Count(2011);
+            int others = LiveEntities() - IdsOf(2101, 2001, 2103, 2011).Length;
+            // Highest id first within each phase: plain buildings, then storage-type ones, then belts.
+            int[] order = IdsOf(2011).Concat(IdsOf(2101, 2103)).Concat(IdsOf(2001)).ToArray();
+            foreach (int pid in new[] { 2101, 2001, 2103, 2011 }) Click("viewport/content/row_" + pid);
             Click("btnDemolish");
             RunUntilIdle();
 
-            Assert.Equal(0, LiveEntities(2101) + LiveEntities(2001) + LiveEntities(2103));
             Assert.Equal(others, LiveEntities());
+            var recycle = (int[])typeof(PlanetFactory).GetField("entityRecycle", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Factory);
+            Assert.Equal(order, recycle.Take(order.Length));
             Assert.Equal(before1001 + 35 + 7 + 100, Count(1001));   // box, belt cargo, station stock
             Assert.Equal(before1002 + 1 + 50, Count(1002));
-            Assert.Equal(before1101 + 20 + 3, Count(1101));
+            Assert.Equal(before1101 + 20 + 3 + 1, Count(1101));      // box, belt cargo, sorter's hand
             Assert.Equal(beforeBox + 1, Count(2101));
             Assert.Equal(beforeBelt + 6, Count(2001));
-            Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("批量拆除完成：8/8，返还"));
+            Assert.Equal(beforeSorter + 2, Count(2011));
+            Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("批量拆除完成：10/10，返还"));
         }
 
         [Fact]
