@@ -315,6 +315,8 @@ namespace DSPGalbevelToolbox.Tests
                 Host.HostProgram.Press("LeftControl + LeftShift + X");
                 Assert.Equal(guid != "dsphidesurface", HideSurfaceFeature.XrayOn);
                 if (HideSurfaceFeature.XrayOn) Host.HostProgram.Press("LeftControl + LeftShift + X");
+                OpenFilterWindow();   // asleep: the window's tick never collects the scan
+                Assert.Equal(guid != "com.lantu.filterdemolish", Window.Find("viewport/content").childCount > 0);
             }
             finally
             {
