@@ -86,8 +86,6 @@ namespace DSPGalbevelToolbox.Tests
             menu.isDismantleMode = false;
             EngineHost.RunFrames(2);
             Assert.Null(GameObject.Find("FD_FilterButton"));
-            Window.Find("search").GetComponent<InputField>().text = "";
-            EngineHost.RunFrames(30);
         }
 
         private static int[] IdsOf(params int[] protoIds)
