@@ -498,6 +498,7 @@ namespace DSPBlueprintOffset
         private Text[] _ugHkTexts;
         private InputField[] _ugHkFields;
         private Text _ugHkStatus;
+        private Text _ugTitle;
 
         private void UguiTickWindow()
         {
@@ -512,6 +513,7 @@ namespace DSPBlueprintOffset
                 if (canvas == null) return;       // 无字体：OnGUI 走 IMGUI
                 if (_ugRoot == null) BuildUguiWindow(canvas);
                 UguiKit.SetOn(_ugRoot, true);
+                UguiKit.SetText(_ugTitle, WindowTitle());   // 标题带窗口快捷键，改键后跟着变
                 int tab = Mathf.Clamp(_uiTab, 0, 2);
                 for (int t = 0; t < 3; t++)
                 {
@@ -546,7 +548,7 @@ namespace DSPBlueprintOffset
             RectTransform bar = UguiKit.NewRect(_ugRoot, "TB_Title", 0f, 0f, WinW, 30f);
             Image tb = bar.gameObject.AddComponent<Image>(); tb.color = new Color(0f, 0f, 0f, 0f); tb.raycastTarget = true;
             UguiKit.MakeDraggable(bar, _ugRoot);
-            UguiKit.NewText(bar, "TB_TitleText", 12f, 0f, WinW - 60f, 30f, 15, Color.white, TextAnchor.MiddleLeft, true, f, false).text = WindowTitle();
+            _ugTitle = UguiKit.NewText(bar, "TB_TitleText", 12f, 0f, WinW - 60f, 30f, 15, Color.white, TextAnchor.MiddleLeft, true, f, false);
             UguiKit.NewPill(_ugRoot, "TB_Close", WinW - 40f, 4f, 32f, 22f, "X", 13, _pillSpr, new Color(0.75f, 0.34f, 0.34f), f, () => { _showWindow = false; });
 
             string[] names = TabNames();
@@ -690,7 +692,7 @@ namespace DSPBlueprintOffset
             _ugRoot = null; _pillSpr = null; _calcHost = null;
             for (int t = 0; t < 3; t++) { _ugTabs[t] = null; _ugPanes[t] = null; }
             if (_items != null) for (int i = 0; i < _items.Count; i++) _items[i].Tg = null;
-            _ugSpeed = null; _ugHkTexts = null; _ugHkFields = null; _ugHkStatus = null;
+            _ugSpeed = null; _ugHkTexts = null; _ugHkFields = null; _ugHkStatus = null; _ugTitle = null;
         }
 
         // ───── IMGUI 回退（UguiHost：FMainToolbox 走 IMGUI，或画布不可用）─────

@@ -71,6 +71,7 @@ namespace DSPGalbevelToolbox.Tests
             f.text = "LeftAlt + Q";
             Click("TB_HkApply0");
             Assert.Equal("Q + LeftAlt", GameObject.Find("TB_HkText0").GetComponent<Text>().text);
+            Assert.EndsWith("(Q + LeftAlt)", GameObject.Find("TB_TitleText").GetComponent<Text>().text);
             Assert.Contains("Q + LeftAlt", _host.ConfigText("DSPGalbevelToolbox.cfg"));
             Host.HostProgram.Press("LeftAlt + Alpha5");
             Assert.True(P._showWindow);
@@ -97,6 +98,18 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrames(2);
             EngineHost.ReleaseAll();
             Assert.False(P._showWindow);
+            // LeftAlt + W is read only in a game; ComboTick still sees its release out of one, so the next press counts.
+            bool nc = BuildFeatures.NoCollideEnable.Value;
+            EngineHost.Hold(KeyCode.LeftAlt);
+            EngineHost.Hold(KeyCode.W);
+            EngineHost.RunFrame();
+            GameData data = GameMain.data;
+            GameMain.data = null;
+            EngineHost.ReleaseAll();
+            EngineHost.RunFrame();
+            GameMain.data = data;
+            Host.HostProgram.Press("LeftAlt + W");
+            Assert.Equal(nc, BuildFeatures.NoCollideEnable.Value);
         }
 
         // Three buildings: A (0,0) yaw 0; B (4,0) z 1 yaw 90; C from (2,2) to (4,2) yaw 270. Box x 0..4, y 0..2, centre (2,1).
