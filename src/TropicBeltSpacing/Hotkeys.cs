@@ -156,8 +156,8 @@ namespace TropicBeltSpacing
                 case (int)KeyCode.RightControl: return 0xA3;
                 case (int)KeyCode.LeftAlt: return 0xA4;
                 case (int)KeyCode.RightAlt: return 0xA5;
-                case (int)KeyCode.RightCommand: return 0x5B;
-                case (int)KeyCode.LeftCommand: return 0x5C;
+                case (int)KeyCode.RightCommand: return 0x5C;
+                case (int)KeyCode.LeftCommand: return 0x5B;
             }
             return -1;   // 无法映射（含鼠标键 Mouse0/1/2）—— 调用方按「解析失败」处理
         }
