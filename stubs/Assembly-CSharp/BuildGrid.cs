@@ -300,6 +300,9 @@ public static partial class BlueprintUtils
         return GetDir(lng, lat) * pos.magnitude;
     }
 
+    /// <summary>Build condition number of a blueprint area crossing a tropic line.</summary>
+    const int TropicCrossCondition = 45;
+
     /// <summary>Moves each dot to the nearest longitude line of its latitude band's grid.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SnapTropic(Vector3[] dots, int dotsCursor, int segmentCnt)
@@ -319,6 +322,8 @@ public static partial class BlueprintUtils
     /// <summary>
     /// Places the previews of the blueprint's buildings at each dot: grid offsets turned by yaw's
     /// quarter, latitude rows and the dot's band longitude step, height radius + 0.2 + z * 4/3.
+    /// A building whose row lies in another longitude band than its dot crosses a tropic line:
+    /// its preview and the dot's _tropicGratBoxConditionInfo.x get condition 45.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RefreshBuildPreview(PlanetData _planet, BlueprintData _blueprintData, BuildPreview[] _bpArray, Vector3[] _dots, int _dotsCursor, IntVector4[] _tropicGratBoxConditionInfo, float _yaw, int _segmentCnt)
@@ -335,6 +340,8 @@ public static partial class BlueprintUtils
             Vector3 n = _dots[d].normalized;
             float lat0 = GetLatitudeRad(n), lng0 = GetLongitudeRad(n);
             float lngPer = GetLongitudeRadPerGrid(lat0, _segmentCnt);
+            int ring = GetLongitudeSegmentCount(lat0, _segmentCnt);
+            if (_tropicGratBoxConditionInfo != null && d < _tropicGratBoxConditionInfo.Length) _tropicGratBoxConditionInfo[d] = default(IntVector4);
             for (int i = 0; i < bs.Length; i++)
             {
                 int k = d * bs.Length + i;
@@ -355,6 +362,11 @@ public static partial class BlueprintUtils
                 bp.lrot2 = ins ? Maths.SphericalRotation(u2, 0f) * Quaternion.Euler(b.pitch2, b.yaw2 - q * 90f, b.tilt2) : Maths.SphericalRotation(u2, b.yaw2 - q * 90f);
                 bp.tilt = b.tilt;
                 bp.condition = EBuildCondition.Ok;
+                if (GetLongitudeSegmentCount(GetLatitudeRad(u1), _segmentCnt) != ring)
+                {
+                    bp.condition = (EBuildCondition)TropicCrossCondition;
+                    if (_tropicGratBoxConditionInfo != null && d < _tropicGratBoxConditionInfo.Length) _tropicGratBoxConditionInfo[d].x = TropicCrossCondition;
+                }
             }
         }
     }

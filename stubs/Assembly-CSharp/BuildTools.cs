@@ -919,8 +919,21 @@ public partial class BuildTool_BlueprintPaste : BuildTool
         for (int i = 0; i < bpCursor && i < bpPool.Length; i++) if (bpPool[i] != null) buildPreviews.Add(bpPool[i]);
     }
 
+    /// <summary>The common checks, then the tropic condition RefreshBuildPreview left for each dot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool CheckBuildConditions() { return CheckCommonConditions(); }
+    public override bool CheckBuildConditions()
+    {
+        bool ok = CheckCommonConditions();
+        int nb = blueprint != null && blueprint.buildings != null ? blueprint.buildings.Length : 0;
+        for (int d = 0; d < dotsCursor && d < bpGratBoxConditionArr.Length; d++)
+        {
+            if (bpGratBoxConditionArr[d].x == 0) continue;
+            ok = false;
+            for (int i = d * nb; i < (d + 1) * nb && i < bpCursor; i++)
+                if (bpPool[i] != null && bpPool[i].condition == EBuildCondition.Ok) bpPool[i].condition = (EBuildCondition)bpGratBoxConditionArr[d].x;
+        }
+        return ok;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void CreatePrebuilds() { CreateCommonPrebuilds(); }

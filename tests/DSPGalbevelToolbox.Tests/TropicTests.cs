@@ -222,6 +222,30 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrames(70);
         }
 
+        [Fact]
+        public void ULeftAltTurnsTropicFreeOnAndABlueprintAcrossATropicLineHasNoTropicCondition()
+        {
+            // two belts three rows apart, pasted with the lower one on row 9: the upper one lies beyond the tropic line at row 10
+            var bp = new BlueprintData { areas = new[] { new BlueprintArea { width = 1, height = 3 } } };
+            bp.buildings = new[] { 0, 2 }.Select(y => new BlueprintBuilding { index = y / 2, localOffset_y = y, localOffset_y2 = y, itemId = 2001, modelIndex = (short)LDB.items.Select(2001).ModelIndex }).ToArray();
+            GameMain.mainPlayer.controller.OpenBlueprintPasteMode(bp, "", false);
+            Planet.physics.raycastLogic.AimAt(At(BlueprintUtils.GetLongitudeRad(GameMain.mainPlayer.position.normalized) * Mathf.Rad2Deg - 3f, 9 * LatPer * Mathf.Rad2Deg));   // within reach
+            EngineHost.RunFrame();
+            Func<bool> tropic = () => PastePreviews().Any(p => (int)p.condition >= 45 && (int)p.condition <= 48);
+            Assert.True(tropic());
+            Assert.True(Host.HostProgram.Press("U + LeftAlt"));
+            try
+            {
+                Assert.True(BPTropicFree.TropicFreeFeature.Enabled);
+                Assert.Contains("Enable = true", _host.ConfigText("BPTropicFree.cfg"));
+                Assert.False(tropic());
+            }
+            finally { Host.HostProgram.Press("U + LeftAlt"); GameMain.mainPlayer.controller.actionBuild.Close(); }
+            Assert.False(BPTropicFree.TropicFreeFeature.Enabled);
+        }
+
+        private static List<BuildPreview> PastePreviews() => GameMain.mainPlayer.controller.actionBuild.blueprintPasteTool.buildPreviews;
+
         [Theory]
         [InlineData("95, 30, -5", "", 45f, 1.7818f, true)]    // too few usable latitudes: the default table
         [InlineData("30;60", "1,2,3", -75f, 3f, false)]       // padded to 0..90, three bands, southern mirrored
