@@ -664,6 +664,8 @@ public partial class BuildTool_Path : BuildTool
             Vector3 fwd = next - p;
             Quaternion rot = fwd.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(fwd, p.normalized) : SurfaceRotation(p, 0f);
             BuildPreview bp = NewPreview(handItem, handPrefabDesc, p, rot);
+            float rise = next.magnitude - p.magnitude;   // a climbing belt leans by its climb angle
+            if (Mathf.Abs(rise) > 1e-3f) bp.tilt = Mathf.Asin(Mathf.Clamp(rise / fwd.magnitude, -1f, 1f)) * Mathf.Rad2Deg;
             if (prev != null) { prev.output = bp; bp.input = prev; }
             else if (startObjectId != 0) bp.inputObjId = startObjectId;
             buildPreviews.Add(bp);
