@@ -249,10 +249,16 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrame();
             Func<bool> tropic = () => PastePreviews().Any(p => (int)p.condition >= 45 && (int)p.condition <= 48);
             Assert.True(tropic());
+            Vector3[] dot = { At(100.1f, 20f) };   // between two longitude lines of its band
+            BlueprintUtils.SnapTropic(dot, 1, 200);
+            Assert.NotEqual(At(100.1f, 20f), dot[0]);
             Assert.True(Host.HostProgram.Press("U + LeftAlt"));
             try
             {
                 Assert.True(BPTropicFree.TropicFreeFeature.Enabled);
+                dot[0] = At(100.1f, 20f);
+                BlueprintUtils.SnapTropic(dot, 1, 200);
+                Assert.Equal(At(100.1f, 20f), dot[0]);
                 Assert.Contains("Enable = true", _host.ConfigText("BPTropicFree.cfg"));
                 Assert.False(tropic());
             }
