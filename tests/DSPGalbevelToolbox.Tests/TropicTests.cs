@@ -180,7 +180,7 @@ namespace DSPGalbevelToolbox.Tests
         public void AutoFlattenClearsTiltOnADragDownFromARaisedBelt()
         {
             Vector3 raised = East(1f, 0f).normalized * (Planet.realRadius + 4.2f);
-            Planet.factory.AddEntityDataWithComponents(new EntityData { protoId = 2001, modelIndex = (short)LDB.items.Select(2001).ModelIndex, pos = raised, rot = FactoryWorldRot(raised) }, 0);
+            Planet.factory.AddEntityDataWithComponents(new EntityData { protoId = 2001, modelIndex = (short)LDB.items.Select(2001).ModelIndex, pos = raised, rot = SurfaceRot(raised) }, 0);
             var previews = new List<BuildPreview>();
             Drag(raised, East(1f, 3f), previews);
             Assert.Contains(previews, p => p.tilt != 0f);
@@ -190,7 +190,7 @@ namespace DSPGalbevelToolbox.Tests
             Assert.All(previews, p => Assert.Equal(0f, p.tilt));
         }
 
-        private static Quaternion FactoryWorldRot(Vector3 p) => StandInWorld.SurfaceRotation(p, Vector3.Cross(p, Vector3.up));
+        private static Quaternion SurfaceRot(Vector3 p) => StandInWorld.SurfaceRotation(p, Vector3.Cross(p, Vector3.up));
 
         [Fact]
         public void CompatHooksTheOtherBeltModsPathMethods()
