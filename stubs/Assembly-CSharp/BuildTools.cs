@@ -664,6 +664,8 @@ public partial class BuildTool_Path : BuildTool
             Vector3 fwd = next - p;
             Quaternion rot = fwd.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(fwd, p.normalized) : SurfaceRotation(p, 0f);
             BuildPreview bp = NewPreview(handItem, handPrefabDesc, p, rot);
+            float rise = next.magnitude - p.magnitude;   // a climbing belt leans by its climb angle
+            if (Mathf.Abs(rise) > 1e-3f) bp.tilt = Mathf.Asin(Mathf.Clamp(rise / fwd.magnitude, -1f, 1f)) * Mathf.Rad2Deg;
             if (prev != null) { prev.output = bp; bp.input = prev; }
             else if (startObjectId != 0) bp.inputObjId = startObjectId;
             buildPreviews.Add(bp);
@@ -919,8 +921,21 @@ public partial class BuildTool_BlueprintPaste : BuildTool
         for (int i = 0; i < bpCursor && i < bpPool.Length; i++) if (bpPool[i] != null) buildPreviews.Add(bpPool[i]);
     }
 
+    /// <summary>The common checks, then the tropic condition RefreshBuildPreview left for each dot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool CheckBuildConditions() { return CheckCommonConditions(); }
+    public override bool CheckBuildConditions()
+    {
+        bool ok = CheckCommonConditions();
+        int nb = blueprint != null && blueprint.buildings != null ? blueprint.buildings.Length : 0;
+        for (int d = 0; d < dotsCursor && d < bpGratBoxConditionArr.Length; d++)
+        {
+            if (bpGratBoxConditionArr[d].x == 0) continue;
+            ok = false;
+            for (int i = d * nb; i < (d + 1) * nb && i < bpCursor; i++)
+                if (bpPool[i] != null && bpPool[i].condition == EBuildCondition.Ok) bpPool[i].condition = (EBuildCondition)bpGratBoxConditionArr[d].x;
+        }
+        return ok;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void CreatePrebuilds() { CreateCommonPrebuilds(); }
