@@ -450,7 +450,8 @@ namespace DSPBlueprintOffset
             if (v == 0f)
             {
                 // Disarm also clears the continuation point and zeroes the last tool's altitude.
-                // Because _armed is already false here, Disarm shows no tip of its own.
+                // _armed is put back first, so an active height set to 0 gets Disarm's tip.
+                _armed = vWas;
                 Disarm(true, L10n.T("输入 0", "input 0"));
                 if (!vWas)
                     Tip(L10n.T("传送带定高：已是贴地状态", "Belt height: already at ground level"));

@@ -588,8 +588,6 @@ namespace DSPBlueprintOffset
 
         private static void UguiTryBuild()
         {
-            // 留空视为 0。
-            if (string.IsNullOrWhiteSpace(_inputText)) _inputText = "0";
             float v;
             if (TryParseValue(_inputText, out v))
             {
