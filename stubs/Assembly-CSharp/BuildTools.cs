@@ -916,11 +916,53 @@ public partial class BuildTool_BlueprintPaste : BuildTool
     public override void DeterminePreviews()
     {
         buildPreviews.Clear();
-        for (int i = 0; i < bpCursor && i < bpPool.Length; i++) if (bpPool[i] != null) buildPreviews.Add(bpPool[i]);
+        for (int i = 0; i < bpCursor && i < bpPool.Length; i++)
+        {
+            BuildPreview bp = bpPool[i];
+            if (bp == null) continue;
+            // a pasted sorter whose end is outside the blueprint connects to the building standing there
+            if (bp.desc != null && bp.desc.isInserter)
+            {
+                if (bp.input == null) bp.inputObjId = EntityAt(bp.lpos);
+                if (bp.output == null) bp.outputObjId = EntityAt(bp.lpos2);
+            }
+            buildPreviews.Add(bp);
+        }
     }
 
+    /// <summary>Live non-sorter entity within one grid of that point, else 0.</summary>
+    int EntityAt(Vector3 p)
+    {
+        if (factory == null || factory.entityPool == null) return 0;
+        int cursor = Math.Min(factory.entityCursor, factory.entityPool.Length);
+        for (int k = 1; k < cursor; k++)
+            if (factory.entityPool[k].id == k && factory.entityPool[k].inserterId <= 0 && (factory.entityPool[k].pos - p).magnitude < 1.25f) return k;
+        return 0;
+    }
+
+    /// <summary>The common conditions; a pasted sorter must also meet each existing building at one of its slots (else TooSkew).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool CheckBuildConditions() { return CheckCommonConditions(); }
+    public override bool CheckBuildConditions()
+    {
+        bool ok = CheckCommonConditions();
+        foreach (BuildPreview bp in buildPreviews)
+        {
+            if (bp == null || bp.desc == null || !bp.desc.isInserter || bp.condition != EBuildCondition.Ok) continue;
+            if (!AtSlot(bp.inputObjId, bp.lpos) || !AtSlot(bp.outputObjId, bp.lpos2)) { bp.condition = EBuildCondition.TooSkew; ok = false; }
+        }
+        return ok;
+    }
+
+    bool AtSlot(int objId, Vector3 p)
+    {
+        if (objId <= 0) return true;
+        PrefabDesc d = DescOfModel(factory.entityPool[objId].modelIndex);
+        if (d == null || d.slotPoses == null || d.slotPoses.Length == 0) return true;
+        Pose e = GetObjectPose(objId);
+        foreach (Pose s in d.slotPoses)
+            if ((e.position + e.rotation * s.position - p).magnitude < 0.5f) return true;
+        return false;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void CreatePrebuilds() { CreateCommonPrebuilds(); }

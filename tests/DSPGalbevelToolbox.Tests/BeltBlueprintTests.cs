@@ -316,6 +316,38 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(0f, (tool.buildPreviews[0].lpos - a).magnitude, 3);
         }
 
+        // ---------------- P6 ----------------
+        [Fact]
+        public void P6_PastedSorterBetweenTwoBoxesSnapsToTheirSlotsAndIsBuilt()
+        {
+            // A blueprint holding one sorter four grids long, pasted where two storage boxes stand at its ends.
+            var sorter = new BlueprintBuilding { itemId = 2011, modelIndex = (short)LDB.items.Select(2011).prefabDesc.modelIndex, localOffset_x2 = 4f };
+            var bp = new BlueprintData { areas = new[] { new BlueprintArea { width = 5, height = 1 } }, buildings = new[] { sorter } };
+            Vector3 spot = StandInWorld.SurfacePoint(5f, -8f, 200f);
+            Ray.AimAt(spot);
+            Me.controller.OpenBlueprintPasteMode(bp, "", false);
+            EngineHost.RunFrame();
+            var paste = Me.controller.actionBuild.blueprintPasteTool;
+            BuildPreview pv = paste.buildPreviews[0];
+            int s1 = Factory.AddEntityDataWithComponents(new EntityData { protoId = 2101, modelIndex = 51, pos = pv.lpos, rot = StandInWorld.SurfaceRotation(pv.lpos, Vector3.up) }, 0);
+            int s2 = Factory.AddEntityDataWithComponents(new EntityData { protoId = 2101, modelIndex = 51, pos = pv.lpos2, rot = StandInWorld.SurfaceRotation(pv.lpos2, Vector3.up) }, 0);
+            Pose[] slots = LDB.items.Select(2101).prefabDesc.slotPoses;
+            Vector3 SlotPos(int e, int k) => Factory.entityPool[e].pos + Factory.entityPool[e].rot * slots[k].position;
+            sorter.inputFromSlot = Enumerable.Range(0, slots.Length).OrderBy(k => (SlotPos(s1, k) - pv.lpos2).magnitude).First();
+            sorter.outputToSlot = Enumerable.Range(0, slots.Length).OrderBy(k => (SlotPos(s2, k) - pv.lpos).magnitude).First();
+            int prebuilds = Factory.prebuildCount;
+
+            Click();
+
+            Assert.Equal(prebuilds + 1, Factory.prebuildCount);
+            PrebuildData pd = Factory.prebuildPool[Factory.prebuildCursor - 1];
+            Vector3 a = SlotPos(s1, sorter.inputFromSlot), b = SlotPos(s2, sorter.outputToSlot), u = (b - a).normalized;
+            Assert.Equal(2011, pd.protoId);
+            Assert.Equal(0f, (pd.pos - (a - u * 0.4f)).magnitude, 3);    // snapped to the slots, each end pushed 0.4 in
+            Assert.Equal(0f, (pd.pos2 - (b + u * 0.4f)).magnitude, 3);
+            Me.controller.actionBuild.Close();
+        }
+
         // ---------------- P7 ----------------
         [Fact]
         public void P7_AltBTurnsOnInstantBuildAndTheUnpaidTowerIsFinishedFromThePackage()
