@@ -387,6 +387,13 @@ public partial class PlanetFactory
         EntityData e = new EntityData { protoId = pb.protoId, modelIndex = pb.modelIndex, pos = pb.pos, rot = pb.rot };
         int eid = AddEntityDataWithComponents(e, prebuildId);
         RemovePrebuildWithComponents(prebuildId);
+        int beltId = entityPool[eid].beltId;
+        if (beltId > 0)
+        {
+            // a new belt gets its renderer and the belt batch buffers refreshed
+            cargoTraffic.AlterBeltRenderer(beltId, entityPool, planet != null && planet.physics != null ? planet.physics.colChunks : null, batchBuild);
+            cargoTraffic.RefreshBeltBatchesBuffers();
+        }
         if (flattenTerrain && !flattenTerrainBegun) flattenTerrainCount++;
         return eid;
     }

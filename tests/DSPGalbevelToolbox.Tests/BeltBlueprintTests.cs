@@ -289,28 +289,35 @@ namespace DSPGalbevelToolbox.Tests
         }
 
         // ---------------- P5 ----------------
-        [Fact]
-        public void P5_HoldingAltCtrlSlidesSorterPreviewTowardTheBuilding()
+        [Theory]
+        [InlineData(false)]   // belt -> box: the whole sorter slides 0.27 toward the box
+        [InlineData(true)]    // box -> box: both ends stretch 0.4 into the boxes
+        public void P5_HoldingAltCtrlSlidesOrStretchesSorterPreview(bool boxAtBothEnds)
         {
             int storage = EntityOf(2101);
             Vector3 s = Factory.entityPool[storage].pos;
             float grid = 2f * Mathf.PI * 200f / 1000f;
             Vector3 north = Vector3.ProjectOnPlane(Vector3.up, s.normalized).normalized;
-            Ray.AimAt(s - north * grid);
+            if (boxAtBothEnds)
+            {
+                Vector3 s2 = (s + north * 3f * grid).normalized * s.magnitude;
+                Factory.AddEntityDataWithComponents(new EntityData { protoId = 2101, modelIndex = 51, pos = s2, rot = Factory.entityPool[storage].rot }, 0);
+            }
+            Ray.AimAt(boxAtBothEnds ? s + north * 1.5f * grid : s - north * grid);
             Me.SetHandItems(2011, 10, 0);
             EngineHost.RunFrame();
             var tool = Me.controller.actionBuild.inserterTool;
             Assert.Same(tool, Me.controller.actionBuild.activeTool);
             BuildPreview bp = tool.buildPreviews[0];
-            Assert.Equal(storage, bp.outputObjId);
-            Vector3 a = bp.lpos, b = bp.lpos2;
+            Assert.Equal(storage, boxAtBothEnds ? bp.inputObjId : bp.outputObjId);
+            Vector3 a = bp.lpos, b = bp.lpos2, u = (b - a).normalized;
 
             EngineHost.Hold(KeyCode.LeftAlt); EngineHost.Hold(KeyCode.LeftControl);
             EngineHost.RunFrame();
             bp = tool.buildPreviews[0];
-            Vector3 slide = (b - a).normalized * 0.27f;
-            Assert.Equal(0f, (bp.lpos - (a + slide)).magnitude, 3);
-            Assert.Equal(0f, (bp.lpos2 - (b + slide)).magnitude, 3);
+            Vector3 da = boxAtBothEnds ? -u * 0.4f : u * 0.27f, db = boxAtBothEnds ? u * 0.4f : u * 0.27f;
+            Assert.Equal(0f, (bp.lpos - (a + da)).magnitude, 3);
+            Assert.Equal(0f, (bp.lpos2 - (b + db)).magnitude, 3);
             EngineHost.ReleaseAll();
             EngineHost.RunFrame();
             Assert.Equal(0f, (tool.buildPreviews[0].lpos - a).magnitude, 3);
@@ -365,14 +372,23 @@ namespace DSPGalbevelToolbox.Tests
                 Assert.Equal(towers - 1, Me.package.GetItemCount(2201));
                 Assert.False(PlanetFactory.batchBuild);
 
-                // A belt placed from the hand is paid, so it is finished at once, its refreshes replayed after the batch.
-                Ray.AimAt(Factory.entityPool[BeltEntities()[0]].pos + Vector3.up * 6f);
+                // Belts placed from the hand are paid, so they are finished at once in one batch:
+                // each belt's renderer refresh is replayed after it, the batch buffers refresh once per buffer.
+                Vector3 start = StandInWorld.SurfacePoint(8f, -1f, 200f);
+                Ray.AimAt(start);
                 HoldBelt();
-                int ents = Entities();
-                Click(); Click();
-                Assert.True(Entities() > ents);
+                Click();
+                Ray.AimAt(StandInWorld.SurfacePoint(8f, -3f, 200f));
+                EngineHost.RunFrame();
+                int belts = BeltEntities().Count;
+                CargoTraffic ct = Factory.cargoTraffic;
+                int beltRefresh = ct.beltRendererRefreshCount, batches = ct.batchesRefreshCount;
+                Click();
+                int built = BeltEntities().Count - belts;
+                Assert.True(built >= 3, "belts built: " + built);
                 Assert.Equal(0, Factory.prebuildCount);
-                Assert.True(Factory.cargoTraffic.batchesRefreshCount > 0);
+                Assert.Equal(beltRefresh + built, ct.beltRendererRefreshCount);
+                Assert.Equal(batches + 2, ct.batchesRefreshCount);
             }
             finally { Host.HostProgram.Press("LeftAlt + B"); }
             Assert.False(DSPBlueprintOffset.InstantBuildFeature.Enabled);
