@@ -190,6 +190,37 @@ namespace DSPGalbevelToolbox.Tests
         }
 
         [Fact]
+        public void P3_ImguiFallbackWindowRefusesEmptyInputAndBuildsTypedLayers()
+        {
+            var fallback = (bool[])typeof(DSPBlueprintOffset.UguiHost).GetField("_fallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            fallback[DSPBlueprintOffset.UguiHost.HoverBuild] = true;
+            try
+            {
+                int hovered = BeltEntities()[3];
+                Ray.AimAtEntity(hovered);
+                HoldBelt();
+                Host.HostProgram.Press("LeftAlt + V");
+                Assert.True(DSPBlueprintOffset.BeltHoverBuild.WindowOpen);
+                int entities = Entities();
+                GUI.StandInClick = "生成";
+                EngineHost.RunFrame();
+                Assert.Null(GUI.StandInClick);
+                Assert.Equal(entities, Entities());
+                Assert.True(DSPBlueprintOffset.BeltHoverBuild.WindowOpen);
+                Assert.Contains(UIRealtimeTip.StandInHistory, t => t.Contains("「」"));
+
+                GUI.StandInTyped["hoverbuild-field"] = "-0.5";
+                EngineHost.RunFrame();
+                GUI.StandInClick = "生成";
+                EngineHost.RunFrame();
+                Assert.False(DSPBlueprintOffset.BeltHoverBuild.WindowOpen);
+                Vector3 h = Factory.entityPool[hovered].pos, p = Factory.entityPool[Factory.entityCursor - 1].pos;
+                Assert.Equal(h.magnitude - 0.5f * 1.3333334f, p.magnitude, 2);
+            }
+            finally { fallback[DSPBlueprintOffset.UguiHost.HoverBuild] = false; GUI.StandInClick = null; }
+        }
+
+        [Fact]
         public void P3_RefusesWithoutBeltInHand()
         {
             Ray.AimAtEntity(BeltEntities()[2]);
