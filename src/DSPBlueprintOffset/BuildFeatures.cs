@@ -926,12 +926,13 @@ namespace DSPBlueprintOffset
         /// <summary>建造师模式开关（窗口 UI）。</summary>
         internal static void SetBuilderMode(bool value)
         {
-            // BuilderModeEnable is subscribed to OnEnableSettingChanged, and this write is not
-            // inside a _suppressTip window.
+            // BuilderModeEnable is subscribed to OnEnableSettingChanged, so the write is made
+            // inside a _suppressTip window and only this method's tip is shown.
             try
             {
                 if (BuilderModeEnable == null || BuilderModeEnable.Value == value) return;
-                BuilderModeEnable.Value = value;
+                _suppressTip = true;
+                try { BuilderModeEnable.Value = value; } finally { _suppressTip = false; }
                 SaveQuiet();
                 string m = BuilderModeTipText();
                 try { UIRealtimeTip.Popup(m); } catch { }
