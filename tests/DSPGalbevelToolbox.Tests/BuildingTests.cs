@@ -140,6 +140,10 @@ namespace DSPGalbevelToolbox.Tests
                 string gen = root.GetComponentsInChildren<Text>().Select(t => t.text).FirstOrDefault(s => s.Contains("发电"));
                 Assert.NotNull(gen);
                 Assert.Matches("发电 [1-9]", gen);   // the wind turbine's output
+                root.transform.Find("scopeBtn").GetComponent<Button>().onClick.Invoke();   // scope dropdown: pick the whole cluster
+                EngineHost.RunFrame();
+                root.transform.Find("scopePopup/item0").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(-1, UIRoot.instance.uiGame.statWindow.astroFilter);
                 Host.HostProgram.Press("LeftAlt + M");
                 Assert.False(BuildFeatures.PowerDisplayEnable.Value);
                 Assert.False(root.activeInHierarchy);
@@ -219,7 +223,7 @@ namespace DSPGalbevelToolbox.Tests
                 if (package) Assert.Equal(888, P.packageUtility.GetPackageItemCount(item));
             }
             finally { Switch("TB_Sw_BuilderMode", false); }
-            Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("检测到 DeliverySlotsTweaks"));
+            Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("检测到 DeliverySlotsTweaks") && l.Contains("（3 个）"));
         }
 
         [Fact]
@@ -247,11 +251,13 @@ namespace DSPGalbevelToolbox.Tests
 
 namespace DeliverySlotsTweaks
 {
+    using System.Linq;
+
     /// <summary>Stands for the other mod's package patch: the builder-mode compatibility hook looks this type up by name.</summary>
     public static class DeliveryPackagePatch
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static int GetItemCount(StorageComponent storage, int itemId) => storage.GetItemCount(itemId);
+        public static int GetItemCount(StorageComponent storage, int itemId) => storage.grids.Where(g => g.itemId == itemId).Sum(g => g.count);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static int TakeItem(StorageComponent storage, int itemId, int count, out int inc) => storage.TakeItem(itemId, count, out inc);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
