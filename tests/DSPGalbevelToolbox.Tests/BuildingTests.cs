@@ -55,9 +55,10 @@ namespace DSPGalbevelToolbox.Tests
                 if (after == EBuildCondition.TowerTooClose)
                     Assert.Equal("物流运输站相隔太近", P.controller.actionBuild.model.cursorText);
             }
-            finally { Host.HostProgram.Press("LeftAlt + W"); EngineHost.RunFrames(31); }   // the mecha layers follow at most every 0.5 s
+            finally { Host.HostProgram.Press("LeftAlt + W"); EngineHost.RunFrames(31); }
             Assert.False(BuildFeatures.NoCollideEnable.Value);
             Assert.False(Physics.GetIgnoreLayerCollision(P.controller.gameObject.layer, 12));
+            Assert.True(ColliderPool.instance.gameObject.activeSelf);
         }
 
         [Fact]
@@ -209,9 +210,8 @@ namespace DSPGalbevelToolbox.Tests
         public void BuilderModeCountsOnlyThePlayersPackage(bool package, int expected)
         {
             StorageComponent s = package ? P.package : F.factoryStorage.storagePool[F.entityPool[Entity(2101)].storageId];
-            int raw = RawCount(s, 1101);
-            if (package) raw = RawCount(s, 2101);
             int item = package ? 2101 : 1101;
+            int raw = RawCount(s, item);
             try
             {
                 Switch("TB_Sw_BuilderMode", true);
