@@ -25,10 +25,12 @@ namespace DSPGalbevelToolbox.Tests
             return 0;
         }
 
-        /// <summary>Flips a toolbox switch as the window does: open it, click the toggle, close it.</summary>
+        /// <summary>Flips a toolbox switch as the window does: open it on the switches tab, click the toggle, close it.</summary>
         private static void Switch(string name, bool on)
         {
             Host.HostProgram.Press("LeftAlt + Alpha5");
+            GameObject.Find("TB_Tab0").GetComponent<Button>().onClick.Invoke();
+            EngineHost.RunFrame();
             GameObject.Find(name).GetComponent<Toggle>().isOn = on;
             Host.HostProgram.Press("LeftAlt + Alpha5");
         }

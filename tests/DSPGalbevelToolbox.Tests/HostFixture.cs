@@ -15,10 +15,11 @@ namespace DSPGalbevelToolbox.Tests
             Host.HostProgram.Start(Root);
         }
 
-        /// <summary>Releases every key and loads the stand-in world afresh; the plug-ins keep running.</summary>
+        /// <summary>Releases every key, closes the toolbox window and loads the stand-in world afresh; the plug-ins keep running.</summary>
         public void Reset()
         {
             UnityEngine.EngineHost.ReleaseAll();
+            if (DSPBlueprintOffset.BlueprintOffsetPlugin.Instance._showWindow) DSPBlueprintOffset.BlueprintOffsetPlugin.ToggleToolboxWindow();
             StandInWorld.Load();
             UnityEngine.EngineHost.RunFrame();
         }
