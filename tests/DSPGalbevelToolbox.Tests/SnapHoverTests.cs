@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using DSPBPColliderSnap;
+using DSPGalbevelToolbox;
+using HoverCoord;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DSPGalbevelToolbox.Tests
+{
+    /// <summary>Blueprint collider snap (S3) and hover coordinates (S4), driven through the host's frames.</summary>
+    [Collection("host")]
+    public class SnapHoverTests
+    {
+        private readonly HostFixture _host;
+        public SnapHoverTests(HostFixture host) { _host = host; _host.Reset(); }
+
+        private const float R = 200f;
+        private static readonly float LngPerGrid = Mathf.PI * 2f / 1000f;   // equator cell of a segment-200 planet
+        private static PlanetData Planet => GameMain.mainPlayer.planetData;
+        private static BuildTool_BlueprintPaste Paste => GameMain.mainPlayer.controller.actionBuild.blueprintPasteTool;
+        private static string SnapCfgPath => Path.Combine(Path.GetDirectoryName(typeof(BPColliderSnapPlugin).Assembly.Location), "DSPBPColliderSnap.cfg");
+
+        /// <summary>A storage (build collider half width 1.425 m) at the corner and a tesla tower (0.57 m) 3 cells east and dy rows north.</summary>
+        private static BlueprintData TwoBuildings(int dy)
+        {
+            var bp = new BlueprintData
+            {
+                areas = new[] { new BlueprintArea { width = 4, height = 1 + dy } },
+                buildings = new[]
+                {
+                    new BlueprintBuilding { itemId = 2101, modelIndex = 51 },
+                    new BlueprintBuilding { itemId = 2201, modelIndex = 44, localOffset_x = 3, localOffset_y = dy, localOffset_x2 = 3, localOffset_y2 = dy },
+                },
+            };
+            bp.CheckBuildingData();
+            return bp;
+        }
+
+        private static void Aim(float lng, float lat) => Planet.physics.raycastLogic.AimAt(BlueprintUtils.GetDir(lng, lat) * R);
+
+        private static float Lng(Vector3 v) => BlueprintUtils.GetLongitudeRad(v.normalized);
+        private static float Lat(Vector3 v) => BlueprintUtils.GetLatitudeRad(v.normalized);
+
+        /// <summary>Snap on by its hotkey (tip, cfg beside the DLL), then the paste tool opened with the blueprint.</summary>
+        private static void SnapOnAndPaste(BlueprintData bp)
+        {
+            var inst = BPColliderSnapPlugin.Instance;
+            if (inst.GetEnableSnap()) inst.SetEnableSnap(false);
+            Assert.True(Host.HostProgram.Press("LeftControl + LeftShift + J"));
+            Assert.True(inst.GetEnableSnap());
+            GameMain.mainPlayer.controller.OpenBlueprintPasteMode(bp, "", false);
+        }
+
+        private static void SnapOff()
+        {
+            Host.HostProgram.Press("LeftControl + LeftShift + J");
+            Assert.False(BPColliderSnapPlugin.Instance.GetEnableSnap());
+        }
+
+        private static void Drag(float lng0, float lat0, float lng1, float lat1)
+        {
+            Aim(lng0, lat0);
+            EngineHost.RunFrame();
+            EngineHost.Hold(KeyCode.LeftShift);
+            EngineHost.SetMouseButton(0, true);
+            EngineHost.RunFrame();
+            EngineHost.SetMouseButton(0, false);
+            EngineHost.Release(KeyCode.LeftShift);
+            Aim(lng1, lat1);
+            EngineHost.RunFrame();
+        }
+
+        [Fact]
+        public void SnapHotkeyThenDragSpacesCopiesByTheirColliders()
+        {
+            SnapOnAndPaste(TwoBuildings(0));
+            Assert.Contains(UIRealtimeTip.StandInHistory, t => t.Contains("蓝图碰撞盒对齐") || t.Contains("BP collider snap"));
+            string cfg = File.ReadAllText(SnapCfgPath).Replace("\r", "");
+            Assert.Contains("\n启用碰撞盒对齐 = true", cfg);
+            Assert.Contains("\n配置版本 = 3", cfg);
+
+            float start = 1.5f;
+            Drag(start, 0f, start + 0.1f, 0f);
+            var tool = Paste;
+            // by hand: storage west edge atan(1.425/200.2) left of the anchor, tower east edge 3 cells + atan(0.57/200.2) right,
+            // plus the 2.5 mm redundancy
+            float stride = 3 * LngPerGrid + Mathf.Atan(0.57f / 200.2f) + Mathf.Atan(1.425f / 200.2f) + 0.0025f / R;
+            Console.WriteLine("cursor " + tool.dotsCursor + " stride " + stride);
+            for (int i = 0; i < tool.dotsCursor; i++) Console.WriteLine(Lng(tool.dotsSnapped[i]) + " " + Lat(tool.dotsSnapped[i]));
+            Assert.True(tool.dotsCursor >= 3, "copies: " + tool.dotsCursor);
+            for (int i = 1; i < tool.dotsCursor; i++)
+            {
+                Assert.Equal(stride, Lng(tool.dotsSnapped[i]) - Lng(tool.dotsSnapped[i - 1]), 4);
+                Assert.Equal(0f, Lat(tool.dotsSnapped[i]), 5);
+            }
+            SnapOff();
+        }
+    }
+}
