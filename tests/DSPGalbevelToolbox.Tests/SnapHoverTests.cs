@@ -88,14 +88,66 @@ namespace DSPGalbevelToolbox.Tests
             // by hand: storage west edge atan(1.425/200.2) left of the anchor, tower east edge 3 cells + atan(0.57/200.2) right,
             // plus the 2.5 mm redundancy
             float stride = 3 * LngPerGrid + Mathf.Atan(0.57f / 200.2f) + Mathf.Atan(1.425f / 200.2f) + 0.0025f / R;
-            Console.WriteLine("cursor " + tool.dotsCursor + " stride " + stride);
-            for (int i = 0; i < tool.dotsCursor; i++) Console.WriteLine(Lng(tool.dotsSnapped[i]) + " " + Lat(tool.dotsSnapped[i]));
             Assert.True(tool.dotsCursor >= 3, "copies: " + tool.dotsCursor);
             for (int i = 1; i < tool.dotsCursor; i++)
             {
                 Assert.Equal(stride, Lng(tool.dotsSnapped[i]) - Lng(tool.dotsSnapped[i - 1]), 4);
                 Assert.Equal(0f, Lat(tool.dotsSnapped[i]), 5);
             }
+            SnapOff();
+        }
+
+        private static readonly float A = Mathf.Atan(1.425f / 200.2f);   // storage half width, in radians at the ground
+        private static readonly float B = Mathf.Atan(0.57f / 200.2f);    // tesla tower half width
+
+        /// <summary>
+        /// Rows that share no latitude band interlock (the stride is the storage's own width, not the whole span);
+        /// a north-south drag steps by the latitude extent plus the 1 cm north-south redundancy.
+        /// </summary>
+        [Theory]
+        [InlineData(3, false)]
+        [InlineData(0, true)]
+        public void StrideFollowsOverlappingCollidersPerAxis(int dy, bool northSouth)
+        {
+            SnapOnAndPaste(TwoBuildings(dy));
+            float start = 1.5f;
+            Drag(start, 0f, northSouth ? start : start + 0.1f, northSouth ? 0.1f : 0f);
+            var tool = Paste;
+            float stride = 2 * A + (northSouth ? 0.01f : 0.0025f) / R;
+            Assert.True(tool.dotsCursor >= 3, "copies: " + tool.dotsCursor);
+            for (int i = 1; i < tool.dotsCursor; i++)
+            {
+                Vector3 a = tool.dotsSnapped[i - 1], b = tool.dotsSnapped[i];
+                Assert.Equal(stride, northSouth ? Lat(b) - Lat(a) : Lng(b) - Lng(a), 5);
+                Assert.Equal(0f, northSouth ? Lng(b) - Lng(a) : Lat(b), 5);
+            }
+            SnapOff();
+        }
+
+        private static void AddStorage(float lng)
+        {
+            Vector3 dir = BlueprintUtils.GetDir(lng, 0f);
+            Planet.factory.AddEntityDataWithComponents(new EntityData { protoId = 2101, modelIndex = 51, pos = dir * 200.2f, rot = Maths.SphericalRotation(dir, 0f) }, 0);
+        }
+
+        /// <summary>
+        /// Storages stand west and east of the drag start with gaps (m) to the blueprint's colliders: the first copy moves
+        /// flush (2.5 mm) against the one needing the shorter move.
+        /// </summary>
+        [Theory]
+        [InlineData(3f, 5f)]
+        [InlineData(5f, 2f)]
+        public void MagnetMovesTheFirstCopyFlushAgainstTheNearerBuilding(float westGap, float eastGap)
+        {
+            float anchor = 300 * LngPerGrid;
+            AddStorage(anchor - 2 * A - westGap / R);
+            AddStorage(anchor + 3 * LngPerGrid + B + eastGap / R + A);
+            SnapOnAndPaste(TwoBuildings(0));
+            Drag(anchor, 0f, anchor + 0.1f, 0f);
+            var tool = Paste;
+            float expected = westGap < eastGap ? anchor - westGap / R + 0.0025f / R : anchor + eastGap / R - 0.0025f / R;
+            Assert.Equal(expected, Lng(tool.dotsSnapped[0]), 5);
+            Assert.Equal(0f, Lat(tool.dotsSnapped[0]), 5);
             SnapOff();
         }
     }
