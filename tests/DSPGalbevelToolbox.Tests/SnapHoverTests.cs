@@ -60,6 +60,9 @@ namespace DSPGalbevelToolbox.Tests
             Assert.False(BPColliderSnapPlugin.Instance.GetEnableSnap());
         }
 
+        private static BepInEx.Configuration.ConfigEntry<bool> DebugSwitch() =>
+            (BepInEx.Configuration.ConfigEntry<bool>)typeof(BPColliderSnapPlugin).GetField("_debugDump", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(BPColliderSnapPlugin.Instance);
+
         private static void Drag(float lng0, float lat0, float lng1, float lat1)
         {
             Aim(lng0, lat0);
@@ -82,8 +85,15 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Contains("\n启用碰撞盒对齐 = true", cfg);
             Assert.Contains("\n配置版本 = 3", cfg);
 
+            var debug = DebugSwitch();
+            debug.Value = true;
+            EngineHost.RunFrames(100);   // the check logs at most every 1.5 s
             float start = 1.5f;
             Drag(start, 0f, start + 0.1f, 0f);
+            debug.Value = false;
+            string check = BepInEx.Logging.Logger.Snapshot().Last(l => l.Contains("实摆验证"));
+            // the debug check: predicted against actual footprints of both buildings, no deviation
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(check, @"偏差 dE=\(0\.000,0\.000\) dN=\(0\.000,0\.000\)").Count);
             var tool = Paste;
             // by hand: storage west edge atan(1.425/200.2) left of the anchor, tower east edge 3 cells + atan(0.57/200.2) right,
             // plus the 2.5 mm redundancy
