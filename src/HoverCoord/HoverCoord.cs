@@ -597,12 +597,13 @@ namespace HoverCoord
         }
 
         /// <summary>
-        /// Drops the world Y component and normalises what is left; a vector with almost no
-        /// horizontal part returns zero, which adds nothing to the projections in ScanNearby.
+        /// Drops the component along the surface normal up and normalises what is left; a vector
+        /// with almost no horizontal part returns zero, which adds nothing to the projections in
+        /// ScanNearby.
         /// </summary>
-        private static Vector3 HorizontalDir(Vector3 v)
+        private static Vector3 HorizontalDir(Vector3 v, Vector3 up)
         {
-            v.y = 0f;
+            v -= up * Vector3.Dot(v, up);
             float m = v.magnitude;
             if (m < 0.00001f)
             {
@@ -710,8 +711,8 @@ namespace HoverCoord
             // and cosLat 0.5, it is cellSize · 2 · 0.5 = cellSize.
             float lonPitchWorld = cellSize * ((float)segment / ringLen) * cosLat;
             float latPitchWorld = cellSize;
-            Vector3 selfAxisX = HorizontalDir(entity.rot * Vector3.right);
-            Vector3 selfAxisZ = HorizontalDir(entity.rot * Vector3.forward);
+            Vector3 selfAxisX = HorizontalDir(entity.rot * Vector3.right, n);
+            Vector3 selfAxisZ = HorizontalDir(entity.rot * Vector3.forward, n);
             Vector3 selfHalf = Vector3.zero;
             PrefabDesc selfDesc = GetPrefabDesc(entity);
             if (selfDesc != null)
@@ -748,17 +749,17 @@ namespace HoverCoord
                 any = true;
                 CachedBuilding otherInfo = GetCachedBuilding(planet, other, segment);
                 float dLonGrid = otherInfo.lonGrid - selfLonGrid;
-                // Longitude indices are treated as repeating every ringLen · 2.5, so the
-                // difference is folded into ±ringLen · 1.25 and neighbours across the seam count
-                // as close.
-                float half = ringLen * 1.25f;
+                // Longitude indices repeat every ringLen · 5 (the ring's cells, as the pitch above
+                // takes them), so the difference is folded into ±ringLen · 2.5 and neighbours
+                // across the seam count as close.
+                float half = ringLen * 2.5f;
                 if (dLonGrid > half)
                 {
-                    dLonGrid -= ringLen * 2.5f;
+                    dLonGrid -= ringLen * 5f;
                 }
                 else if (dLonGrid < -half)
                 {
-                    dLonGrid += ringLen * 2.5f;
+                    dLonGrid += ringLen * 5f;
                 }
 
                 float dLonGridAbs = Mathf.Abs(dLonGrid);
@@ -770,8 +771,8 @@ namespace HoverCoord
                     otherHalf = otherDesc.buildCollider.ext;
                 }
 
-                Vector3 otherAxisX = HorizontalDir(other.rot * Vector3.right);
-                Vector3 otherAxisZ = HorizontalDir(other.rot * Vector3.forward);
+                Vector3 otherAxisX = HorizontalDir(other.rot * Vector3.right, n);
+                Vector3 otherAxisZ = HorizontalDir(other.rot * Vector3.forward, n);
                 // Projects the other building's half-extents onto the hovered building's X and Z
                 // axes, so a neighbour rotated 90° contributes its z extent along X.
                 float thrX = otherHalf.x * Mathf.Abs(Vector3.Dot(otherAxisX, selfAxisX)) + otherHalf.z * Mathf.Abs(Vector3.Dot(otherAxisZ, selfAxisX));

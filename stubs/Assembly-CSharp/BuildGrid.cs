@@ -9,7 +9,7 @@ using UnityEngine;
 /// <summary>
 /// The surface grid of a planet. It has segment*5 cells round the equator and as many rows per
 /// quarter turn of latitude; each band of 10 rows keeps one longitude cell count, the equator's
-/// count scaled by the cosine at the band's poleward edge (a multiple of 4, at least 4).
+/// count scaled by the cosine at the band's poleward edge (5 times a multiple of 4, at least 20).
 /// </summary>
 public partial class PlanetGrid
 {
@@ -247,15 +247,14 @@ public static partial class BlueprintUtils
 
     public static float GetLatitudeRadPerGrid(int segmentCnt) { return Mathf.PI * 2f / (Mathf.Max(4, segmentCnt) * 5f); }
 
-    /// <summary>Longitude cells in the ring at that latitude (banded: constant over 10 rows).</summary>
+    /// <summary>Segments of the ring at that latitude, in the unit of segmentCnt (the ring has 5 longitude cells per segment; banded: constant over 10 rows).</summary>
     public static int GetLongitudeSegmentCount(float latitude, int segmentCnt)
     {
-        int around = Mathf.Max(4, segmentCnt) * 5;
         float latPer = GetLatitudeRadPerGrid(segmentCnt);
         int row = Mathf.FloorToInt(Mathf.Abs(latitude) / latPer + 1e-4f);
         int band = row / RowsPerBand;
         float edge = Mathf.Min(Mathf.PI * 0.5f, band * RowsPerBand * latPer);
-        int n = Mathf.FloorToInt(Mathf.Cos(edge) * around / 4f) * 4;
+        int n = Mathf.FloorToInt(Mathf.Cos(edge) * Mathf.Max(4, segmentCnt) / 4f) * 4;
         return Mathf.Max(4, n);
     }
 
@@ -266,7 +265,7 @@ public static partial class BlueprintUtils
 
     public static float GetLongitudeRadPerGrid(float latitude, int segmentCnt)
     {
-        return Mathf.PI * 2f / GetLongitudeSegmentCount(latitude, segmentCnt);
+        return Mathf.PI * 2f / (GetLongitudeSegmentCount(latitude, segmentCnt) * 5f);
     }
 
     public static float GetLatitudeGridIdx(Vector3 npos, int segmentCnt)

@@ -160,5 +160,67 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(0f, Lat(tool.dotsSnapped[0]), 5);
             SnapOff();
         }
+    
+        private static int AddEntity(int protoId, int modelIndex, float lng, float lat)
+        {
+            Vector3 dir = BlueprintUtils.GetDir(lng, lat);
+            return Planet.factory.AddEntityDataWithComponents(new EntityData { protoId = (short)protoId, modelIndex = (short)modelIndex, pos = dir * 200.2f, rot = Maths.SphericalRotation(dir, 0f) }, 0);
+        }
+
+        private static Text HoverLabel() => GameObject.Find("HoverCoord_Ugui").transform.Find("text").GetComponent<Text>();
+
+        /// <summary>
+        /// Tesla towers (build collider half width 0.57 m) 6 cells east and 6 rows north of the hovered one; also across the
+        /// ±180° seam (cell 497: the east one is at -497). By hand: gaps (6 cells - 2 x 0.57 m) / 1.2566 m - 0.005 = 5.0878 cells each way, tower spacing
+        /// 3.5 m = 2.7852 cells.
+        /// </summary>
+        [Theory]
+        [InlineData(240, "X轴 5.0878格    Y轴 5.0878格")]
+        [InlineData(497, "X轴 5.0878格")]   // the world's own buildings stand near the seam, north of it
+        public void PointingAtABuildingDescribesItBesideThePointer(int cell, string gaps)
+        {
+            Localization.zhcnTable["Tesla tower"] = "电力感应塔";
+            bool on = false;
+            try
+            {
+                _host.Reset();
+                float lng = cell * LngPerGrid;
+                int id = AddEntity(2201, 44, lng, 0f);
+                AddEntity(2201, 44, lng + 6 * LngPerGrid, 0f);
+                AddEntity(2201, 44, lng, 6 * LngPerGrid);
+                Assert.True(Host.HostProgram.Press("K + LeftControl + LeftShift"));
+                on = true;
+                Planet.physics.raycastLogic.AimAtEntity(id);
+                EngineHost.mousePosition = new Vector3(400f, 300f, 0f);
+                EngineHost.RunFrames(80);   // the toast goes, the next detection reads the pointer
+                Text label = HoverLabel();
+                string text = label.text;
+                Assert.True(label.gameObject.activeInHierarchy);
+                Assert.StartsWith("电力感应塔 #" + id + "\n", text);
+                Assert.Contains("X " + cell + ".0000    Y 0.0000", text);
+                Assert.Contains(gaps, text);
+                Assert.Contains("电力设施 最小间距 2.7852格", text);
+
+                // IMGUI render mode: the renderer draws the same text
+                var fallback = (bool[])typeof(DSPBlueprintOffset.UguiHost).GetField("_fallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                fallback[DSPBlueprintOffset.UguiHost.FHoverCoord] = true;
+                try
+                {
+                    EngineHost.RunFrame();
+                    Assert.Contains(text, GUI.StandInDrawn);
+                }
+                finally { fallback[DSPBlueprintOffset.UguiHost.FHoverCoord] = false; }
+
+                Planet.physics.raycastLogic.AimAt(BlueprintUtils.GetDir(lng + 0.2f, 0f) * R);   // bare ground
+                EngineHost.RunFrames(50);
+                Assert.False(label.gameObject.activeInHierarchy);
+            }
+            finally
+            {
+                if (on) Host.HostProgram.Press("K + LeftControl + LeftShift");
+                Localization.zhcnTable.Remove("Tesla tower");
+                _host.Reset();
+            }
+        }
     }
 }
