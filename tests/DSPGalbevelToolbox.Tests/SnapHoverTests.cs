@@ -222,5 +222,135 @@ namespace DSPGalbevelToolbox.Tests
                 _host.Reset();
             }
         }
+    
+        /// <summary>
+        /// A fresh start of the host from a plug-in folder without the cfg: the newest same-named cfg of a sibling folder is
+        /// copied in (its own value kept) and its version entry migrates the old hotkey (LeftAlt + B, then N) to J.
+        /// </summary>
+        [Fact]
+        public void SnapConfigIsRestoredFromTheNewestSiblingAndMigratedAtStart()
+        {
+            string hostDir = Path.GetDirectoryName(typeof(Host.HostProgram).Assembly.Location).Replace(
+                Path.Combine("tests", "DSPGalbevelToolbox.Tests"), Path.Combine("examples", "Host"));
+            string tmp = Path.Combine(Path.GetTempPath(), "snapcfg-" + Guid.NewGuid().ToString("N"));
+            string now = Path.Combine(tmp, "plugins", "Now");
+            try
+            {
+                Directory.CreateDirectory(now);
+                foreach (string f in Directory.GetFiles(hostDir)) if (!f.EndsWith(".cfg")) File.Copy(f, Path.Combine(now, Path.GetFileName(f)));
+                void Old(string folder, float radius, int minutesAgo)
+                {
+                    string p = Path.Combine(tmp, "plugins", folder, "DSPBPColliderSnap.cfg");
+                    Directory.CreateDirectory(Path.GetDirectoryName(p));
+                    File.WriteAllText(p, "[对齐/Align]\n磁吸半径(米) = " + radius + "\n[快捷键/Hotkey]\n快捷键 = LeftAlt + B\n[内部/Internal]\n配置版本 = 1\n");
+                    File.SetLastWriteTimeUtc(p, DateTime.UtcNow.AddMinutes(-minutesAgo));
+                }
+                Old("Older", 9.5f, 60);
+                Old("Newer", 4.5f, 10);
+                var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                psi.ArgumentList.Add(Path.Combine(now, "Host.dll"));
+                psi.ArgumentList.Add("--root");
+                psi.ArgumentList.Add(Path.Combine(tmp, "root"));
+                using (var p = System.Diagnostics.Process.Start(psi))
+                {
+                    p.StandardInput.WriteLine("quit");
+                    string output = p.StandardOutput.ReadToEnd();
+                    Assert.True(p.WaitForExit(60000));
+                    Assert.Contains("DSPBPColliderSnap v2.2.0 已加载", output);
+                }
+                string cfg = File.ReadAllText(Path.Combine(now, "DSPBPColliderSnap.cfg")).Replace("\r", "");
+                Assert.Contains("\n磁吸半径(米) = 4.5\n", cfg);
+                Assert.Contains("\n快捷键 = LeftControl + LeftShift + J\n", cfg);
+                Assert.Contains("\n配置版本 = 3\n", cfg);
+            }
+            finally { Directory.Delete(tmp, true); }
+        }
+
+        /// <summary>Newest same-named file of a sibling folder wins (folders starting with '.' or '_' are skipped); an existing cfg is never overwritten.</summary>
+        [Fact]
+        public void CfgMigratorTakesTheNewestSiblingAndKeepsAnExistingFile()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "cfgmig-" + Guid.NewGuid().ToString("N"));
+            string target = Path.Combine(root, "Now", "X.cfg");
+            void Put(string folder, string text, int minutesAgo)
+            {
+                string p = Path.Combine(root, folder, "X.cfg");
+                Directory.CreateDirectory(Path.GetDirectoryName(p));
+                File.WriteAllText(p, text);
+                File.SetLastWriteTimeUtc(p, DateTime.UtcNow.AddMinutes(-minutesAgo));
+            }
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                Put("A", "older", 60);
+                Put("B", "newest", 10);
+                Put("C", "old", 30);
+                Put("_backup", "hidden", 1);
+                Put(".cache", "hidden", 1);
+                CfgMigrator.RestorePluginCfg(target, "X.cfg");
+                Assert.Equal("newest", File.ReadAllText(target));
+                File.WriteAllText(target, "mine");
+                CfgMigrator.RestorePluginCfg(target, "X.cfg");
+                Assert.Equal("mine", File.ReadAllText(target));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        /// <summary>
+        /// The hotkey table's rows hand on to the plug-ins: the hover row rebinds its toggle; resetting the collider-snap
+        /// row to its default gives the plug-in's own J.
+        /// </summary>
+        [Fact]
+        public void HotkeyRowsReachHoverAndSnapPlugins()
+        {
+            var mods = new[] { KeyCode.LeftControl, KeyCode.LeftShift };
+            var hover = HotkeyHub.Entries.Single(e => e.LabelEn == "Hover coordinates");
+            Assert.Equal("K + LeftControl + LeftShift", hover.GetText());
+            Assert.Equal("L + LeftControl + LeftShift", hover.TrySet(KeyCode.L, mods));
+            try
+            {
+                Assert.Contains("L + LeftControl + LeftShift", _host.ConfigText("dsh.hovercoord.cfg"));
+                Host.HostProgram.Press("L + LeftControl + LeftShift");
+                Assert.Contains("指针坐标：开", HoverLabel().text);
+                Host.HostProgram.Press("L + LeftControl + LeftShift");
+                Assert.Contains("指针坐标：关", HoverLabel().text);
+            }
+            finally { hover.TrySet(KeyCode.K, mods); }
+
+            var inst = BPColliderSnapPlugin.Instance;
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var entry = (BepInEx.Configuration.ConfigEntry<string>)typeof(BPColliderSnapPlugin).GetField("_hotkey", flags).GetValue(inst);
+            string before = entry.Value;
+            try
+            {
+                var snap = HotkeyHub.Entries.Single(e => e.LabelEn == "BP drag min spacing");
+                KeyCode m; KeyCode[] ms;
+                Assert.True(HotkeyHub.TryParse(snap.Default, out m, out ms));   // what "reset all" does for this row
+                Assert.NotNull(snap.TrySet(m, ms));
+                Assert.Equal("J + LeftControl + LeftShift", inst.GetHotkeyText());
+            }
+            finally
+            {
+                entry.Value = before;
+                typeof(BPColliderSnapPlugin).GetMethod("SaveQuiet", flags).Invoke(inst, null);
+            }
+        }
+
+        [Theory]
+        [InlineData("LeftAlt + 5", "5 + LeftAlt")]                          // bare digit is Alpha5; main key first
+        [InlineData("ctrl+shift+k", "K + LeftControl + LeftShift")]          // aliases, any case, no spaces
+        [InlineData("LeftAlt + LeftShift", "LeftShift + LeftAlt")]           // only modifiers: the last is the main key
+        [InlineData("LeftShift + F5 + LeftShift", "F5 + LeftShift")]         // a repeated modifier counts once
+        [InlineData("A + B", null)]                                          // two main keys
+        [InlineData("None", null)]
+        [InlineData("LeftAlt + Foo", null)]
+        public void HotkeyTextParsesAndFormatsBack(string text, string formatted)
+        {
+            KeyCode m; KeyCode[] mods;
+            bool ok = HotkeyHub.TryParse(text, out m, out mods);
+            Assert.Equal(formatted != null, ok);
+            if (!ok) { Assert.Equal(KeyCode.None, m); Assert.Empty(mods); return; }
+            Assert.Equal(formatted, HotkeyHub.Format(m, mods));
+        }
     }
 }
