@@ -1801,8 +1801,8 @@ namespace DSPBlueprintOffset
 
         /// <summary>
         /// Builds an east vector from world up and the radial direction, with a fallback near the
-        /// poles. The point is moved by sin(yaw)·dist along east and cos(yaw)·dist along the radial
-        /// direction, then rescaled to realRadius.
+        /// poles. The point is moved by sin(yaw)·dist along east and cos(yaw)·dist along the north
+        /// tangent, then rescaled to realRadius.
         /// </summary>
         private Vector3 StationSpot(Vector3 mpos, float yawDeg, float dist)
         {
@@ -1813,7 +1813,7 @@ namespace DSPBlueprintOffset
             float a = yawDeg * Mathf.Deg2Rad;
             // Because the result is rescaled to realRadius, the returned point always lies on the
             // reference sphere.
-            Vector3 far = mpos + east * (Mathf.Sin(a) * dist) + dir * (Mathf.Cos(a) * dist);
+            Vector3 far = mpos + east * (Mathf.Sin(a) * dist) + Vector3.Cross(dir, east) * (Mathf.Cos(a) * dist);
             return far.normalized * _realRadius;
         }
 

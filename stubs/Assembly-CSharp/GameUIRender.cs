@@ -307,11 +307,17 @@ public static partial class StandInWorld
         {
             var seg = Child(go, "surface " + i);
             sim.surfaceRenderer[i] = seg.AddComponent<Renderer>();
-            sim.surfaceCollider[i] = seg.AddComponent<Collider>();
+            seg.layer = 9; // terrain layer (ground rays mask 8704 = layers 9, 13)
+            SphereCollider sc = seg.AddComponent<SphereCollider>();
+            sc.radius = planet.data != null ? planet.data.baseHeight : planet.realRadius + 0.2f;
+            sim.surfaceCollider[i] = sc;
         }
         sim.reformRenderer = Child(go, "reform").AddComponent<Renderer>();
         var ocean = Child(go, "ocean");
-        sim.oceanCollider = ocean.AddComponent<Collider>();
+        ocean.layer = 4; // water layer (mask 16)
+        SphereCollider oc = ocean.AddComponent<SphereCollider>();
+        oc.radius = planet.realRadius + planet.waterHeight;
+        sim.oceanCollider = oc;
         Renderer oceanR = ocean.AddComponent<Renderer>();
         oceanR.enabled = planet.oceanMaterial != null;
         var atmo0 = Child(go, "atmosphere 0");

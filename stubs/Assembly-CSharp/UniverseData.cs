@@ -59,7 +59,7 @@ public static class StandInProtos
         d = Building(2208, 73, "Ray receiver", 3.5f, 9f); d.isPowerGen = true; d.gammaRayReceiver = true; d.powerConnectDistance = 5.5f; d.genEnergyPerTick = 250000;
         d = Building(2311, 72, "EM-Rail ejector", 2.5f, 6f); d.isEjector = true; d.ejectorPivotY = 4.5f; d.ejectorMuzzleY = 2.5f; d.workEnergyPerTick = 33333;
         d = Building(2301, 57, "Mining machine", 2f, 3f); d.veinMiner = true; d.minerType = EMinerType.Vein; d.minerPeriod = 600000; d.workEnergyPerTick = 7000; SlotsAround(d, 2f);
-        d = Building(2316, 256, "Advanced mining machine", 3.6f, 5f); d.veinMiner = true; d.isVeinCollector = true; d.minerType = EMinerType.Vein; d.minerPeriod = 300000; d.workEnergyPerTick = 28000; SlotsAround(d, 3.6f);
+        d = Building(2316, 256, "Advanced mining machine", 3.6f, 5f); d.veinMiner = true; d.isVeinCollector = true; d.isStation = true; d.minerType = EMinerType.Vein; d.minerPeriod = 300000; d.workEnergyPerTick = 28000; SlotsAround(d, 3.6f);
         d = Building(2302, 62, "Arc smelter", 1.6f, 3f); d.isAssembler = true; d.workEnergyPerTick = 6000; SlotsAround(d, 1.6f);
         d = Building(2303, 65, "Assembling machine MK.I", 1.6f, 3f); d.isAssembler = true; d.workEnergyPerTick = 4500; SlotsAround(d, 1.6f);
         d = Building(2309, 64, "Chemical plant", 2.4f, 4f); d.isAssembler = true; d.workEnergyPerTick = 12000; SlotsAround(d, 2.4f);
