@@ -329,13 +329,13 @@ namespace DSPBlueprintOffset
                 var hist = GameMain.history;
                 if (hist == null || GameMain.data == null || LDB.techs == null)
                     return -1;
-                var cands = BuildSortedCandidates(hist);    // 候选集与排序同 FillAll
                 int guard = 0;
                 // 逐个弹出队头，最多 16 次防止死循环
                 while (hist.techQueueLength > 0 && guard++ < 16)
                     hist.DequeueTech();
                 hist.VerifyTechQueue();
                 hist.VerifyCurrentTech();                    // current 可能指向已弹出的科技
+                var cands = BuildSortedCandidates(hist);    // 候选集与排序同 FillAll
                 int limit = hist.MaxTechQueueCount();
                 int added = 0; int t = 0;
                 // Unlike FillAll, this fills up to the full MaxTechQueueCount with no reserved

@@ -120,11 +120,11 @@ namespace DSPBlueprintOffset
         }
 
         // Harmony Finalizer：异常即将离开被补丁方法时回调。
-        // 仅吞 NullReferenceException；其它异常返回 false。
-        internal static bool Finalizer(Exception __exception)
+        // 仅吞 NullReferenceException（返回 null）；其它异常原样返回，照常抛出。
+        internal static Exception Finalizer(Exception __exception)
         {
-            if (__exception == null) return true;
-            if (!(__exception is NullReferenceException)) return false;
+            if (__exception == null) return null;
+            if (!(__exception is NullReferenceException)) return __exception;
 
             int hits = Interlocked.Increment(ref _hitCount);
             int now = Environment.TickCount;
@@ -139,7 +139,7 @@ namespace DSPBlueprintOffset
                 LogToolboxSafe("[护盾] 已拦截补货器 tick 空引用 ×" + hits
                     + "（跳过该补货器本次 tick；SampleAndHoldSim×Nebula 组合已知问题，建议把日志反馈给对应模组作者）。");
             }
-            return true;   // 已处理，吞掉
+            return null;   // 已处理，吞掉
         }
 
         private static void LogToolboxSafe(string msg)

@@ -1018,10 +1018,11 @@ public class DispenserComponent
     public int workCourierCount;
     public int tickCount;
 
-    /// <summary>One logistics tick of the dispenser: counts the tick and compacts the held-up package.</summary>
+    /// <summary>One logistics tick of the dispenser: counts the tick, skips a dispenser whose entity is gone, compacts the held-up package.</summary>
     public void InternalTick(PlanetFactory factory, EntityData[] entityPool, DispenserComponent[] dispenserPool, long time)
     {
         tickCount++;
+        if (entityPool[entityId].id != entityId) return;
         int n = 0;
         for (int i = 0; i < holdupPackage.Length; i++)
             if (holdupPackage[i].itemId > 0 && holdupPackage[i].count > 0) holdupPackage[n++] = holdupPackage[i];

@@ -97,5 +97,142 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(30000, Factory.factorySystem.minerPool[mid].speed);
             Host.HostProgram.Press("LeftControl + LeftShift + T");
         }
-    }
+    
+        internal static BepInEx.Configuration.ConfigFile ToolboxConfig => BepInEx.Bootstrap.Chainloader.PluginInfos["DSPGalbevelToolbox"].Instance.Config;
+        internal static int[] Queue => GameMain.history.techQueue.Where(t => t > 0).ToArray();
+
+        [Fact]
+        public void V1_HotkeyBuriesThenRestoresVeinsAndTheObserverKeepsTheFlag()
+        {
+            PlanetFactory f = Factory;
+            Host.HostProgram.Press("LeftControl + LeftShift + M");
+            Assert.True(f.veinPool[1].buried);
+            Assert.True(VeinReformTracker.IsBuried(f));
+            Host.HostProgram.Press("LeftControl + LeftShift + M");
+            Assert.False(f.veinPool[1].buried);
+            // A reform started by the game itself is seen by the observer patch: the next press restores.
+            f.PlanetReformAll(0, 0, true);
+            Assert.True(VeinReformTracker.IsBuried(f));
+            Host.HostProgram.Press("LeftControl + LeftShift + M");
+            Assert.False(f.veinPool[1].buried);
+            Assert.False(VeinReformTracker.IsBuried(f));
+        }
+
+        static readonly List<System.Reflection.Emit.AssemblyBuilder> FakeMods = new List<System.Reflection.Emit.AssemblyBuilder>();
+
+        [Fact]
+        public void V2_ShieldPatchesOnlyWithBothModsLoadedThenSwallowsOnlyNullReferences()
+        {
+            var tick = HarmonyLib.AccessTools.Method(typeof(DispenserComponent), "InternalTick");
+            var harmony = new HarmonyLib.Harmony("test.dispenser-shield");
+            bool Patched() { var info = HarmonyLib.Harmony.GetPatchInfo(tick); return info != null && info.Finalizers.Any(p => p.owner == harmony.Id); }
+            try
+            {
+                if (FakeMods.Count == 0)
+                {
+                    DispenserNreShield.TryInstall(harmony, ToolboxConfig);
+                    Assert.False(Patched());
+                    foreach (string n in new[] { "SampleAndHoldSim", "NebulaMultiplayerMod" })
+                        FakeMods.Add(System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName(n), System.Reflection.Emit.AssemblyBuilderAccess.Run));
+                }
+                DispenserNreShield.TryInstall(harmony, ToolboxConfig);
+                Assert.True(Patched(), string.Join("\n", BepInEx.Logging.Logger.Snapshot().Where(l => l.Contains("[护盾]"))));
+
+                var dc = new DispenserComponent { id = 1, entityId = 1, holdupPackage = null };
+                var pool = new[] { default(EntityData), new EntityData { id = 1 } };
+                dc.InternalTick(Factory, pool, new[] { null, dc }, 0L);   // null package: NRE swallowed
+                Assert.Equal(1, dc.tickCount);
+                Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("已拦截补货器 tick 空引用"));
+                dc.entityId = 5;                                            // entity out of the pool: passes
+                Assert.Throws<IndexOutOfRangeException>(() => dc.InternalTick(Factory, pool, new[] { null, dc }, 0L));
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
+        }
+
+        static int CountEntities(int protoId) => Enumerable.Range(1, Factory.entityCursor - 1).Count(i => Factory.entityPool[i].id == i && Factory.entityPool[i].protoId == protoId);
+
+        [Fact]
+        public void V3_PenBuildsBeaconPylonsAndFortyTurretsThenSkipsOccupiedSpots()
+        {
+            int turrets0 = CountEntities(3002), beacons0 = CountEntities(2401), pylons0 = CountEntities(2201), pre0 = Factory.prebuildCount;
+            int turretItems0 = GameMain.mainPlayer.package.GetItemCount(3002);
+            Host.HostProgram.Press("LeftControl + LeftShift + Y");
+            Assert.Equal(turrets0 + 40, CountEntities(3002));
+            Assert.Equal(beacons0 + 1, CountEntities(2401));
+            Assert.True(CountEntities(2201) > pylons0);
+            Assert.Equal(turretItems0 - 40, GameMain.mainPlayer.package.GetItemCount(3002));
+            int entities = Factory.entityCursor;
+            Host.HostProgram.Press("LeftControl + LeftShift + Y");
+            Assert.Equal(entities, Factory.entityCursor);
+            Assert.Equal(pre0, Factory.prebuildCount);
+            Assert.Contains(UIRealtimeTip.StandInHistory, t => t.Contains("点位已全部占用"));
+        }
+
+        [Fact]
+        public void V3_EmptyPackageLeavesGhostsAndFiveFailuresDisableThePen()
+        {
+            Player pl = GameMain.mainPlayer;
+            foreach (int id in new[] { 2401, 2201, 3002 }) pl.package.TakeItem(id, 1000, out _);
+            int pre0 = Factory.prebuildCount, turrets0 = CountEntities(3002);
+            Host.HostProgram.Press("LeftControl + LeftShift + Y");
+            Assert.Equal(turrets0, CountEntities(3002));
+            Assert.True(Factory.prebuildCount >= pre0 + 42, "ghosts: " + (Factory.prebuildCount - pre0));
+
+            // Five failed runs in a row switch the pen off for the session (a zero radius fails every run).
+            _host.Reset();
+            PlanetData planet = GameMain.localPlanet;
+            try
+            {
+                planet.scale = 0f;
+                for (int i = 0; i < 5; i++) Host.HostProgram.Press("LeftControl + LeftShift + Y");
+                planet.scale = 1f;
+                int pre1 = Factory.prebuildCount, ent1 = Factory.entityCursor;
+                Host.HostProgram.Press("LeftControl + LeftShift + Y");
+                Assert.Equal(pre1, Factory.prebuildCount);
+                Assert.Equal(ent1, Factory.entityCursor);
+                Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("连续失败 5 次"));
+            }
+            finally { planet.scale = 1f; AutoFogPenFeature.SetEnable(true); }
+        }
+
+        [Fact]
+        public void V4_ResearchQueueFillsByRankingWhenSwitchedOnAndResortRebuildsIt()
+        {
+            Assert.False(AutoResearchQueueFeature.GetEnable());
+            Host.HostProgram.Press("LeftControl + LeftShift + H");
+            try
+            {
+                Assert.True(AutoResearchQueueFeature.GetEnable());
+                Assert.True(RunUntil(() => Queue.Length == 7, 400), string.Join(",", Queue));
+                Assert.Equal(new[] { 2101, 1101, 1102, 1201, 1401, 1402, 1120 }, Queue);
+            }
+            finally { if (AutoResearchQueueFeature.GetEnable()) Host.HostProgram.Press("LeftControl + LeftShift + H"); }
+            Assert.False(AutoResearchQueueFeature.GetEnable());
+            GameMain.history.techQueue[0] = 0;
+            GameMain.history.VerifyTechQueue();
+            Assert.Equal(7, AutoResearchQueueFeature.ResortAll());
+            Assert.Equal(new[] { 2101, 1101, 1102, 1201, 1401, 1402, 1120 }, Queue);
+        }
+
+        [Fact]
+        public void V5_TechQueueFillsWhenSwitchedOnAndReorderKeepsTheQueuedTechs()
+        {
+            Assert.False(AutoTechQueueFeature.GetEnable());
+            Host.HostProgram.Press("LeftControl + LeftShift + I");
+            try
+            {
+                Assert.True(RunUntil(() => Queue.Length > 0, 400));
+            }
+            finally { Host.HostProgram.Press("LeftControl + LeftShift + I"); }
+            Assert.False(AutoTechQueueFeature.GetEnable());
+            Assert.Equal(new[] { 2101 }, Queue);   // the frontier group: semi-item techs first
+            // Queued by hand in the wrong order; the reorder keeps them and sorts them.
+            GameMain.history.EnqueueTech(1402);
+            GameMain.history.EnqueueTech(1101);
+            Assert.Equal(8, AutoTechQueueFeature.ReorderAll());
+            int[] q = Queue;
+            Assert.Contains(1402, q);
+            Assert.True(Array.IndexOf(q, 1101) >= 0 && Array.IndexOf(q, 1101) < Array.IndexOf(q, 1402), string.Join(",", q));
+        }
+}
 }
