@@ -234,5 +234,76 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Contains(1402, q);
             Assert.True(Array.IndexOf(q, 1101) >= 0 && Array.IndexOf(q, 1101) < Array.IndexOf(q, 1402), string.Join(",", q));
         }
+
+        [Fact]
+        public void G_RefusesWithNoTypeTickedAndOnAGasGiant()
+        {
+            int tips0 = UIRealtimeTip.StandInHistory.Count;
+            Host.HostProgram.Press("LeftControl + LeftShift + T");
+            Click("noneBtn");
+            Click("okBtn");
+            EngineHost.RunFrames(30);
+            Assert.Contains(UIRealtimeTip.StandInHistory.Skip(tips0), t => t.Contains("至少选择一种矿脉类型"));
+            Assert.Empty(Prebuilds(2316));
+            Click("cancelBtn");
+
+            PlanetData gas = GameMain.galaxy.stars[0].planets[1];
+            var gf = new PlanetFactory { planet = gas, planetId = gas.id, index = 1 };
+            gf.Init(GameMain.data, gas, 1);
+            gas.factory = gf;
+            GameMain.data.localPlanet = gas;
+            Host.HostProgram.Press("LeftControl + LeftShift + T");
+            Assert.Contains("气态行星", GameObject.Find("GMP_FilterWin").transform.Find("viewport/content/empty").GetComponent<Text>().text);
+            Assert.Null(GameObject.Find("vt0"));
+            Click("cancelBtn");
+        }
+
+        [Theory]
+        [InlineData("LeftControl + LeftShift + M", "需要降落到行星表面")]
+        [InlineData("LeftControl + LeftShift + Y", "请先降落到行星表面")]
+        public void BuryAndPenRefuseWhenNotLanded(string combo, string tip)
+        {
+            GameMain.data.localPlanet = null;
+            int entities = Factory0.entityCursor, prebuilds = Factory0.prebuildCursor;
+            Host.HostProgram.Press(combo);
+            Assert.Contains(UIRealtimeTip.StandInHistory, t => t.Contains(tip));
+            Assert.False(Factory0.veinPool[1].buried);
+            Assert.Equal(entities, Factory0.entityCursor);
+            Assert.Equal(prebuilds, Factory0.prebuildCursor);
+        }
+        static PlanetFactory Factory0 => GameMain.data.factories[0];
+
+        static void InitAll()
+        {
+            var cfg = ToolboxConfig;
+            GiantMinerPlacerFeature.Init(cfg); VeinBurierFeature.Init(cfg); AutoFogPenFeature.Init(cfg);
+            AutoResearchQueueFeature.Init(cfg); AutoTechQueueFeature.Init(cfg);
+        }
+        static string State()
+        {
+            GameObject win = GameObject.Find("GMP_FilterWin");
+            return string.Join("|", Factory.entityCursor, Factory.prebuildCursor, Factory.veinPool[1].buried, win != null && win.activeInHierarchy,
+                AutoResearchQueueFeature.GetEnable(), AutoTechQueueFeature.GetEnable());
+        }
+
+        [Theory]
+        [InlineData("DSPGiantMinerPlacer", "LeftControl + LeftShift + T")]
+        [InlineData("planetveinburier", "LeftControl + LeftShift + M")]
+        [InlineData("valribex.AutoFogPen", "LeftControl + LeftShift + Y")]
+        [InlineData("com.valribex.DSPAutoResearchQueue", "LeftControl + LeftShift + H")]
+        [InlineData("valribex.DSPAutoTechQueue", "LeftControl + LeftShift + I")]
+        public void EachFeatureSleepsWhenTheLoaderListsItsStandalonePlugin(string guid, string combo)
+        {
+            var infos = BepInEx.Bootstrap.Chainloader.PluginInfos;
+            try
+            {
+                infos[guid] = new BepInEx.PluginInfo();
+                InitAll();
+                string before = State();
+                Host.HostProgram.Press(combo);
+                Assert.Equal(before, State());
+            }
+            finally { infos.Remove(guid); InitAll(); }
+        }
 }
 }
