@@ -236,6 +236,17 @@ namespace DSPGalbevelToolbox.Tests
         }
 
         [Fact]
+        public void G2_CancelStopsTheJobBeforeAnyMinerLands()
+        {
+            Host.HostProgram.Press("LeftControl + LeftShift + T");
+            Click("okBtn");
+            Click("cancelBtn");   // same frame: the window is still up, the job not yet advanced
+            EngineHost.RunFrames(60);
+            Assert.Contains(UIRealtimeTip.StandInHistory, t => t.StartsWith("大矿机布局已取消"));
+            Assert.Empty(Prebuilds(2316));
+        }
+
+        [Fact]
         public void G_RefusesWithNoTypeTickedAndOnAGasGiant()
         {
             int tips0 = UIRealtimeTip.StandInHistory.Count;
