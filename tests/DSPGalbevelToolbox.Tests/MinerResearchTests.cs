@@ -208,8 +208,10 @@ namespace DSPGalbevelToolbox.Tests
             }
             finally { if (AutoResearchQueueFeature.GetEnable()) Host.HostProgram.Press("LeftControl + LeftShift + H"); }
             Assert.False(AutoResearchQueueFeature.GetEnable());
-            GameMain.history.techQueue[0] = 0;
-            GameMain.history.VerifyTechQueue();
+            // A queue put together by hand is rebuilt in ranking order.
+            while (GameMain.history.techQueueLength > 0) GameMain.history.DequeueTech();
+            GameMain.history.EnqueueTech(1120);
+            GameMain.history.EnqueueTech(1101);
             Assert.Equal(7, AutoResearchQueueFeature.ResortAll());
             Assert.Equal(new[] { 2101, 1101, 1102, 1201, 1401, 1402, 1120 }, Queue);
         }
