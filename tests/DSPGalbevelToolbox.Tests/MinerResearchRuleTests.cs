@@ -44,6 +44,20 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(miners, job.PlacedCount);
         }
 
+        // Scoring keeps the pose whose fan takes in the most uncovered veins: five in a 10 m row all go to one miner.
+        [Fact]
+        public void PoseScoringPicksTheFanHoldingTheMostVeins()
+        {
+            int first = Factory.veinCursor;
+            for (int k = 0; k < 5; k++)
+                Factory.AddVeinData(new VeinData { type = EVeinType.Coal, productId = 1006, amount = 9000, modelIndex = 106,
+                    pos = StandInWorld.SurfacePoint(-30f, 60f + k * 2.5f / 200f * Mathf.Rad2Deg, 200f) });
+            GiantMinerPlacementJob job = RunJob(EVeinType.Coal);
+            Assert.Equal(1, job.PlacedCount);
+            PrebuildData miner = Enumerable.Range(1, Factory.prebuildCursor - 1).Select(i => Factory.prebuildPool[i]).Last(p => p.protoId == 2316);
+            Assert.Equal(Enumerable.Range(first, 5), miner.parameters.Skip(2048).TakeWhile(v => v > 0).OrderBy(v => v));
+        }
+
         // Bury style: configured type and colour win; else the style of a strict majority of cells; else 0/0.
         [Theory]
         [InlineData(-1, -1, 2500, "type=3, color=7")]
