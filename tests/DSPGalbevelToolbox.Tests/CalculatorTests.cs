@@ -118,5 +118,98 @@ namespace DSPGalbevelToolbox.Tests
             Click("btnEjRank");
             RunUntil(() => TextOf("rankEj/rankName0").Contains("Stand-in Planet"));
         }
+            private static string Label(string name) => GameObject.Find(name).GetComponentInChildren<Text>(true).text;
+
+        [Fact]
+        public void LanguageChangeRelocalisesTheWindow()
+        {
+            OpenCalc(0);
+            Assert.Equal("计算器", Label("TB_Tab1"));
+            try
+            {
+                Localization.SwitchLanguage(Localization.LCID_ENUS);
+                EngineHost.RunFrames(3);
+                Assert.Equal("Calculator", Label("TB_Tab1"));
+                Assert.Equal("Dyson Cloud", Label("osub0"));
+            }
+            finally { Localization.SwitchLanguage(Localization.LCID_ZHCN); EngineHost.RunFrames(3); }
+            Assert.Equal("戴森云规划", Label("osub0"));
+        }
+
+        private static bool[] Fallback => (bool[])typeof(UguiHost).GetField("_fallback", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        [Fact]
+        public void UguiDrawingErrorFallsTheWindowBackToImgui()
+        {
+            OpenCalc(1);
+            try
+            {
+                Sphere.layersIdBased = new DysonSphereLayer[3];   // the sphere pane now throws while drawing
+                EngineHost.RunFrames(8);
+                Assert.False(UguiHost.UseUgui(UguiHost.FMainToolbox));
+                Assert.True(UguiHost.UseUgui(UguiHost.FHoverCoord));
+                Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("工具箱窗口 UGUI 渲染异常，已回退 IMGUI"));
+                Assert.Null(GameObject.Find("TB_ToolboxWin"));
+                Assert.Contains(GUI.StandInWindowTitles, t => t.StartsWith("妙妙蓝图工具箱"));
+            }
+            finally { Fallback[UguiHost.FMainToolbox] = false; _host.Reset(); }
+        }
+
+        [Fact]
+        public void ImguiRenderModeFromConfigDrawsEveryFeatureWithImgui()
+        {
+            var cfg = new ConfigFile(System.IO.Path.Combine(_host.Root, "imgui-mode.cfg"), true);
+            cfg.Bind("UI/界面", "界面渲染层", "UGUI", "").Value = "IMGUI";
+            try
+            {
+                UguiHost.Init(cfg);
+                Assert.All(Enumerable.Range(0, UguiHost.FeatureCount), f => Assert.False(UguiHost.UseUgui(f)));
+                Host.HostProgram.Press("LeftAlt + Alpha5");
+                Assert.Contains(GUI.StandInWindowTitles, t => t.StartsWith("妙妙蓝图工具箱"));
+            }
+            finally { UguiHost.Init(BlueprintOffsetPlugin.Instance.Config); Array.Clear(Fallback, 0, Fallback.Length); }
+        }
+
+        [Fact]
+        public void FontHealthCheckRebuildsThroughTheChainAndRebindsEveryText()
+        {
+            OpenCalc(0);
+            var saved = Font.StandInOSFonts.ToList();
+            try
+            {
+                Font.StandInOSFonts.RemoveAll(f => f.Cjk);
+                UnityEngine.Object.Destroy(UguiHost.Font);
+                EngineHost.RunFrames(61);
+                Assert.True(UguiHost.Font != null);
+                Assert.False(UguiHost.Font.StandInCoversCjk);
+                Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("字体就绪: 层3"));
+                Assert.All(GameObject.Find("TB_ToolboxWin").GetComponentsInChildren<Text>(true), t => Assert.Same(UguiHost.Font, t.font));
+            }
+            finally
+            {
+                Font.StandInOSFonts.Clear(); Font.StandInOSFonts.AddRange(saved);
+                UnityEngine.Object.Destroy(UguiHost.Font);
+                EngineHost.RunFrames(61);
+            }
+            Assert.True(UguiHost.Font.StandInCoversCjk);
+        }
+
+        [Fact]
+        public void UiScaleEntryScalesTheRegisteredWindow()
+        {
+            OpenCalc(0);
+            var scale = BlueprintOffsetPlugin.Instance.Config.Bind("UI/界面", "界面缩放/UiScale", 0.9f, "");
+            Assert.Equal(0.9f, GameObject.Find("TB_ToolboxWin").transform.localScale.x, 3);
+            try
+            {
+                scale.Value = 1.2f;
+                EngineHost.RunFrame();
+                Assert.Equal(1.2f, GameObject.Find("TB_ToolboxWin").transform.localScale.x, 3);
+                scale.Value = 5f;
+                EngineHost.RunFrame();
+                Assert.Equal(2f, GameObject.Find("TB_ToolboxWin").transform.localScale.x, 3);
+            }
+            finally { scale.Value = 0.9f; EngineHost.RunFrame(); }
+        }
     }
 }
