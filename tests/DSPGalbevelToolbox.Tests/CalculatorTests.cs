@@ -43,10 +43,21 @@ namespace DSPGalbevelToolbox.Tests
         [Fact]
         public void CloudButtonLeavesTwentyEnabledOrbits()
         {
+            DysonSwarm swarm = Sphere.swarm;
+            swarm.NewOrbitAtIndex(2, 30000f, Quaternion.identity);   // empty, mis-aimed, disabled
+            swarm.SetOrbitEnable(2, false);
+            swarm.NewOrbitAtIndex(21, 30000f, Quaternion.identity);  // over the limit, empty
+            swarm.NewOrbitAtIndex(22, 30000f, Quaternion.identity);
+            Vector3 sailedUp = swarm.orbits[1].up;
             OpenCalc(0);
             Click("btnCloud");
-            Assert.Equal(20, Sphere.swarm.orbits.Count(o => o.id > 0 && o.enabled));
-            Assert.Equal(120, Sphere.swarm.orbits[1].count);
+            Assert.Equal(20, swarm.orbits.Count(o => o.id > 0 && o.enabled));
+            Assert.False(swarm.OrbitExist(21) || swarm.OrbitExist(22));
+            Assert.Equal(120, swarm.orbits[1].count);
+            Assert.Equal(sailedUp, swarm.orbits[1].up);
+            Assert.True(Vector3.Angle(CloudPlanner.FibonacciNormal(2), swarm.orbits[2].up) < 0.1f);
+            Assert.Equal(Sphere.maxOrbitRadius, swarm.orbits[2].radius);
+            Assert.Contains("清理 2 条超限空轨道", OrbitCalcUI.Instance.StatusText);
         }
 
         [Fact]
@@ -210,6 +221,87 @@ namespace DSPGalbevelToolbox.Tests
                 Assert.Equal(2f, GameObject.Find("TB_ToolboxWin").transform.localScale.x, 3);
             }
             finally { scale.Value = 0.9f; EngineHost.RunFrame(); }
+        }
+            // ───── rules ─────
+
+        [Theory]
+        [InlineData(null, false, 0)]
+        [InlineData("DYBP:0,1,1,1,0 no payload here", false, 0)]
+        [InlineData("DY\"BP:0,1,1,1,0\"QUJDRA==\"", false, 0)]
+        [InlineData("DYBP:0,1,1,1\"QUJDREVGR0g=\"", false, 0)]
+        [InlineData("DYBP:0,1,1,x,0\"QUJDREVGR0g=\"", false, 0)]
+        [InlineData("DYBP:0,1,1,2,30\"QUJDREVGR0g=\"", true, 2)]
+        public void TryParseHeaderReadsTypeAndRefusesBrokenHeaders(string text, bool ok, int type)
+        {
+            Assert.Equal(ok, SphereBlueprintPlanner.TryParseHeader(text, out int bpType, out int lat, out string error));
+            Assert.Equal(type, bpType);
+            Assert.Equal(ok, error == null);
+            if (ok) Assert.Equal(30, lat);
+        }
+
+        [Fact]
+        public void BuiltinBlueprintParsesAsASingleLayerOfSixtyNodes()
+        {
+            Assert.True(SphereBlueprintPlanner.TryParseHeader(BuiltinBlueprint.GeodesicSoccer, out int bpType, out int lat, out _));
+            Assert.Equal(SphereBlueprintPlanner.BpTypeSingleLayer, bpType);
+            var bp = new DysonBlueprintData();
+            Assert.Equal(DysonBlueprintDataIOError.Success, bp.FromBase64String(BuiltinBlueprint.GeodesicSoccer, EDysonBlueprintType.SingleLayer, null, null));
+            Assert.Equal(60, bp.nodes.Count);
+            Assert.Equal(90, bp.frames.Count);
+            Assert.All(bp.frames, f => Assert.InRange(Vector3.Angle(bp.nodes[f[0] - 1], bp.nodes[f[1] - 1]), 23f, 24.5f));
+        }
+
+        [Theory]
+        [InlineData(-1f, 0f)]       // no layer
+        [InlineData(0f, -1000f)]    // a layer on the outer radius
+        [InlineData(-999f, -1000f)]
+        [InlineData(-1000f, 0f)]    // exactly one gap below: the outer radius is free
+        public void PlanRadiusStepsInsideALayerCloserThanTheGap(float layerOffset, float expectedOffset)
+        {
+            DysonSphere sphere = Sphere;
+            if (layerOffset <= 0f && layerOffset != -1f) sphere.AddLayerOnId(1, sphere.maxOrbitRadius + layerOffset, Quaternion.identity, 0f);
+            Assert.Equal(sphere.maxOrbitRadius + expectedOffset, new SphereBlueprintPlanner().PlanRadius(sphere));
+        }
+
+        [Fact]
+        public void OrbitNormalsAreUnitDescendingAndSpreadApart()
+        {
+            Vector3[] n = Enumerable.Range(1, 20).Select(CloudPlanner.FibonacciNormal).ToArray();
+            Assert.All(n, v => Assert.Equal(1f, v.magnitude, 4));
+            Assert.Equal(0.95f, n[0].y, 4);
+            Assert.Equal(-0.95f, n[19].y, 4);
+            for (int i = 0; i < 20; i++)
+                for (int j = i + 1; j < 20; j++) Assert.True(Vector3.Angle(n[i], n[j]) > 25f, i + "/" + j);
+        }
+
+        [Theory]
+        [InlineData(0, 0, 0, 0, -1)]
+        [InlineData(0, 90, 1, 0, 0)]
+        [InlineData(90, 37, 0, 1, 0)]
+        [InlineData(-30, 180, 0, -0.5, 0.8660254)]
+        public void LatLonToDirAndBack(double lat, double lon, float x, float y, float z)
+        {
+            Vector3 d = OrbitMath.LatLonToDir(lat, lon);
+            Assert.True((d - new Vector3(x, y, z)).magnitude < 1e-5f, d.ToString());
+            OrbitMath.DirToLatLon(d * 3f, out float la, out float lo);
+            Assert.Equal((float)lat, la, 3);
+            if (Math.Abs(lat) < 90) Assert.Equal((float)lon, lo, 3);
+        }
+
+        [Fact]
+        public void ElevationUsesTheRotatedZenithAndOcclusionNeedsABodyAhead()
+        {
+            Quaternion tilt = Quaternion.AngleAxis(90f, Vector3.forward);   // local up → world -x
+            VectorLF3 muzzle = new VectorLF3(0, 0, 0);
+            Assert.Equal(1f, OrbitMath.EjectorElevSin(tilt, new VectorLF3(-100, 0, 0), muzzle, Vector3.up), 4);
+            Assert.Equal(0f, OrbitMath.EjectorElevSin(tilt, new VectorLF3(0, 100, 0), muzzle, Vector3.up), 4);
+            Assert.Equal(-1f, OrbitMath.EjectorElevSin(tilt, new VectorLF3(0.5, 0, 0), muzzle, Vector3.up));
+            Assert.True(OrbitMath.Occluded(muzzle, Vector3.right, new VectorLF3(1000, 150, 0), 50));
+            Assert.False(OrbitMath.Occluded(muzzle, Vector3.right, new VectorLF3(1000, 200, 0), 50));
+            Assert.False(OrbitMath.Occluded(muzzle, Vector3.right, new VectorLF3(-1000, 0, 0), 50));
+            Assert.Equal(1f, OrbitMath.GammaStrength(Vector3.up, Vector3.up));
+            Assert.Equal(0.5f, OrbitMath.GammaStrength(Vector3.right, Vector3.up), 4);
+            Assert.Equal(0f, OrbitMath.GammaStrength(Vector3.down, Vector3.up));
         }
     }
 }
