@@ -1079,6 +1079,7 @@ namespace DSPBlueprintOffset
             // Occlusion follows the tab's toggle, and the receiver-mode flag is off.
             _samples = ScanSamples.SampleCache.Get(planet, 720, _occlusionOn, false);
             _ejector = new EjectorScanner();
+            _ejector.planet = planet;
             // ToArray copies the lists, so a later pill refresh cannot change the arrays of a scan
             // already running. With all orbits off, the clamped single pick supplies id, normal
             // and radius.
@@ -1150,7 +1151,7 @@ namespace DSPBlueprintOffset
             if (_rankGammaMode) { scan = new GammaScanner() { target = p }; }
             else
             {
-                var e = new EjectorScanner();
+                var e = new EjectorScanner { planet = p };
                 if (_allOrbitsOn) { e.multiUps = _orbitUps.ToArray(); e.multiRadii = _orbitRadii.ToArray(); } // 复用当前「综合」选择
                 else
                 {

@@ -4,7 +4,7 @@
  * spiral-distributed normal. It creates missing orbits, re-aims empty ones and never touches
  * orbits that carry sails. It can also enable planned orbits, trim enabled orbits beyond twenty
  * and preview the layout without changing anything. EjectorScanner plugs into the stepped grid
- * scanner: Start captures the local planet, its swarm and the muzzle height, and SamplePoint
+ * scanner: Start captures the chosen planet, its swarm and the muzzle height, and SamplePoint
  * scores each sample position and time as an open or closed launch window against one orbit or any
  * of several. FinishScan then turns the scan output plus its own latitude sweeps into advice text.
  */
@@ -244,10 +244,10 @@ namespace DSPBlueprintOffset
 
         public override void Start(ScanSamples s)
         {
-            // The base class starts first, then the local planet and sphere are read; this assumes
-            // a loaded game with a local star and planet, since a null there throws.
+            // The base class starts first, then the chosen planet (the local one when none was
+            // set) and the local star's sphere are read; a null local star throws.
             base.Start(s);
-            planet = GameMain.localPlanet;
+            planet = planet != null ? planet : GameMain.localPlanet;
             DysonSphere sphere = GameMain.data.dysonSpheres[GameMain.data.localStar.index];
             swarm = sphere != null ? sphere.swarm : null;
             // 弹射器出口海拔 = 星球半径 + 枢纽高 + 炮口高（原型数据）

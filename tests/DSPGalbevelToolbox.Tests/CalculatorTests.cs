@@ -222,7 +222,34 @@ namespace DSPGalbevelToolbox.Tests
             }
             finally { scale.Value = 0.9f; EngineHost.RunFrame(); }
         }
-            // ───── rules ─────
+            private static float[] ScanEjector()
+        {
+            Click("osub2"); Click("btnGamma");            // a receiver scan takes the sample cache
+            Click("osub3"); Click("btnEj");
+            RunUntil(() => OrbitCalcUI.Instance.EjectorOutput != null);
+            return (float[])OrbitCalcUI.Instance.EjectorOutput.bandAvg.Clone();
+        }
+
+        [Fact]
+        public void EjectorScanOfAChosenPlanetMatchesTheScanMadeStandingOnIt()
+        {
+            StarData star = GameMain.data.localStar;
+            var far = new PlanetData { galaxy = star.galaxy, star = star, id = 103, index = 2, name = "Far Rock", displayName = "Far Rock", type = EPlanetType.Desert,
+                radius = 600f, scale = 1f, orbitRadius = 1.6f, orbitalPeriod = 9000.0, rotationPeriod = 700.0, obliquity = 12f, sunDistance = 1.6 };
+            star.planets = star.planets.Concat(new[] { far }).ToArray();
+            star.planetCount = 3;
+            GameMain.isPaused = true;   // both scans sample the same year
+            OpenCalc(3);
+            Click("btnTarget");
+            Click("row1");
+            float[] chosen = ScanEjector();
+            GameMain.data.localPlanet = far;
+            Click("btnTarget");
+            Click("row0");
+            Assert.Equal(chosen, ScanEjector());
+        }
+
+        // ───── rules ─────
 
         [Theory]
         [InlineData(null, false, 0)]
