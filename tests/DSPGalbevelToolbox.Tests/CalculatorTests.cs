@@ -18,7 +18,9 @@ namespace DSPGalbevelToolbox.Tests
 
         public void Dispose()
         {
-            if (BlueprintOffsetPlugin.Instance._showWindow) Host.HostProgram.Press("LeftAlt + Alpha5");
+            if (!BlueprintOffsetPlugin.Instance._showWindow) return;
+            BlueprintOffsetPlugin.Instance._uiTab = 0;
+            Host.HostProgram.Press("LeftAlt + Alpha5");
         }
 
         private static void Click(string name)
@@ -79,6 +81,8 @@ namespace DSPGalbevelToolbox.Tests
             Assert.NotNull(layer);
             Assert.Equal(60, layer.nodeCount);
             Assert.Equal(90, layer.frameCount);
+            Assert.All(layer.framePool.Where(f => f != null), f => Assert.InRange(Vector3.Angle(f.nodeA.pos, f.nodeB.pos), 23f, 24.5f));
+            Assert.All(layer.nodePool.Where(n => n != null), n => Assert.Equal(3, n.frames.Count));
             Assert.NotEqual(0f, layer.orbitAngularSpeed);
 
             Click("layer3");
@@ -188,12 +192,13 @@ namespace DSPGalbevelToolbox.Tests
             var saved = Font.StandInOSFonts.ToList();
             try
             {
+                int logged = BepInEx.Logging.Logger.Snapshot().Count(l => l.Contains("字体就绪: 层3"));
                 Font.StandInOSFonts.RemoveAll(f => f.Cjk);
                 UnityEngine.Object.Destroy(UguiHost.Font);
                 EngineHost.RunFrames(61);
                 Assert.True(UguiHost.Font != null);
                 Assert.False(UguiHost.Font.StandInCoversCjk);
-                Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("字体就绪: 层3"));
+                Assert.Equal(logged + 1, BepInEx.Logging.Logger.Snapshot().Count(l => l.Contains("字体就绪: 层3")));
                 Assert.All(GameObject.Find("TB_ToolboxWin").GetComponentsInChildren<Text>(true), t => Assert.Same(UguiHost.Font, t.font));
             }
             finally
@@ -264,18 +269,6 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(type, bpType);
             Assert.Equal(ok, error == null);
             if (ok) Assert.Equal(30, lat);
-        }
-
-        [Fact]
-        public void BuiltinBlueprintParsesAsASingleLayerOfSixtyNodes()
-        {
-            Assert.True(SphereBlueprintPlanner.TryParseHeader(BuiltinBlueprint.GeodesicSoccer, out int bpType, out int lat, out _));
-            Assert.Equal(SphereBlueprintPlanner.BpTypeSingleLayer, bpType);
-            var bp = new DysonBlueprintData();
-            Assert.Equal(DysonBlueprintDataIOError.Success, bp.FromBase64String(BuiltinBlueprint.GeodesicSoccer, EDysonBlueprintType.SingleLayer, null, null));
-            Assert.Equal(60, bp.nodes.Count);
-            Assert.Equal(90, bp.frames.Count);
-            Assert.All(bp.frames, f => Assert.InRange(Vector3.Angle(bp.nodes[f[0] - 1], bp.nodes[f[1] - 1]), 23f, 24.5f));
         }
 
         [Theory]
