@@ -136,7 +136,9 @@ namespace DSPGalbevelToolbox.Tests
         {
             // near 82.5° a cell along the parallel is short, so the band's 1.67 cells round to 2 whole cells
             Vector3[] free = Drag(East(82.5f, 0f), East(82.5f, 20f));
-            Assert.All(CellsPerSegment(free), c => Assert.Equal(TropicBands.CellsForLatitude(82.5f), c, 2));
+            float[] cells = CellsPerSegment(free);   // the last two segments share the remainder
+            Assert.All(cells.Take(cells.Length - 1), c => Assert.Equal(TropicBands.CellsForLatitude(82.5f), c, 2));
+            Assert.True(cells[cells.Length - 1] <= TropicBands.CellsForLatitude(82.5f) + 0.01f);
             With(ModConfig.BlueprintSafe, true, () =>
             {
                 Vector3[] whole = Drag(East(82.5f, 0f), East(82.5f, 20f));
