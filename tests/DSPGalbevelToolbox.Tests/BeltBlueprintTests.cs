@@ -26,13 +26,6 @@ namespace DSPGalbevelToolbox.Tests
 
         static int Entities() { var f = Factory; int n = 0; for (int i = 1; i < f.entityCursor; i++) if (f.entityPool[i].id == i) n++; return n; }
 
-        static int EntityOf(int protoId)
-        {
-            var f = Factory;
-            for (int i = 1; i < f.entityCursor; i++) if (f.entityPool[i].id == i && f.entityPool[i].protoId == protoId) return i;
-            return 0;
-        }
-
         static void Click(params KeyCode[] held)
         {
             foreach (var k in held) EngineHost.Hold(k);
@@ -325,7 +318,7 @@ namespace DSPGalbevelToolbox.Tests
         [InlineData(true)]    // box -> box: both ends stretch 0.4 into the boxes
         public void P5_HoldingAltCtrlSlidesOrStretchesSorterPreview(bool boxAtBothEnds)
         {
-            int storage = EntityOf(2101);
+            int storage = HostFixture.Entity(2101);
             Vector3 s = Factory.entityPool[storage].pos;
             float grid = 2f * Mathf.PI * 200f / 1000f;
             Vector3 north = Vector3.ProjectOnPlane(Vector3.up, s.normalized).normalized;

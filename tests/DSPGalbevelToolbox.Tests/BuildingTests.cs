@@ -18,13 +18,6 @@ namespace DSPGalbevelToolbox.Tests
         private static PlanetFactory F => GameMain.localPlanet.factory;
         private static RaycastLogic Ray => GameMain.localPlanet.physics.raycastLogic;
 
-        private static int Entity(int protoId, int nth = 0)
-        {
-            for (int i = 1; i < F.entityCursor; i++)
-                if (F.entityPool[i].id == i && F.entityPool[i].protoId == protoId && nth-- == 0) return i;
-            return 0;
-        }
-
         /// <summary>Flips a toolbox switch as the window does: open it on the switches tab, click the toggle, close it.</summary>
         private static void Switch(string name, bool on)
         {
@@ -43,7 +36,7 @@ namespace DSPGalbevelToolbox.Tests
         public void NoCollideHotkeyClearsCollisionsButKeepsStationSpacing(int handItem, int onProto, EBuildCondition before, EBuildCondition after)
         {
             P.SetHandItems(handItem, 5, 0);
-            Ray.AimAt(F.entityPool[Entity(onProto)].pos);
+            Ray.AimAt(F.entityPool[HostFixture.Entity(onProto)].pos);
             EngineHost.RunFrames(2);
             Assert.Equal(before, P.controller.actionBuild.activeTool.buildPreviews[0].condition);
             try
@@ -66,7 +59,7 @@ namespace DSPGalbevelToolbox.Tests
         [Fact]
         public void HideHotkeyCyclesBuildingsSortersAndShowAll()
         {
-            int box = Entity(2101), sorter = Entity(2011), belt = Entity(2001);
+            int box = HostFixture.Entity(2101), sorter = HostFixture.Entity(2011), belt = HostFixture.Entity(2001);
             GPUInstancingManager gpui = GameMain.gpuiManager;
             ObjectRenderer boxR = gpui.GetObjectRenderer(F.entityPool[box].modelIndex);
             ObjectRenderer sorterR = gpui.GetObjectRenderer(F.entityPool[sorter].modelIndex);
@@ -95,7 +88,7 @@ namespace DSPGalbevelToolbox.Tests
         public void ShiftKeepsBeltPreviewsOnTheFirstPreviewsHeight()
         {
             Assert.True(BuildFeatures.BeltKeepHeightEnable.Value);
-            int belt = Entity(2001, 5);
+            int belt = HostFixture.Entity(2001, 5);
             F.entityPool[belt].pos = F.entityPool[belt].pos.normalized * 204.2f;   // a raised belt end
             P.SetHandItems(2001, 50, 0);
             Ray.AimAt(F.entityPool[belt].pos);
@@ -157,7 +150,7 @@ namespace DSPGalbevelToolbox.Tests
         [Fact]
         public void BeltCutterCutsTheHoveredBeltFromTheNextOne()
         {
-            int e = Entity(2001, 2);
+            int e = HostFixture.Entity(2001, 2);
             int b = F.entityPool[e].beltId;
             int next = F.cargoTraffic.beltPool[b].outputId;
             Assert.True(next > 0);
@@ -211,7 +204,7 @@ namespace DSPGalbevelToolbox.Tests
         [InlineData(false, 20)]     // any other storage keeps its real count
         public void BuilderModeCountsOnlyThePlayersPackage(bool package, int expected)
         {
-            StorageComponent s = package ? P.package : F.factoryStorage.storagePool[F.entityPool[Entity(2101)].storageId];
+            StorageComponent s = package ? P.package : F.factoryStorage.storagePool[F.entityPool[HostFixture.Entity(2101)].storageId];
             int item = package ? 2101 : 1101;
             int raw = RawCount(s, item);
             try

@@ -25,12 +25,6 @@ namespace DSPGalbevelToolbox.Tests
 
         private static PlanetFactory Factory => GameMain.localPlanet.factory;
         private static int Count(int itemId) => GameMain.mainPlayer.package.GetItemCount(itemId);
-        private static int EntityOf(int protoId)
-        {
-            PlanetFactory f = Factory;
-            for (int i = 1; i < f.entityCursor; i++) if (f.entityPool[i].id == i && f.entityPool[i].protoId == protoId) return i;
-            return 0;
-        }
         private static int LiveEntities(int protoId = 0)
         {
             PlanetFactory f = Factory;
@@ -199,7 +193,7 @@ namespace DSPGalbevelToolbox.Tests
         public void D3_XrayHidesSurfaceReformAndOceanOnEveryPlanetAndLengthensThePickRay()
         {
             PlanetData[] planets = GameMain.data.galaxy.stars[0].planets;
-            int box = EntityOf(2101);
+            int box = HostFixture.Entity(2101);
             RaycastLogic ray = GameMain.localPlanet.physics.raycastLogic;
             Vector3 up = Factory.entityPool[box].pos.normalized;
 
@@ -266,7 +260,7 @@ namespace DSPGalbevelToolbox.Tests
         [Fact]
         public void D4_UndergroundCleanupAsksThenRemovesBuriedBuildings()
         {
-            int station = EntityOf(2103);
+            int station = HostFixture.Entity(2103);
             GameMain.localPlanet.data.modifications.Add(new KeyValuePair<Vector3, float>(Factory.entityPool[station].pos.normalized, 4f));
             int live = LiveEntities();
             Host.HostProgram.Press("LeftControl + LeftShift + X");
@@ -286,7 +280,7 @@ namespace DSPGalbevelToolbox.Tests
         [InlineData(2.9f, true)]
         public void D4_DepthRuleCountsOnlyBuildingsDeeperThanTheLayers(float raise, bool found)
         {
-            int station = EntityOf(2103);
+            int station = HostFixture.Entity(2103);
             GameMain.localPlanet.data.modifications.Add(new KeyValuePair<Vector3, float>(Factory.entityPool[station].pos.normalized, raise));
             Host.HostProgram.Press("LeftControl + LeftShift + X");
             int tips = UIRealtimeTip.StandInHistory.Count;

@@ -24,6 +24,15 @@ namespace DSPGalbevelToolbox.Tests
             UnityEngine.EngineHost.RunFrame();
         }
 
+        /// <summary>Id of the nth live entity of that proto in the local factory, or 0.</summary>
+        public static int Entity(int protoId, int nth = 0)
+        {
+            PlanetFactory f = GameMain.localPlanet.factory;
+            for (int i = 1; i < f.entityCursor; i++)
+                if (f.entityPool[i].id == i && f.entityPool[i].protoId == protoId && nth-- == 0) return i;
+            return 0;
+        }
+
         public string ConfigText(string file) => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", file));
     }
 
