@@ -163,8 +163,8 @@ namespace DSPBlueprintOffset
                 if (!VFInput.inputing && DSPGalbevelToolbox.HotkeyHub.ComboPressed(atqMain, atqMods))
                 {
                     SetEnable(!_on);
-                    string msg = L10n.T("自动研究队列：" + (_on ? "开" : "关"),
-                        "Auto research queue: " + (_on ? "ON" : "OFF"));
+                    string msg = L10n.T("自动科技队列：" + (_on ? "开" : "关"),
+                        "Auto tech queue: " + (_on ? "ON" : "OFF"));
                     BlueprintOffsetPlugin.LogToolbox("[自动科技队列] " + msg);
                     // 游戏内提示。
                     ShowTip(msg);

@@ -320,6 +320,7 @@ namespace DSPBlueprintOffset {
         private Dictionary<int,int> _scanResult;
         private PlanetFactory _scanFactory;
         private string _scanError;
+        private string _doneLine;
         private bool _searchDirty;
         private float _searchDebounce;
         /// <summary>
@@ -363,7 +364,8 @@ namespace DSPBlueprintOffset {
             RebuildList();
             UpdateSummary();
             UpdateDemolishLabel();
-            if (_rows.Count == 0) UguiKit.SetText(_progress, "当前星球没有可拆除的建筑。");
+            if (_doneLine != null) { UguiKit.SetText(_progress, _doneLine); _doneLine = null; }
+            else if (_rows.Count == 0) UguiKit.SetText(_progress, "当前星球没有可拆除的建筑。");
             else UguiKit.SetText(_progress, "");
         }
         private static Sprite SafeIcon(ItemProto it) {
@@ -569,11 +571,13 @@ namespace DSPBlueprintOffset {
                 }
                 // Reports total minus failed as dismantled, and adds the aggregator's totals and
                 // any value that did not fit in the inventory.
-                UguiKit.SetText(_progress, string.Format(_uxMode ? "全拆完成：拆除 {0} 个建筑{1}{2}。" : "完成：拆除 {0} 个建筑{1}{2}。", _pendingTotal - _pendingFailed, aggMsg, _pendingFailed > 0 ? ("，失败 " + _pendingFailed) : ""));
+                UguiKit.SetText(_progress, _doneLine = string.Format(_uxMode ? "全拆完成：拆除 {0} 个建筑{1}{2}。" : "完成：拆除 {0} 个建筑{1}{2}。", _pendingTotal - _pendingFailed, aggMsg, _pendingFailed > 0 ? ("，失败 " + _pendingFailed) : ""));
                 FdPlugin.Info((_uxMode ? "全拆完成：" : "批量拆除完成：") + (_pendingTotal - _pendingFailed) + "/" + _pendingTotal + (_agg.TotalCount > 0 ? ("，返还 " + _agg.TypesTouched + " 种/" + _agg.TotalCount + " 件，价值 " + _agg.TotalValue + (_agg.LostValue > 0L ? ("，未入包价值 " + _agg.LostValue) : "")) : ""));
                 // Rescans so the list shows counts after the job. The sweep fields are reset only
-                // after the messages above have read _uxMode.
+                // after the messages above have read _uxMode. The result line stays through the
+                // rescan: its progress text is replaced at once and ApplyScanIfDone shows it again.
                 KickScan();
+                UguiKit.SetText(_progress, _doneLine);
                 _uxMode = false;
                 _uxCursor = 0;
                 _uxPhase = 0;

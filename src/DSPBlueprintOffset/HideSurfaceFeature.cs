@@ -659,6 +659,7 @@ namespace DSPBlueprintOffset
             }
 
             bool retItems = ReturnItems != null && ReturnItems.Value;
+            PlayerAction_Build ab = retItems && GameMain.mainPlayer != null && GameMain.mainPlayer.controller != null ? GameMain.mainPlayer.controller.actionBuild : null;
             int removed = 0;
             foreach (int id in ids)
             {
@@ -667,9 +668,10 @@ namespace DSPBlueprintOffset
                 if (id <= 0) continue;
                 if (id >= factory.entityCursor) continue;
                 if (factory.entityPool[id].id == 0) continue;
-                // retItems carries the ReturnItems setting, which decides whether removed
-                // buildings return their items.
-                factory.RemoveEntityWithComponents(id, retItems);
+                // With ReturnItems on, the player's build action dismantles the building and
+                // returns its item to the package; otherwise it is removed outright.
+                if (ab != null) ab.DoDismantleObject(id);
+                else factory.RemoveEntityWithComponents(id, false);
                 removed++;
             }
             Notify("已删除地面以下建筑 " + removed + " 个（" + GameMain.localPlanet.displayName + "）");

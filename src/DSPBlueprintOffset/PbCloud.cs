@@ -254,7 +254,7 @@ namespace DSPBlueprintOffset
             float pivot = 0f, muzzle = 0f;
             // Without this item's prototype, pivot and muzzle stay 0 and the muzzle sits right on
             // the planet surface.
-            ItemProto proto = LDB.items.Select(2208);
+            ItemProto proto = LDB.items.Select(2311);
             if (proto != null && proto.prefabDesc != null)
             {
                 pivot = proto.prefabDesc.ejectorPivotY;
@@ -310,7 +310,7 @@ namespace DSPBlueprintOffset
         // 被其它行星挡住则不算。
         private float WindowScore(ScanSamples snap, Vector3 up, float radius, int i, Vector3 zenith)
         {
-            VectorLF3 muzzle = MuzzleWorld(snap.planetPos[i], zenith);
+            VectorLF3 muzzle = MuzzleWorld(snap.planetPos[i], snap.rot[i] * zenith);
             VectorLF3 target = OrbitMath.SailTargetPoint(snap.starPos, up, radius, muzzle);
             float raw = OrbitMath.EjectorElevSin(snap.rot[i], target, muzzle, zenith);
             // 0.08715574 and 0.8660254 are the sines of 5° and 60°; values exactly on either bound

@@ -41,6 +41,11 @@ namespace TropicBeltSpacing
                 ModConfig.Init(Config);
                 TropicBands.Reload(ModConfig.BandLatitudes.Value, ModConfig.SpacingPerBand.Value,
                                    ModConfig.EquatorBandCells.Value, ModConfig.PolarBandCells.Value);
+                EventHandler apply = (s, e) => ModConfig.ApplyChanges();
+                ModConfig.BandLatitudes.SettingChanged += apply;
+                ModConfig.SpacingPerBand.SettingChanged += apply;
+                ModConfig.EquatorBandCells.SettingChanged += apply;
+                ModConfig.PolarBandCells.SettingChanged += apply;
             }
             catch (Exception e)
             {

@@ -133,6 +133,22 @@ namespace DSPGalbevelToolbox.Tests
             Click("btnEjRank");
             RunUntil(() => TextOf("rankEj/rankName0").Contains("Stand-in Planet"));
         }
+
+        /// <summary>Scores sample 0 of a hand-made sample set through the scanner's own scoring.</summary>
+        private sealed class EjectorProbe : EjectorScanner { public float Score(Vector3 zenith) => SamplePoint(0, zenith, 0f); }
+
+        [Fact]
+        public void EjectorMuzzleIsTheRailEjectorsOnTheTurnedZenith()
+        {
+            Quaternion rot = Quaternion.Euler(0f, 90f, 0f);
+            var probe = new EjectorProbe { orbitUp = Vector3.up, orbitRadius = 1000f, occlusionOn = false };
+            probe.Start(new ScanSamples { count = 1, planetPos = new[] { new VectorLF3(-300.0, 0.0, 0.0) }, rot = new[] { rot },
+                invRot = new[] { Quaternion.Inverse(rot) }, sunLocal = new Vector3[1], starPos = new VectorLF3(0.0, 0.0, 0.0) });
+            Assert.Equal(GameMain.localPlanet.realRadius + 4.5f + 2.5f, probe.localAlt);   // the EM-rail ejector's pivot + muzzle
+            // Muzzle 207 m out along the turned zenith (world -z): elevation sin 0.58, open. Along the
+            // unturned one (world +x) it would be 0.996, above the 60° limit.
+            Assert.Equal(1f, probe.Score(Vector3.right));
+        }
             private static string Label(string name) => GameObject.Find(name).GetComponentInChildren<Text>(true).text;
 
         [Fact]

@@ -110,6 +110,11 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Equal(beforeBelt + 6, Count(2001));
             Assert.Equal(beforeSorter + 2, Count(2011));
             Assert.Contains(BepInEx.Logging.Logger.Snapshot(), l => l.Contains("批量拆除完成：10/10，返还"));
+            // The result line stays in the window, also after the rescan that follows the job.
+            Assert.StartsWith("完成：拆除 10 个建筑，返还", Text("progress"));
+            for (int i = 0; i < 200 && Window.Find("viewport/content/row_2101") != null; i++) { System.Threading.Thread.Sleep(2); EngineHost.RunFrame(); }
+            Assert.Null(Window.Find("viewport/content/row_2101"));
+            Assert.StartsWith("完成：拆除 10 个建筑，返还", Text("progress"));
         }
 
         [Fact]
@@ -257,9 +262,13 @@ namespace DSPGalbevelToolbox.Tests
             EngineHost.RunFrame();
         }
 
-        [Fact]
-        public void D4_UndergroundCleanupAsksThenRemovesBuriedBuildings()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]   // 删除时返还物品: the station comes back to the package once
+        public void D4_UndergroundCleanupAsksThenRemovesBuriedBuildings(bool returnItems)
         {
+            HideSurfaceFeature.ReturnItems.Value = returnItems;
+            int before = Count(2103);
             int station = HostFixture.Entity(2103);
             GameMain.localPlanet.data.modifications.Add(new KeyValuePair<Vector3, float>(Factory.entityPool[station].pos.normalized, 4f));
             int live = LiveEntities();
@@ -270,8 +279,10 @@ namespace DSPGalbevelToolbox.Tests
             Assert.Contains("共 1 个建筑", box.message);
             Assert.Equal(live, LiveEntities());
             box.Press(0);
+            HideSurfaceFeature.ReturnItems.Value = false;
             Assert.Equal(0, Factory.entityPool[station].id);
             Assert.Equal(live - 1, LiveEntities());
+            Assert.Equal(before + (returnItems ? 1 : 0), Count(2103));
         }
 
         [Theory]

@@ -223,6 +223,7 @@ namespace DSPGalbevelToolbox.Tests
             Host.HostProgram.Press("LeftControl + LeftShift + I");
             try
             {
+                Assert.Contains("自动科技队列：开", UIRealtimeTip.StandInHistory.Last());
                 Assert.True(RunUntil(() => Queue.Length > 0, 400));
             }
             finally { Host.HostProgram.Press("LeftControl + LeftShift + I"); }

@@ -94,6 +94,8 @@ namespace DSPGalbevelToolbox.Tests
                 Assert.All(CellsPerSegment(nodes), c => Assert.Equal(1f, c, 3));
             });
             Assert.Contains(UIRealtimeTip.StandInHistory, t => t.Contains("回归线传送带间距当前已关闭"));
+            // A band setting changed while the game runs re-spaces the next drag.
+            With(ModConfig.EquatorBandCells, 1.2f, () => Assert.All(CellsPerSegment(Drag(East(20f, 0f), East(20f, 30f))), c => Assert.Equal(1.2f, c, 2)));
         }
 
         [Fact]
