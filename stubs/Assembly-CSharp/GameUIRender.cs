@@ -121,8 +121,8 @@ public partial class DynamicRenderer : ObjectRenderer
 public partial class GPUInstancingManager
 {
     public PlanetFactory activeFactory;
-    /// <summary>Object type of each model index.</summary>
-    public EObjectType[] objectTypes = new EObjectType[0];
+    /// <summary>Object type of each model index (0 is the vegetation renderer's).</summary>
+    public EObjectType[] objectTypes = new EObjectType[] { EObjectType.Vegetable };
     public ObjectRenderer[] objRenderers = new ObjectRenderer[0];
     public ObjectRenderer[] prebuildRenderers = new ObjectRenderer[0];
     public VegeRenderer vegeRenderer;

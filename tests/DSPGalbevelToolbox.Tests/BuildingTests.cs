@@ -72,6 +72,7 @@ namespace DSPGalbevelToolbox.Tests
                 Assert.NotEqual(Time.frameCount, boxR.lastRenderFrame);
                 Assert.Equal(Time.frameCount, sorterR.lastRenderFrame);
                 Assert.Equal(Time.frameCount, beltR.lastRenderFrame);
+                Assert.Equal(Time.frameCount, gpui.vegeRenderer.lastRenderFrame);   // vegetation keeps showing
                 Assert.NotEqual(box, Ray.castEntityId);
                 Host.HostProgram.Press("LeftAlt + A");   // hide sorters too
                 Assert.Equal(1, BuildFeatures.HideModeIndex());
