@@ -23,7 +23,6 @@ public partial class Player
     public Mecha mecha;
     public PlayerController controller;
     public PlayerControlGizmo gizmo;
-    public PlayerMove_Walk movementWalk { get { return controller != null ? controller.actionWalk : null; } }
 
     public void SetHandItems(int itemId, int itemCount, int itemInc)
     {
@@ -186,7 +185,6 @@ public partial class PlayerMove_Walk
     public Player player;
     public PlayerController controller;
     public bool isGrounded = true;
-    public float walkSpeed = 8f;
 
     public void Init(Player player) { this.player = player; controller = player.controller; }
 
@@ -237,7 +235,6 @@ public partial class Mecha
 /// <summary>The mecha's construction drones and their target lists.</summary>
 public class MechaConstructionModule
 {
-    public int droneCount = 4;
     public int droneIdleCount = 4;
     public int buildTargetTotalCount;
     public int repairTargetTotalCount;

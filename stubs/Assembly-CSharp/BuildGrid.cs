@@ -456,11 +456,7 @@ public partial class BlueprintBuilding
 public partial class BlueprintData
 {
     public int version = 1;
-    public string shortDesc = "";
     public string desc = "";
-    public int cursorOffset_x;
-    public int cursorOffset_y;
-    public int cursorTargetArea;
     public int dragBoxSize_x = 1;
     public int dragBoxSize_y = 1;
     public int primaryAreaIdx;

@@ -25,9 +25,6 @@ public partial struct ColliderData
     public Vector3 ext;
     public float radius;
     public bool isForBuild;
-    public int usage;
-
-    public bool notForBuild { get { return !isForBuild; } }
 }
 
 /// <summary>A chunk of colliders (id = chunk &lt;&lt; 20 | index).</summary>
@@ -108,7 +105,6 @@ public partial class PlanetPhysics
 {
     public const int IdTypeEntity = 1;
     public const int IdTypeVein = 2;
-    public const int IdTypeOther = 3;
 
     public PlanetData planet;
     public ColliderContainer[] colChunks;

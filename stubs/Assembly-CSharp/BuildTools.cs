@@ -221,12 +221,6 @@ public partial class BuildTool
         return ip != null && ip.prefabDesc != null && ip.prefabDesc.isBelt;
     }
 
-    public bool ObjectIsInserter(int objId)
-    {
-        if (factory == null || objId <= 0 || objId >= factory.entityPool.Length) return false;
-        return factory.entityPool[objId].id == objId && factory.entityPool[objId].inserterId > 0;
-    }
-
     /// <summary>Position and rotation of an entity (id &gt; 0) or prebuild (id &lt; 0).</summary>
     public Pose GetObjectPose(int objId)
     {

@@ -88,7 +88,6 @@ public struct PrebuildData
     public Quaternion rot, rot2;
     public int itemRequired;
     public bool isDestroyed;
-    public int upEntity;
     public short pickOffset, insertOffset;
     public int recipeId, filterId;
     public int paramCount;
@@ -139,8 +138,6 @@ public struct WarningData
     public int id;
     public int factoryId;
     public int astroId;
-    public int objectId;
-    public int signalId;
     public Vector3 localPos;
 }
 
@@ -148,14 +145,6 @@ public class WarningSystem
 {
     public WarningData[] warningPool = new WarningData[64];
     public int warningCursor = 1;
-
-    public int AddWarningData(int signalId, int factoryId, int astroId, int objectId)
-    {
-        if (warningCursor >= warningPool.Length) Array.Resize(ref warningPool, warningPool.Length * 2);
-        int id = warningCursor++;
-        warningPool[id] = new WarningData { id = id, signalId = signalId, factoryId = factoryId, astroId = astroId, objectId = objectId };
-        return id;
-    }
 
     public void RemoveWarningData(int id)
     {
@@ -234,7 +223,6 @@ public class CargoPath
     public Vector3[] pointPos;
     public Quaternion[] pointRot;
     public CargoContainer cargoContainer;
-    public int outputPathId;
 
     public CargoPath(int id, CargoContainer container, int length)
     {
@@ -288,9 +276,7 @@ public class CargoTraffic
     public CargoPath[] pathPool = new CargoPath[16];
     public int pathCursor = 1;
     public SpraycoaterComponent[] spraycoaterPool = new SpraycoaterComponent[8];
-    public int spraycoaterCursor = 1;
     public PilerComponent[] pilerPool = new PilerComponent[8];
-    public int pilerCursor = 1;
     private bool _batch_buffer_no_refresh;
     /// <summary>Counts of the renderer refresh calls that ran (they draw nothing here).</summary>
     public int beltRendererRefreshCount, pathRendererRefreshCount, pathUVRefreshCount, batchesRefreshCount;
@@ -448,12 +434,6 @@ public class StorageComponent
         grids = new GRID[size];
     }
 
-    public void SetSize(int newSize)
-    {
-        Array.Resize(ref grids, newSize);
-        size = newSize;
-    }
-
     int UsableSize(bool useBan) { return Math.Min(grids.Length, useBan ? size - bans : size); }
 
     /// <summary>Adds into matching stacks, then empty grids; returns the count added.</summary>
@@ -589,8 +569,6 @@ public class RecipeExecuteData
     public int[] products;
     public int[] productCounts;
     public int timeSpend;
-    public int extraTimeSpend;
-    public bool productive;
 
     public RecipeExecuteData() { }
 
@@ -608,7 +586,6 @@ public struct MinerComponent
     public EMinerType type;
     public int[] veins;
     public int veinCount;
-    public int currentVeinIndex;
     public int productId;
     public int productCount;
     public int speed;
@@ -628,7 +605,6 @@ public struct InserterComponent
     public short itemCount;
     public short itemInc;
     public short stackCount;
-    public int stt;
     public int delay;
     public int time;
     public Vector3 pos2;
@@ -704,7 +680,6 @@ public struct SpraycoaterComponent
     public int entityId;
     public int incItemId;
     public int incCount;
-    public int incAbility;
 }
 
 public struct PilerComponent
@@ -725,11 +700,9 @@ public class FactorySystem
     public AssemblerComponent[] assemblerPool = new AssemblerComponent[16];
     public int assemblerCursor = 1;
     public FractionatorComponent[] fractionatorPool = new FractionatorComponent[8];
-    public int fractionatorCursor = 1;
     public EjectorComponent[] ejectorPool = new EjectorComponent[8];
     public int ejectorCursor = 1;
     public SiloComponent[] siloPool = new SiloComponent[8];
-    public int siloCursor = 1;
     public LabComponent[] labPool = new LabComponent[8];
     public int labCursor = 1;
 
@@ -776,24 +749,10 @@ public class FactorySystem
         return id;
     }
 
-    public int NewFractionatorComponent(int entityId)
-    {
-        int id = Next(ref fractionatorPool, ref fractionatorCursor);
-        fractionatorPool[id] = new FractionatorComponent { id = id, entityId = entityId };
-        return id;
-    }
-
     public int NewEjectorComponent(int entityId)
     {
         int id = Next(ref ejectorPool, ref ejectorCursor);
         ejectorPool[id] = new EjectorComponent { id = id, entityId = entityId };
-        return id;
-    }
-
-    public int NewSiloComponent(int entityId)
-    {
-        int id = Next(ref siloPool, ref siloCursor);
-        siloPool[id] = new SiloComponent { id = id, entityId = entityId };
         return id;
     }
 }
@@ -841,7 +800,6 @@ public struct PowerNodeComponent
     public int networkId;
     public float connectDistance;
     public float coverRadius;
-    public Vector3 powerPoint;
 }
 
 public class PowerNetwork
@@ -854,7 +812,6 @@ public class PowerNetwork
     public long energyCapacity;
     public long energyRequired;
     public long energyServed;
-    public long energyStored;
 
     public PowerNetwork(int id) { this.id = id; }
 }
@@ -966,8 +923,6 @@ public struct StationStore
     public int itemId;
     public int count;
     public int inc;
-    public int localOrder;
-    public int remoteOrder;
     public int max;
 }
 
@@ -1039,7 +994,6 @@ public class PlanetTransport
     public StationComponent[] stationPool;
     public int stationCursor = 1;
     public DispenserComponent[] dispenserPool;
-    public int dispenserCursor = 1;
 
     public PlanetTransport(GameData gameData, PlanetData planet)
     {
@@ -1052,7 +1006,6 @@ public class PlanetTransport
         stationPool = new StationComponent[16];
         stationCursor = 1;
         dispenserPool = new DispenserComponent[8];
-        dispenserCursor = 1;
     }
 
     public int NewStationComponent(int entityId, bool isStellar, int storeCount)
@@ -1061,15 +1014,6 @@ public class PlanetTransport
         int id = stationCursor++;
         if (id >= stationPool.Length) Array.Resize(ref stationPool, stationPool.Length * 2);
         stationPool[id] = new StationComponent { id = id, entityId = entityId, isStellar = isStellar, storage = new StationStore[storeCount], planetId = planet != null ? planet.id : 0 };
-        return id;
-    }
-
-    public int NewDispenserComponent(int entityId)
-    {
-        if (dispenserPool == null) Init();
-        int id = dispenserCursor++;
-        if (id >= dispenserPool.Length) Array.Resize(ref dispenserPool, dispenserPool.Length * 2);
-        dispenserPool[id] = new DispenserComponent { id = id, entityId = entityId };
         return id;
     }
 
@@ -1157,7 +1101,6 @@ public class EnemyDFGroundSystem
 public class DFRelayComponent
 {
     public int id;
-    public int hiveAstroId;
     public int baseId;
     public int targetAstroId;
     public int searchAstroId;
@@ -1293,7 +1236,6 @@ public class HashSystem
 
 public class MiniBlockContainer
 {
-    public int blockCursor = 1;
     public HashSet<int> blocks = new HashSet<int>();
     public void RemoveMiniBlock(int id) { blocks.Remove(id); }
 }

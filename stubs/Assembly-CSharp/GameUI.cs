@@ -162,9 +162,6 @@ public partial class UIRealtimeTip : MonoBehaviour
     public string text;
     private float lifeTime = 2f;
 
-    /// <summary>Seconds left before the bubble goes away.</summary>
-    public float StandInLifeTime { get { return lifeTime; } }
-
     public static UIRealtimeTip Popup(string text, bool sound = true, int delay = 0)
     {
         Console.Out.WriteLine("[Tip] " + text);
@@ -383,8 +380,6 @@ public partial class UIComboBox : MonoBehaviour
     }
 
     public string text { get { return _itemIndex >= 0 && _itemIndex < Items.Count ? Items[_itemIndex] : ""; } }
-
-    public void UpdateItems() { if (_itemIndex >= Items.Count) _itemIndex = Items.Count - 1; }
 }
 
 /// <summary>Statistics window: scope (astro) filter, favourites.</summary>
@@ -398,8 +393,6 @@ public partial class UIStatisticsWindow : ManualBehaviour
     private UIComboBox astroBox;
     /// <summary>Number of RefreshAll calls (plain record of the refreshes).</summary>
     public int refreshCount;
-
-    public UIComboBox StandInAstroBox { get { return astroBox; } }
 
     public void StandInSetAstroBox(UIComboBox box)
     {

@@ -170,12 +170,6 @@ public partial class GPUInstancingManager
         vegeRenderer.Clear();
     }
 
-    public int AddModel(int modelIndex, int objId, Vector3 pos, Quaternion rot, bool setBuffer = true)
-    {
-        ObjectRenderer r = GetObjectRenderer(modelIndex);
-        return r != null ? r.AddInstance(objId, pos, rot) : 0;
-    }
-
     public void RemoveModel(int modelIndex, int modelId, bool setBuffer = true)
     {
         ObjectRenderer r = GetObjectRenderer(modelIndex);
@@ -186,12 +180,6 @@ public partial class GPUInstancingManager
     {
         ObjectRenderer r = GetObjectRenderer(modelIndex);
         if (r != null) r.AlterInstance(modelId, objId, pos, rot);
-    }
-
-    public int AddPrebuildModel(int modelIndex, int objId, Vector3 pos, Quaternion rot, bool setBuffer = true)
-    {
-        ObjectRenderer r = GetObjectRenderer(modelIndex, true);
-        return r != null ? r.AddInstance(objId, pos, rot) : 0;
     }
 
     public void RemovePrebuildModel(int modelIndex, int modelId, bool setBuffer = true)

@@ -39,7 +39,6 @@ public static class DSPGame
 
 public class GameDesc
 {
-    public int galaxySeed = 1;
     public int starCount = 1;
     public bool isCombatMode;
 }
@@ -99,7 +98,6 @@ public class DoodadData
     public int objId;
     public int cosmicMsgProtoId;
     public int starId;
-    public VectorLF3 uPos;
     /// <summary>Tick from which the decoration may be collected (long.MaxValue = never).</summary>
     public long decorationReadyTick;
     public bool decorationCollected;
@@ -164,7 +162,6 @@ public class GalacticTransport
 
 public class GalaxyData
 {
-    public int seed = 1;
     public StarData[] stars = new StarData[0];
     public int starCount;
 
@@ -414,7 +411,6 @@ public class GameHistoryData
     }
 
     public bool ItemUnlocked(int itemId) { return itemUnlocked.Contains(itemId); }
-    public bool RecipeUnlocked(int recipeId) { return recipeUnlocked.Contains(recipeId); }
 
     public int TechQueuedCount(int techId)
     {
@@ -457,14 +453,6 @@ public class GameHistoryData
         int n = techQueueLength;
         if (n == 0) return;
         Array.Copy(techQueue, 1, techQueue, 0, techQueue.Length - 1);
-        techQueue[techQueue.Length - 1] = 0;
-    }
-
-    /// <summary>Removes the queue entry at index.</summary>
-    public void RemoveTechInQueue(int index)
-    {
-        if (index < 0 || index >= techQueue.Length) return;
-        Array.Copy(techQueue, index + 1, techQueue, index, techQueue.Length - index - 1);
         techQueue[techQueue.Length - 1] = 0;
     }
 
@@ -531,7 +519,6 @@ public static class Localization
 
     public static int CurrentLanguageLCID { get { return currentLcid; } }
     public static bool isZHCN { get { return currentLcid == LCID_ZHCN; } }
-    public static bool isENUS { get { return currentLcid == LCID_ENUS; } }
 
     /// <summary>Switches the game language and raises OnLanguageChange.</summary>
     public static void SwitchLanguage(int lcid)
@@ -680,8 +667,6 @@ public struct CombatStat
     public int id;
     public int originAstroId;
     public int astroId;
-    public int objectType;
-    public int objectId;
     public int hp;
     public int hpMax;
     public static CombatStat empty = default(CombatStat);

@@ -97,14 +97,6 @@ public class DysonSphere
         orbitAngularSpeed = AngularSpeedAt1AU * (float)Math.Pow(radius / 40000.0, -1.5);
     }
 
-    /// <summary>Creates a layer in the first free id slot; null when all 10 are taken.</summary>
-    public DysonSphereLayer AddLayer(float orbitRadius, Quaternion orbitRotation, float orbitAngularSpeed)
-    {
-        for (int id = 1; id < layersIdBased.Length; id++)
-            if (layersIdBased[id] == null) return AddLayerOnId(id, orbitRadius, orbitRotation, orbitAngularSpeed);
-        return null;
-    }
-
     /// <summary>Creates a layer with the given id (1..10); null when the id is taken or out of range.</summary>
     public DysonSphereLayer AddLayerOnId(int layerId, float orbitRadius, Quaternion orbitRotation, float orbitAngularSpeed)
     {
@@ -179,7 +171,6 @@ public class DysonSphereLayer
     public float orbitRadius;
     public Quaternion orbitRotation = Quaternion.identity;
     public float orbitAngularSpeed;
-    public float currentAngle;
     public DysonNode[] nodePool = new DysonNode[64];
     public int nodeCursor = 1;
     public int nodeCount;
@@ -264,14 +255,6 @@ public class DysonSwarm
     public bool OrbitExist(int orbitId) { return Valid(orbitId) && orbits[orbitId].id == orbitId; }
     public bool OrbitEnabled(int orbitId) { return OrbitExist(orbitId) && orbits[orbitId].enabled; }
     public int SailCountOnOrbit(int orbitId) { return OrbitExist(orbitId) ? orbits[orbitId].count : 0; }
-
-    /// <summary>New orbit in the first free slot; returns its id (0 when the array is full).</summary>
-    public int NewOrbit(float radius, Quaternion rotation)
-    {
-        for (int i = 1; i < orbits.Length; i++)
-            if (orbits[i].id == 0) return NewOrbitAtIndex(i, radius, rotation) ? i : 0;
-        return 0;
-    }
 
     /// <summary>New enabled orbit with id = index; false when the slot is taken.</summary>
     public bool NewOrbitAtIndex(int index, float radius, Quaternion rotation)

@@ -14,9 +14,6 @@ public struct VectorLF3
 
     public static VectorLF3 zero { get { return new VectorLF3(0.0, 0.0, 0.0); } }
     public static VectorLF3 one { get { return new VectorLF3(1.0, 1.0, 1.0); } }
-    public static VectorLF3 unit_x { get { return new VectorLF3(1.0, 0.0, 0.0); } }
-    public static VectorLF3 unit_y { get { return new VectorLF3(0.0, 1.0, 0.0); } }
-    public static VectorLF3 unit_z { get { return new VectorLF3(0.0, 0.0, 1.0); } }
 
     public double sqrMagnitude { get { return x * x + y * y + z * z; } }
     public double magnitude { get { return Math.Sqrt(x * x + y * y + z * z); } }

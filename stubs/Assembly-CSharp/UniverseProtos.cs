@@ -24,8 +24,6 @@ public class ProtoSet<T> where T : Proto
         return dataIndices.TryGetValue(id, out idx) ? dataArray[idx] : null;
     }
 
-    public bool Exist(int id) { return dataIndices.ContainsKey(id); }
-
     /// <summary>Adds (or replaces) a proto.</summary>
     public void Add(T proto)
     {
@@ -58,9 +56,7 @@ public static class LDB
 public class ItemProto : Proto
 {
     public int Type;
-    public int StackSize = 100;
     public int ModelIndex;
-    public int BuildIndex;
     public bool isRaw;
     public bool CanBuild;
     public long HeatValue;
@@ -79,7 +75,6 @@ public class ItemProto : Proto
 public class ModelProto : Proto
 {
     public int HpMax = 1;
-    public int ObjectType;
     public Sprite iconSprite;
     public PrefabDesc prefabDesc;
 }
@@ -93,7 +88,6 @@ public class VeinProto : Proto
 
 public class RecipeProto : Proto
 {
-    public int TimeSpend = 60;
     public int[] Items = new int[0];
     public int[] ItemCounts = new int[0];
     public int[] Results = new int[0];
@@ -105,7 +99,6 @@ public class TechProto : Proto
 {
     public bool IsHiddenTech;
     public bool IsObsolete;
-    public bool IsLabTech = true;
     public int Level = 1;
     public int MaxLevel = 1;
     public long HashNeeded = 3600;
@@ -118,18 +111,13 @@ public class TechProto : Proto
     /// <summary>Research cost items and their points per hash (parallel arrays).</summary>
     public int[] Items = new int[0];
     public int[] ItemPoints = new int[0];
-    public int[] AddItems = new int[0];
-    public int[] AddItemCounts = new int[0];
     public int[] UnlockRecipes = new int[0];
-    public int[] UnlockFunctions = new int[0];
-    public double[] UnlockValues = new double[0];
 }
 
 /// <summary>Model prefab description: the building's kind flags, geometry and power figures.</summary>
 public class PrefabDesc
 {
     public int modelIndex;
-    public bool hasObject = true;
     public bool isBelt;
     public int beltSpeed;
     public bool isInserter;
@@ -143,8 +131,6 @@ public class PrefabDesc
     public bool isCollectStation;
     public bool isVeinCollector;
     public bool veinMiner;
-    public bool oilMiner;
-    public bool waterMiner;
     public EMinerType minerType;
     public int minerPeriod;
     public bool isAssembler;
@@ -158,17 +144,12 @@ public class PrefabDesc
     public float powerConnectDistance;
     public long genEnergyPerTick;
     public long workEnergyPerTick;
-    public long idleEnergyPerTick;
     public bool gammaRayReceiver;
     public bool isEjector;
     public float ejectorPivotY;
     public float ejectorMuzzleY;
     public bool isTurret;
     public bool isBeacon;
-    public bool isBattleBase;
-    public bool isEnemy;
-    public bool multiLevel;
-    public bool addonType;
     public bool hasBuildCollider;
     public ColliderData buildCollider;
     public ColliderData[] buildColliders = new ColliderData[0];
@@ -177,7 +158,6 @@ public class PrefabDesc
     public float landOffset;
     public Pose[] slotPoses = new Pose[0];
     public Pose[] insertPoses = new Pose[0];
-    public Pose[] portPoses = new Pose[0];
     public float roughRadius;
     public float roughWidth;
     public float roughHeight;

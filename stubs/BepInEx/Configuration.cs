@@ -403,35 +403,6 @@ namespace BepInEx.Configuration
             return _keys == null ? KeyCode.None.ToString() : string.Join(" + ", _keys.Select(k => k.ToString()));
         }
 
-        /// <summary>True on the frame the main key went down while every modifier is held.</summary>
-        public bool IsDown()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKeyDown(main) && ModifiersHeld();
-        }
-
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKey(main) && ModifiersHeld();
-        }
-
-        /// <summary>True on the frame the main key went up while every modifier is held.</summary>
-        public bool IsUp()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKeyUp(main) && ModifiersHeld();
-        }
-
-        private bool ModifiersHeld()
-        {
-            if (_keys == null) return false;
-            for (int i = 1; i < _keys.Length; i++)
-                if (!Input.GetKey(_keys[i])) return false;
-            return true;
-        }
-
         public bool Equals(KeyboardShortcut other)
         {
             KeyCode[] a = _keys ?? new KeyCode[0], b = other._keys ?? new KeyCode[0];

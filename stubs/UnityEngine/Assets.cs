@@ -36,7 +36,6 @@ namespace UnityEngine
         public virtual int height { get { return m_height; } set { m_height = value; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     /// <summary>A texture with its pixels held in memory (row 0 is the bottom row).</summary>
@@ -77,18 +76,10 @@ namespace UnityEngine
             return y * m_width + x;
         }
 
-        public Color GetPixel(int x, int y) { return m_pixels.Length == 0 ? new Color(0f, 0f, 0f, 0f) : m_pixels[Index(x, y)]; }
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
             m_pixels[y * m_width + x] = color;
-        }
-        public Color[] GetPixels() { return (Color[])m_pixels.Clone(); }
-        public Color32[] GetPixels32()
-        {
-            Color32[] res = new Color32[m_pixels.Length];
-            for (int i = 0; i < res.Length; i++) res[i] = To32(m_pixels[i]);
-            return res;
         }
         public void SetPixels(Color[] colors)
         {
@@ -109,17 +100,6 @@ namespace UnityEngine
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { appliedCount++; }
 
-        public bool Reinitialize(int width, int height)
-        {
-            m_width = width; m_height = height;
-            m_pixels = new Color[width * height];
-            return true;
-        }
-
-        static Color32 To32(Color c)
-        {
-            return new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        }
         static byte B(float v) { return (byte)Math.Round((v < 0f ? 0f : (v > 1f ? 1f : v)) * 255f); }
         static Color From32(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
     }
@@ -128,7 +108,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect { get { return rect; } }
         /// <summary>Pivot in pixels, relative to the rect's bottom-left corner.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
@@ -161,17 +140,11 @@ namespace UnityEngine
         int[] m_triangles = new int[0];
         public Bounds bounds { get; set; }
 
-        public Vector3[] vertices
-        {
-            get { return (Vector3[])m_vertices.Clone(); }
-            set { m_vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); RecalculateBounds(); }
-        }
         public int[] triangles
         {
             get { return (int[])m_triangles.Clone(); }
             set { m_triangles = value == null ? new int[0] : (int[])value.Clone(); }
         }
-        public int vertexCount { get { return m_vertices.Length; } }
         internal Vector3[] rawVertices { get { return m_vertices; } }
         internal int[] rawTriangles { get { return m_triangles; } }
 
@@ -227,15 +200,8 @@ namespace UnityEngine
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
-        public bool HasProperty(string name) { return m_props.ContainsKey(name); }
         public void SetColor(string name, Color value) { m_props[name] = value; }
         public Color GetColor(string name) { return m_props.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f); }
-        public void SetFloat(string name, float value) { m_props[name] = value; }
-        public float GetFloat(string name) { return m_props.TryGetValue(name, out object v) && v is float f ? f : 0f; }
-        public void SetInt(string name, int value) { m_props[name] = (float)value; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public void SetVector(string name, Vector4 value) { m_props[name] = value; }
-        public Vector4 GetVector(string name) { return m_props.TryGetValue(name, out object v) && v is Vector4 f ? f : default(Vector4); }
         public void SetTexture(string name, Texture value) { m_props[name] = value; }
         public Texture GetTexture(string name) { return m_props.TryGetValue(name, out object v) ? v as Texture : null; }
     }
@@ -246,7 +212,6 @@ namespace UnityEngine
         bool m_instanced;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public Material sharedMaterial
         {
             get { return m_shared.Length > 0 ? m_shared[0] : null; }
@@ -286,9 +251,6 @@ namespace UnityEngine
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
         public int pixelWidth { get { return Screen.width; } }
         public int pixelHeight { get { return Screen.height; } }
         float m_aspect = -1f;
@@ -327,17 +289,6 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(t.rotation) * (position - t.position);
             float z = l.z == 0f ? 1e-6f : l.z;
             return new Vector3(pixelWidth * 0.5f + l.x * FocalX() / z, pixelHeight * 0.5f + l.y * FocalY() / z, l.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            Vector3 l = new Vector3((position.x - pixelWidth * 0.5f) * position.z / FocalX(), (position.y - pixelHeight * 0.5f) * position.z / FocalY(), position.z);
-            Transform t = transform;
-            return t.position + t.rotation * l;
         }
         public Ray ScreenPointToRay(Vector3 pos)
         {

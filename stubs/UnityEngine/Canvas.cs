@@ -10,17 +10,6 @@ namespace UnityEngine
         WorldSpace = 2,
     }
 
-    [System.Flags]
-    public enum AdditionalCanvasShaderChannels
-    {
-        None = 0,
-        TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
-        Normal = 8,
-        Tangent = 16,
-    }
-
     public partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
@@ -29,56 +18,12 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int targetDisplay { get; set; }
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-
-        /// <summary>True when no canvas sits above this one in the hierarchy.</summary>
-        public bool isRootCanvas
-        {
-            get
-            {
-                Transform p = transform != null ? transform.parent : null;
-                return p == null || p.GetComponentInParent<Canvas>() == null;
-            }
-        }
-
-        /// <summary>The top-most canvas above (or at) this one.</summary>
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                Transform p = transform != null ? transform.parent : null;
-                while (p != null)
-                {
-                    Canvas c = p.GetComponentInParent<Canvas>();
-                    if (c == null) break;
-                    root = c;
-                    p = c.transform.parent;
-                }
-                return root;
-            }
-        }
-
-        /// <summary>The screen area the canvas covers: the whole screen.</summary>
-        public Rect pixelRect { get { return new Rect(0f, 0f, Screen.width, Screen.height); } }
-
-        public int renderOrder { get { return sortingOrder; } }
-        public int cachedSortingLayerValue { get { return 0; } }
-
-        public static void ForceUpdateCanvases() { }
     }
 
     public partial class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
 
@@ -133,11 +78,6 @@ namespace UnityEngine
             Vector2 local;
             if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out local)) return false;
             return rect.rect.Contains(local);
-        }
-
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas)
-        {
-            return new Vector2(Mathf.Round(point.x), Mathf.Round(point.y));
         }
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         static readonly Logger s_logger = new Logger();
         public static Logger unityLogger { get { return s_logger; } }
-        public static bool isDebugBuild { get { return false; } }
 
         internal static void Write(LogType type, string message, string stackTrace)
         {
@@ -30,10 +29,8 @@ namespace UnityEngine
         public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
         public static void LogWarning(object message) { Write(LogType.Warning, Str(message), null); }
         public static void LogWarning(object message, Object context) { LogWarning(message); }
-        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
         public static void LogError(object message) { Write(LogType.Error, Str(message), null); }
         public static void LogError(object message, Object context) { LogError(message); }
-        public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
         public static void LogException(Exception exception)
         {
             if (exception == null) return;

@@ -11,7 +11,6 @@ namespace UnityEngine.EventSystems
     {
         /// <summary>True while the component is enabled and its GameObject is active in the hierarchy.</summary>
         public virtual bool IsActive() { return enabled && gameObject != null && gameObject.activeInHierarchy; }
-        public bool IsDestroyed() { return this == null; }
     }
 
     public interface IEventSystemHandler { }
@@ -45,11 +44,6 @@ namespace UnityEngine.EventSystems
         private readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
         public BaseInputModule currentInputModule { get { return m_EventSystem != null ? m_EventSystem.currentInputModule : null; } }
-        public GameObject selectedObject
-        {
-            get { return m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; }
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public struct RaycastResult
@@ -59,13 +53,8 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
         public int displayIndex;
-        public bool isValid { get { return module != null && gameObject != null; } }
         public void Clear() { this = default(RaycastResult); }
     }
 
@@ -76,43 +65,14 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public GameObject pointerEnter { get; set; }
-        public GameObject lastPress { get; private set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
         public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public Camera enterEventCamera { get { return pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null; } }
-        public Camera pressEventCamera { get { return pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null; } }
-
-        private GameObject m_PointerPress;
-        /// <summary>Setting a new press remembers the previous one in lastPress.</summary>
-        public GameObject pointerPress
-        {
-            get { return m_PointerPress; }
-            set
-            {
-                if (m_PointerPress == value) return;
-                lastPress = m_PointerPress;
-                m_PointerPress = value;
-            }
-        }
-
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
-        public bool IsScrolling() { return scrollDelta.sqrMagnitude > 0f; }
     }
 
     public class EventSystem : UIBehaviour
@@ -120,9 +80,6 @@ namespace UnityEngine.EventSystems
         /// <summary>The event system UI code talks to; a plain static slot that anyone may set.</summary>
         public static EventSystem current { get; set; }
 
-        public bool sendNavigationEvents = true;
-        public int pixelDragThreshold = 10;
-        public GameObject firstSelectedGameObject;
         /// <summary>Host hook: what IsPointerOverGameObject answers (no UI raycasting happens here).</summary>
         public bool StandInPointerOverGameObject;
 
@@ -186,8 +143,6 @@ namespace UnityEngine.EventSystems
 
         /// <summary>No UI raycasting in the stand-in: the result list is only cleared.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { raycastResults.Clear(); }
-
-        public void UpdateModules() { }
     }
 
     public enum EventTriggerType
@@ -265,8 +220,6 @@ namespace UnityEngine.EventSystems
     public abstract class BaseRaycaster : UIBehaviour
     {
         public virtual Camera eventCamera { get { return null; } }
-        public virtual int sortOrderPriority { get { return int.MinValue; } }
-        public virtual int renderOrderPriority { get { return int.MinValue; } }
         /// <summary>No UI raycasting in the stand-in.</summary>
         public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
@@ -274,31 +227,15 @@ namespace UnityEngine.EventSystems
     public abstract class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem { get { return gameObject != null ? gameObject.transform.GetComponent<EventSystem>() : null; } }
-        public virtual bool IsModuleSupported() { return true; }
-        public virtual bool ShouldActivateModule() { return enabled && gameObject != null && gameObject.activeInHierarchy; }
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
         public virtual void Process() { }
         public virtual bool IsPointerOverGameObject(int pointerId) { return false; }
     }
 
     public abstract class PointerInputModule : BaseInputModule
     {
-        public const int kMouseLeftId = -1;
-        public const int kMouseRightId = -2;
-        public const int kMouseMiddleId = -3;
-        public const int kFakeTouchesId = -4;
     }
 
     public class StandaloneInputModule : PointerInputModule
     {
-        public string horizontalAxis = "Horizontal";
-        public string verticalAxis = "Vertical";
-        public string submitButton = "Submit";
-        public string cancelButton = "Cancel";
-        public float inputActionsPerSecond = 10f;
-        public float repeatDelay = 0.5f;
-        public bool forceModuleActive;
     }
 }

@@ -14,10 +14,6 @@ namespace UnityEngine.Events
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
 
-        /// <summary>Number of listeners added from code (there are no persistent, editor-made ones here).</summary>
-        public int StandInListenerCount { get { return listeners.Count; } }
-        public int GetPersistentEventCount() { return 0; }
-
         public void RemoveAllListeners() { listeners.Clear(); }
 
         protected void Add(Delegate d) { if (d != null) listeners.Add(d); }

@@ -34,10 +34,6 @@ namespace UnityEngine
         public int maxX;
         public int minY;
         public int maxY;
-        public Vector2 uvBottomLeft;
-        public Vector2 uvBottomRight;
-        public Vector2 uvTopLeft;
-        public Vector2 uvTopRight;
     }
 
     public partial class Font : Object
@@ -74,17 +70,12 @@ namespace UnityEngine
         public string[] fontNames;
         public int fontSize { get; set; }
         public bool dynamic { get; set; }
-        public int ascent { get { return fontSize > 0 ? (int)(fontSize * 0.9f) : 14; } }
         public int lineHeight { get { return fontSize > 0 ? (int)(fontSize * 1.15f) + 1 : 18; } }
-        /// <summary>The glyphs currently in the font texture.</summary>
-        public CharacterInfo[] characterInfo { get { return new List<CharacterInfo>(m_Texture.Values).ToArray(); } }
 
         /// <summary>Whether the font has CJK glyphs (decided from its name or path when made).</summary>
         public bool StandInCoversCjk;
 
         private readonly Dictionary<long, CharacterInfo> m_Texture = new Dictionary<long, CharacterInfo>();
-
-        public static event Action<Font> textureRebuilt;
 
         public Font() : this("Font") { }
 
@@ -160,8 +151,6 @@ namespace UnityEngine
             return paths.ToArray();
         }
 
-        public static int GetMaxVertsForString(string str) { return (str != null ? str.Length : 0) * 4 + 4; }
-
         /// <summary>Whether the font has a glyph for c: ASCII/Latin always, CJK ranges when the font covers CJK.</summary>
         public bool HasCharacter(char c)
         {
@@ -205,14 +194,6 @@ namespace UnityEngine
         {
             int sz = size > 0 ? size : fontSize;
             return m_Texture.TryGetValue(Key(ch, sz, style), out info);
-        }
-
-        /// <summary>Host hook: empties the font texture, as a texture rebuild does, and raises textureRebuilt.</summary>
-        public void StandInRebuildTexture()
-        {
-            m_Texture.Clear();
-            Action<Font> h = textureRebuilt;
-            if (h != null) h(this);
         }
     }
 }

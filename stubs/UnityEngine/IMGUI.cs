@@ -147,59 +147,18 @@ namespace UnityEngine
         public bool control { get { return Has(EventModifiers.Control); } set { Set(EventModifiers.Control, value); } }
         public bool alt { get { return Has(EventModifiers.Alt); } set { Set(EventModifiers.Alt, value); } }
         public bool command { get { return Has(EventModifiers.Command); } set { Set(EventModifiers.Command, value); } }
-        public bool capsLock { get { return Has(EventModifiers.CapsLock); } set { Set(EventModifiers.CapsLock, value); } }
         public bool numeric { get { return Has(EventModifiers.Numeric); } set { Set(EventModifiers.Numeric, value); } }
-        public bool functionKey { get { return Has(EventModifiers.FunctionKey); } }
 
         private bool Has(EventModifiers m) { return (modifiers & m) != 0; }
         private void Set(EventModifiers m, bool on) { modifiers = on ? modifiers | m : modifiers & ~m; }
 
         public bool isKey { get { return m_Type == EventType.KeyDown || m_Type == EventType.KeyUp; } }
-        public bool isMouse
-        {
-            get
-            {
-                return m_Type == EventType.MouseDown || m_Type == EventType.MouseUp || m_Type == EventType.MouseMove
-                    || m_Type == EventType.MouseDrag || m_Type == EventType.ContextClick
-                    || m_Type == EventType.MouseEnterWindow || m_Type == EventType.MouseLeaveWindow;
-            }
-        }
-        public bool isScrollWheel { get { return m_Type == EventType.ScrollWheel; } }
-
-        public EventType GetTypeForControl(int controlID) { return m_Type; }
 
         /// <summary>Marks the event used (type becomes Used). Repaint and Layout events cannot be used and stay as they are.</summary>
         public void Use()
         {
             if (m_Type == EventType.Repaint || m_Type == EventType.Layout) return;
             m_Type = EventType.Used;
-        }
-
-        /// <summary>A KeyDown event from a key name such as "return", "a", "#a" (shift), "^a" (control), "&amp;a" (alt).</summary>
-        public static Event KeyboardEvent(string key)
-        {
-            var e = new Event { type = EventType.KeyDown };
-            if (string.IsNullOrEmpty(key)) return e;
-            int i = 0;
-            for (; i < key.Length; i++)
-            {
-                char c = key[i];
-                if (c == '#') e.shift = true;
-                else if (c == '^') e.control = true;
-                else if (c == '&') e.alt = true;
-                else if (c == '%') e.command = true;
-                else break;
-            }
-            string rest = key.Substring(i);
-            KeyCode kc;
-            if (rest.Length == 1)
-            {
-                char c = char.ToLowerInvariant(rest[0]);
-                e.character = rest[0];
-                if (Enum.TryParse(c >= 'a' && c <= 'z' ? char.ToUpperInvariant(c).ToString() : "Alpha" + c, out kc)) e.keyCode = kc;
-            }
-            else if (Enum.TryParse(rest, true, out kc)) e.keyCode = kc;
-            return e;
         }
 
         public override string ToString() { return "Event:" + m_Type + (isKey ? " " + keyCode : ""); }
@@ -326,7 +285,6 @@ namespace UnityEngine
         internal int EffectiveFontSize { get { return fontSize > 0 ? fontSize : 13; } }
 
         public float lineHeight { get { return StandInTextMeasure.LineHeight(EffectiveFontSize); } }
-        public bool isHeightDependantOnWidth { get { return fixedHeight == 0f && wordWrap; } }
 
         /// <summary>Size of the content on one line per text line: fontSize*0.6 per narrow char (fontSize per CJK char), plus padding.</summary>
         public Vector2 CalcSize(GUIContent content)
@@ -335,25 +293,6 @@ namespace UnityEngine
             float w = fixedWidth > 0f ? fixedWidth : s.x + padding.horizontal;
             float h = fixedHeight > 0f ? fixedHeight : s.y + padding.vertical;
             return new Vector2(w, h);
-        }
-
-        /// <summary>Height of the content in the given width (wrapped when wordWrap is on), plus padding.</summary>
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0f) return fixedHeight;
-            float inner = wordWrap ? Mathf.Max(0f, width - padding.horizontal) : 0f;
-            return StandInTextMeasure.Measure(content != null ? content.text : "", EffectiveFontSize, richText, inner).y + padding.vertical;
-        }
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Mathf.Min(maxWidth, EffectiveFontSize + padding.horizontal) : maxWidth;
-        }
-
-        public Vector2 CalcScreenSize(Vector2 contentSize)
-        {
-            return new Vector2(fixedWidth > 0f ? fixedWidth : contentSize.x + padding.horizontal, fixedHeight > 0f ? fixedHeight : contentSize.y + padding.vertical);
         }
 
         public override string ToString() { return "GUIStyle '" + name + "'"; }
@@ -368,19 +307,8 @@ namespace UnityEngine
             button = Make("button", TextAnchor.MiddleCenter, false, new RectOffset(6, 6, 3, 3), new RectOffset(4, 4, 3, 3));
             toggle = Make("toggle", TextAnchor.UpperLeft, false, new RectOffset(15, 0, 3, 0), new RectOffset(4, 4, 2, 2));
             label = Make("label", TextAnchor.UpperLeft, true, new RectOffset(2, 2, 1, 2), new RectOffset(4, 4, 2, 2));
-            textField = Make("textfield", TextAnchor.UpperLeft, false, new RectOffset(3, 3, 3, 3), new RectOffset(4, 4, 2, 2));
-            textArea = Make("textarea", TextAnchor.UpperLeft, true, new RectOffset(3, 3, 3, 3), new RectOffset(4, 4, 2, 2));
             window = Make("window", TextAnchor.UpperCenter, false, new RectOffset(8, 8, 20, 8), new RectOffset(0, 0, 0, 0));
-            horizontalSlider = Make("horizontalslider", TextAnchor.MiddleLeft, false, new RectOffset(-1, -1, 0, 0), new RectOffset(4, 4, 4, 4));
-            horizontalSliderThumb = Make("horizontalsliderthumb", TextAnchor.MiddleLeft, false, new RectOffset(7, 7, 0, 0), new RectOffset());
-            verticalSlider = Make("verticalslider", TextAnchor.UpperCenter, false, new RectOffset(0, 0, -1, -1), new RectOffset(4, 4, 4, 4));
-            verticalSliderThumb = Make("verticalsliderthumb", TextAnchor.UpperCenter, false, new RectOffset(0, 0, 7, 7), new RectOffset());
-            horizontalScrollbar = Make("horizontalscrollbar", TextAnchor.MiddleLeft, false, new RectOffset(), new RectOffset(4, 4, 1, 4));
-            horizontalScrollbarThumb = Make("horizontalscrollbarthumb", TextAnchor.MiddleLeft, false, new RectOffset(6, 6, 0, 0), new RectOffset());
-            verticalScrollbar = Make("verticalscrollbar", TextAnchor.UpperCenter, false, new RectOffset(), new RectOffset(1, 4, 4, 4));
-            verticalScrollbarThumb = Make("verticalscrollbarthumb", TextAnchor.UpperCenter, false, new RectOffset(0, 0, 6, 6), new RectOffset());
-            scrollView = Make("scrollview", TextAnchor.UpperLeft, false, new RectOffset(), new RectOffset());
-            foreach (GUIStyle s in new[] { box, button, toggle, label, textField, textArea, window })
+            foreach (GUIStyle s in new[] { box, button, toggle, label, window })
                 s.normal.textColor = new Color(0.9f, 0.9f, 0.9f, 1f);
         }
 
@@ -394,41 +322,7 @@ namespace UnityEngine
         public GUIStyle button;
         public GUIStyle toggle;
         public GUIStyle label;
-        public GUIStyle textField;
-        public GUIStyle textArea;
         public GUIStyle window;
-        public GUIStyle horizontalSlider;
-        public GUIStyle horizontalSliderThumb;
-        public GUIStyle verticalSlider;
-        public GUIStyle verticalSliderThumb;
-        public GUIStyle horizontalScrollbar;
-        public GUIStyle horizontalScrollbarThumb;
-        public GUIStyle verticalScrollbar;
-        public GUIStyle verticalScrollbarThumb;
-        public GUIStyle scrollView;
-        public GUIStyle[] customStyles = new GUIStyle[0];
-
-        /// <summary>The style with that name among the built-in and custom styles, or null.</summary>
-        public GUIStyle FindStyle(string styleName)
-        {
-            if (styleName == null) return null;
-            foreach (GUIStyle s in AllStyles())
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-
-        /// <summary>Like FindStyle, but an unknown name gives an empty style.</summary>
-        public GUIStyle GetStyle(string styleName) { return FindStyle(styleName) ?? new GUIStyle(); }
-
-        private IEnumerable<GUIStyle> AllStyles()
-        {
-            yield return box; yield return button; yield return toggle; yield return label; yield return textField;
-            yield return textArea; yield return window; yield return horizontalSlider; yield return horizontalSliderThumb;
-            yield return verticalSlider; yield return verticalSliderThumb; yield return horizontalScrollbar;
-            yield return horizontalScrollbarThumb; yield return verticalScrollbar; yield return verticalScrollbarThumb;
-            yield return scrollView;
-            if (customStyles != null) foreach (GUIStyle s in customStyles) yield return s;
-        }
     }
 
     /// <summary>Plain text size estimate shared by GUIStyle and UI.Text: fontSize*0.6 per narrow character, fontSize per CJK character, 1.15*fontSize per line.</summary>
@@ -557,23 +451,16 @@ namespace UnityEngine
         public static GUISkin skin { get { if (s_Skin == null) s_Skin = new GUISkin(); return s_Skin; } set { s_Skin = value; } }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
         public static string tooltip { get; set; } = "";
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        internal static string FocusedName { get { return s_Focused; } set { s_Focused = value ?? ""; } }
-
         // ---- focus ----
         public static void SetNextControlName(string name) { s_NextName = name; }
         public static string GetNameOfFocusedControl() { return s_Focused; }
         public static void FocusControl(string name) { s_Focused = name ?? ""; }
-        public static void FocusWindow(int windowID) { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void BringWindowToBack(int windowID) { }
-        public static void UnfocusWindow() { }
 
         // ---- labels and boxes ----
         public static void Label(Rect position, string text) { RecordDrawn(text); }
@@ -624,7 +511,6 @@ namespace UnityEngine
         public static string TextField(Rect position, string text, GUIStyle style) { return TextFieldCore(text, -1); }
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return TextFieldCore(text, maxLength); }
         public static string TextArea(Rect position, string text) { return TextFieldCore(text, -1); }
-        public static string PasswordField(Rect position, string password, char maskChar) { return TextFieldCore(password, -1); }
 
         /// <summary>The text given (or the text typed through StandInTyped), cut to maxLength when one is set.</summary>
         internal static string TextFieldCore(string text, int maxLength)
@@ -659,7 +545,6 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return WindowCore(id, clientRect, func, text); }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) { return WindowCore(id, clientRect, func, content != null ? content.text : ""); }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) { return WindowCore(id, clientRect, func, content != null ? content.text : ""); }
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) { return WindowCore(id, clientRect, func, text); }
 
         internal static Rect WindowCore(int id, Rect clientRect, WindowFunction func, string title)
         {
@@ -677,10 +562,6 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) { PushOffset(position.position); }
         public static void BeginGroup(Rect position, string text) { PushOffset(position.position); }
         public static void BeginGroup(Rect position, GUIStyle style) { PushOffset(position.position); }
-        public static void EndGroup() { PopOffset(); }
-
-        public static void BeginClip(Rect position) { PushOffset(position.position); }
-        public static void EndClip() { PopOffset(); }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { PushOffset(position.position - scrollPosition); return scrollPosition; }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) { PushOffset(position.position - scrollPosition); return scrollPosition; }
@@ -694,8 +575,6 @@ namespace UnityEngine
         }
 
         internal static void PopOffset() { if (s_Offsets.Count > 0) s_Offsets.RemoveAt(s_Offsets.Count - 1); }
-
-        internal static Vector2 CurrentOffset { get { return s_Offsets.Count > 0 ? s_Offsets[s_Offsets.Count - 1] : Vector2.zero; } }
     }
 
     public static partial class GUILayout
@@ -742,7 +621,6 @@ namespace UnityEngine
 
         // ---- layout ----
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
@@ -751,13 +629,11 @@ namespace UnityEngine
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
         public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
 
         public static void BeginArea(Rect screenRect) { GUI.PushOffset(screenRect.position); }
         public static void BeginArea(Rect screenRect, string text) { GUI.PushOffset(screenRect.position); }
         public static void BeginArea(Rect screenRect, GUIStyle style) { GUI.PushOffset(screenRect.position); }
         public static void BeginArea(Rect screenRect, string text, GUIStyle style) { GUI.PushOffset(screenRect.position); }
-        public static void EndArea() { GUI.PopOffset(); }
 
         /// <summary>Returns the scroll position given.</summary>
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
@@ -774,38 +650,12 @@ namespace UnityEngine
         // ---- options ----
         public static GUILayoutOption Width(float width) { return new GUILayoutOption(GUILayoutOption.Type.fixedWidth, width); }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(GUILayoutOption.Type.fixedHeight, height); }
-        public static GUILayoutOption MinWidth(float minWidth) { return new GUILayoutOption(GUILayoutOption.Type.minWidth, minWidth); }
-        public static GUILayoutOption MaxWidth(float maxWidth) { return new GUILayoutOption(GUILayoutOption.Type.maxWidth, maxWidth); }
-        public static GUILayoutOption MinHeight(float minHeight) { return new GUILayoutOption(GUILayoutOption.Type.minHeight, minHeight); }
-        public static GUILayoutOption MaxHeight(float maxHeight) { return new GUILayoutOption(GUILayoutOption.Type.maxHeight, maxHeight); }
-        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(GUILayoutOption.Type.stretchWidth, expand ? 1 : 0); }
-        public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption(GUILayoutOption.Type.stretchHeight, expand ? 1 : 0); }
     }
 
     public static partial class GUIUtility
     {
-        private static int s_KeyboardControl;
-
-        public static int hotControl { get; set; }
-
-        /// <summary>Setting 0 also drops the named focus (GUI.GetNameOfFocusedControl becomes empty).</summary>
-        public static int keyboardControl
-        {
-            get { return s_KeyboardControl; }
-            set { s_KeyboardControl = value; if (value == 0) GUI.FocusedName = ""; }
-        }
-
-        public static bool hasModalWindow { get { return false; } }
-        public static string systemCopyBuffer { get; set; } = "";
-
         public static int GetControlID(FocusType focus) { return 0; }
         public static int GetControlID(int hint, FocusType focus) { return 0; }
-
-        /// <summary>Screen point (top-left origin) to the current group/window/area space.</summary>
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) { return screenPoint - GUI.CurrentOffset; }
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) { return guiPoint + GUI.CurrentOffset; }
-        public static Rect ScreenToGUIRect(Rect screenRect) { return new Rect(ScreenToGUIPoint(screenRect.position), screenRect.size); }
-        public static Rect GUIToScreenRect(Rect guiRect) { return new Rect(GUIToScreenPoint(guiRect.position), guiRect.size); }
 
         public static void ExitGUI() { throw new ExitGUIException(); }
     }

@@ -13,14 +13,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return !EngineHost.s_inputReset && EngineHost.s_held.Contains((int)key); }
         public static bool GetKeyDown(KeyCode key) { return !EngineHost.s_inputReset && EngineHost.s_down.Contains((int)key); }
-        public static bool GetKeyUp(KeyCode key) { return !EngineHost.s_inputReset && EngineHost.s_up.Contains((int)key); }
 
-        public static bool GetMouseButton(int button) { return GetKey((KeyCode)(EngineHost.Mouse0 + button)); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown((KeyCode)(EngineHost.Mouse0 + button)); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp((KeyCode)(EngineHost.Mouse0 + button)); }
-
-        public static bool anyKey { get { return !EngineHost.s_inputReset && EngineHost.s_held.Count > 0; } }
-        public static bool anyKeyDown { get { return !EngineHost.s_inputReset && EngineHost.s_down.Count > 0; } }
 
         /// <summary>All keys and buttons read as released for the rest of this frame.</summary>
         public static void ResetInputAxes() { EngineHost.s_inputReset = true; }
@@ -59,10 +53,7 @@ namespace UnityEngine
             if (h != null) h(condition, stackTrace, type);
         }
 
-        public static bool isPlaying { get { return true; } }
         public static bool isFocused { get { return EngineHost.s_focused; } }
-        public static string dataPath { get { return Dir("data"); } }
-        public static string persistentDataPath { get { return Dir("persistent"); } }
         static string Dir(string sub)
         {
             string d = Path.Combine(Path.GetTempPath(), "unity-standin", sub);
@@ -83,12 +74,8 @@ namespace UnityEngine
         internal static readonly HashSet<int> s_held = new HashSet<int>();
         internal static readonly HashSet<int> s_prev = new HashSet<int>();
         internal static readonly HashSet<int> s_down = new HashSet<int>();
-        internal static readonly HashSet<int> s_up = new HashSet<int>();
         internal static bool s_inputReset;
         internal static bool s_focused = true;
-
-        /// <summary>Every live GameObject of the scene (active or not), in creation order.</summary>
-        public static IReadOnlyList<GameObject> gameObjects { get { return GameObject.s_all; } }
 
         /// <summary>Mouse position in screen pixels (origin bottom-left); Input.mousePosition reads it.</summary>
         public static Vector3 mousePosition { get; set; }
@@ -106,14 +93,11 @@ namespace UnityEngine
         {
             foreach (int k in new List<int>(s_held)) Release((KeyCode)k);
         }
-        public static bool IsHeld(KeyCode key) { return s_held.Contains((int)key); }
         /// <summary>Button 0 left, 1 right, 2 middle (held = KeyCode.Mouse0 + button).</summary>
         public static void SetMouseButton(int button, bool down)
         {
             if (down) Hold((KeyCode)(Mouse0 + button)); else Release((KeyCode)(Mouse0 + button));
         }
-        public static void SetScreenSize(int width, int height) { Screen.s_width = width; Screen.s_height = height; }
-        public static void SetFocused(bool focused) { s_focused = focused; }
 
         // ---- native key state (user32 stand-in) ----
         [DllImport("user32.dll", EntryPoint = "standin_set_key")]
@@ -206,9 +190,7 @@ namespace UnityEngine
             Time.s_realtime += FrameTime;
 
             s_down.Clear();
-            s_up.Clear();
             foreach (int k in s_held) if (!s_prev.Contains(k)) s_down.Add(k);
-            foreach (int k in s_prev) if (!s_held.Contains(k)) s_up.Add(k);
             s_prev.Clear();
             s_prev.UnionWith(s_held);
             s_inputReset = false;

@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() { return m_id; }
 
         internal static bool IsNull(Object o) { return o is null || o.m_destroyed; }
 
@@ -484,12 +483,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject go in s_all.ToArray())
-                if (!go.m_destroyed && go.activeInHierarchy && go.m_tag == tag) return go;
-            return null;
-        }
         public static GameObject[] FindGameObjectsWithTag(string tag)
         {
             List<GameObject> res = new List<GameObject>();
@@ -592,8 +585,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public partial class Transform : Component, IEnumerable
@@ -638,10 +629,6 @@ namespace UnityEngine
             if (!(parent is null)) parent.m_children.Add(this);
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform ch in m_children.ToArray()) ch.SetParent(null, true);
-        }
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; !(t is null); t = t.m_parent)
@@ -676,7 +663,6 @@ namespace UnityEngine
             if (index > l.Count) index = l.Count;
             l.Insert(index, this);
         }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
@@ -685,7 +671,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get { return m_localPosition; } set { m_localPosition = value; } }
         public Quaternion localRotation { get { return m_localRotation; } set { m_localRotation = value; } }
         public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
-        public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } set { m_localRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -706,8 +691,6 @@ namespace UnityEngine
         public Vector3 up { get { return rotation * new Vector3(0f, 1f, 0f); } }
         public Vector3 right { get { return rotation * new Vector3(1f, 0f, 0f); } }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-
         public Vector3 TransformPoint(Vector3 position)
         {
             Vector3 v = localPosition + m_localRotation * Vector3.Scale(m_localScale, position);
@@ -721,16 +704,12 @@ namespace UnityEngine
             return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
         }
         public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
-        public Vector3 TransformVector(Vector3 vector) { return TransformPoint(vector) - TransformPoint(new Vector3(0f, 0f, 0f)); }
-        public Vector3 InverseTransformVector(Vector3 vector) { return InverseTransformPoint(vector) - InverseTransformPoint(new Vector3(0f, 0f, 0f)); }
 
         internal static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
     }
 
     public partial class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         internal Vector2 m_anchorMin = new Vector2(0.5f, 0.5f);
@@ -747,11 +726,6 @@ namespace UnityEngine
         public Vector2 pivot { get { return m_pivot; } set { m_pivot = value; } }
         public Vector2 anchoredPosition { get { return m_anchoredPosition; } set { m_anchoredPosition = value; } }
         public Vector2 sizeDelta { get { return m_sizeDelta; } set { m_sizeDelta = value; } }
-        public Vector3 anchoredPosition3D
-        {
-            get { return new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_z); }
-            set { m_anchoredPosition = new Vector2(value.x, value.y); m_z = value.z; }
-        }
 
         /// <summary>The parent's rect (zero-size when the parent is not a RectTransform).</summary>
         Rect ParentRect()
@@ -810,13 +784,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect pr = ParentRect();
-            if (axis == Axis.Horizontal) m_sizeDelta = new Vector2(size - pr.width * (m_anchorMax.x - m_anchorMin.x), m_sizeDelta.y);
-            else m_sizeDelta = new Vector2(m_sizeDelta.x, size - pr.height * (m_anchorMax.y - m_anchorMin.y));
-        }
-
         /// <summary>Corners in local space: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -835,7 +802,5 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -31,11 +31,8 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
 
         static readonly bool[,] s_ignore = new bool[32, 32];
 
@@ -87,15 +84,6 @@ namespace UnityEngine
             return res.ToArray();
         }
 
-        /// <summary>Colliders whose shape overlaps the sphere (by their world bounds for boxes and meshes).</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<Collider> res = new List<Collider>();
-            foreach (Collider c in Live(layerMask, queryTriggerInteraction))
-                if ((c.ClosestPoint(position) - position).magnitude <= radius) res.Add(c);
-            return res.ToArray();
-        }
-
         static List<Collider> Live(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
@@ -133,7 +121,6 @@ namespace UnityEngine
             distance = 0f; normal = default(Vector3);
             return false;
         }
-        public virtual Vector3 ClosestPoint(Vector3 position) { return transform.position; }
 
         /// <summary>Ray against an axis-aligned box in this collider's local space; distance and normal in world space.</summary>
         internal bool RaycastLocalBox(Ray ray, float maxDistance, Vector3 center, Vector3 size, out float distance, out Vector3 normal)
@@ -197,13 +184,6 @@ namespace UnityEngine
             normal = (ray.GetPoint(tHit) - c).normalized;
             return true;
         }
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 d = position - c;
-            float r = WorldRadius();
-            return d.magnitude <= r ? position : c + d.normalized * r;
-        }
     }
 
     public partial class BoxCollider : Collider
@@ -215,21 +195,12 @@ namespace UnityEngine
         {
             return RaycastLocalBox(ray, maxDistance, center, size, out distance, out normal);
         }
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Transform t = transform;
-            Vector3 l = t.InverseTransformPoint(position) - center;
-            Vector3 h = size * 0.5f;
-            Vector3 q = new Vector3(Math.Max(-h.x, Math.Min(h.x, l.x)), Math.Max(-h.y, Math.Min(h.y, l.y)), Math.Max(-h.z, Math.Min(h.z, l.z)));
-            return t.TransformPoint(q + center);
-        }
     }
 
     /// <summary>A collider over a mesh's triangles (both faces hit).</summary>
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override bool RaycastShape(Ray ray, float maxDistance, out float distance, out Vector3 normal)
         {
@@ -265,24 +236,10 @@ namespace UnityEngine
             distance = best;
             return any;
         }
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Mesh m = sharedMesh;
-            if (m is null) return transform.position;
-            Bounds bb = m.bounds;
-            Transform t = transform;
-            Vector3 l = t.InverseTransformPoint(position);
-            Vector3 mn = bb.min, mx = bb.max;
-            return t.TransformPoint(new Vector3(Math.Max(mn.x, Math.Min(mx.x, l.x)), Math.Max(mn.y, Math.Min(mx.y, l.y)), Math.Max(mn.z, Math.Min(mx.z, l.z))));
-        }
     }
 
     public partial class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }

@@ -17,7 +17,6 @@ namespace UnityEngine.UI
 
         public virtual Color color { get { return m_Color; } set { m_Color = value; } }
         public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
-        public Vector4 raycastPadding { get; set; }
 
         /// <summary>This component's transform as a RectTransform.</summary>
         public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -30,26 +29,6 @@ namespace UnityEngine.UI
 
         public virtual Texture mainTexture { get { return null; } }
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
-        public virtual void Rebuild(CanvasUpdate update) { }
-
-        /// <summary>No tweening here: the colour is applied at once.</summary>
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
-        {
-            color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
-        }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-        {
-            Color c = color;
-            c.a = alpha;
-            color = c;
-        }
-
         /// <summary>Plain rect test of a screen point against this graphic's rect.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
@@ -57,20 +36,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public enum CanvasUpdate
-    {
-        Prelayout = 0,
-        Layout = 1,
-        PostLayout = 2,
-        PreRender = 3,
-        LatePreRender = 4,
-        MaxUpdateValue = 5,
-    }
-
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Text : MaskableGraphic
@@ -82,7 +49,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool alignByGeometry { get; set; }
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
@@ -111,42 +77,26 @@ namespace UnityEngine.UI
         }
 
         public float pixelsPerUnit { get { Canvas c = canvas; return c != null ? c.scaleFactor : 1f; } }
-
-        public void FontTextureChanged() { }
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
         public enum OriginHorizontal { Left = 0, Right = 1 }
         public enum OriginVertical { Bottom = 0, Top = 1 }
         public enum Origin90 { BottomLeft = 0, TopLeft = 1, TopRight = 2, BottomRight = 3 }
         public enum Origin180 { Bottom = 0, Left = 1, Top = 2, Right = 3 }
         public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
 
-        private float m_FillAmount = 1f;
-
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        /// <summary>Kept within 0..1.</summary>
-        public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public bool hasBorder { get { return type == Type.Sliced || type == Type.Tiled; } }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public override Texture mainTexture { get { return texture; } }
     }
 
@@ -181,31 +131,6 @@ namespace UnityEngine.UI
         }
     }
 
-    [Serializable]
-    public struct Navigation
-    {
-        [Flags]
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-
-        public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
-
-        public static Navigation defaultNavigation { get { return new Navigation { mode = Mode.Automatic }; } }
-    }
-
-    [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
-    }
-
     public class Selectable : UIBehaviour,
         IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
     {
@@ -217,8 +142,6 @@ namespace UnityEngine.UI
         public bool interactable { get { return m_Interactable; } set { m_Interactable = value; } }
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public SpriteState spriteState { get; set; }
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; } }
         public Image image { get { return m_TargetGraphic as Image; } set { m_TargetGraphic = value; } }
 
@@ -277,14 +200,11 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition { None = 0, Fade = 1 }
-
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
         private bool m_IsOn;
 
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
 
@@ -321,7 +241,6 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
         public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5 }
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
 
         [Serializable]
@@ -330,8 +249,6 @@ namespace UnityEngine.UI
         public class EndEditEvent : UnityEvent<string> { }
         [Serializable]
         public class OnChangeEvent : UnityEvent<string> { }
-
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         private string m_Text = "";
         private int m_CharacterLimit;
@@ -342,21 +259,15 @@ namespace UnityEngine.UI
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public OnValidateInput onValidateInput { get; set; }
 
         public ContentType contentType { get; set; }
         public InputType inputType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public LineType lineType { get; set; }
         public bool multiLine { get { return lineType != LineType.SingleLine; } }
-        public bool readOnly { get; set; }
         public char asteriskChar { get; set; } = '*';
-        public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public float caretBlinkRate { get; set; } = 0.85f;
-        public int caretWidth { get; set; } = 1;
-        public bool shouldHideMobileInput { get; set; }
         public bool shouldActivateOnSelect { get; set; } = true;
         public int caretPosition { get; set; }
         public int selectionAnchorPosition { get; set; }
@@ -380,8 +291,6 @@ namespace UnityEngine.UI
 
         /// <summary>Setting a different text (cut to characterLimit) fires onValueChanged and shows it in textComponent.</summary>
         public string text { get { return m_Text; } set { SetText(value, true); } }
-
-        public void SetTextWithoutNotify(string input) { SetText(input, false); }
 
         private void SetText(string value, bool notify)
         {
@@ -425,9 +334,6 @@ namespace UnityEngine.UI
             onEndEdit.Invoke(m_Text);
         }
 
-        public void MoveTextEnd(bool shift) { caretPosition = m_Text.Length; selectionFocusPosition = m_Text.Length; if (!shift) selectionAnchorPosition = m_Text.Length; }
-        public void MoveTextStart(bool shift) { caretPosition = 0; selectionFocusPosition = 0; if (!shift) selectionAnchorPosition = 0; }
-
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) ActivateInputField(); }
 
         /// <summary>Enter on the field: onSubmit then onEndEdit fire with the text and the field leaves focus.</summary>
@@ -459,7 +365,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
 
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -471,12 +376,7 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
@@ -493,10 +393,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public float horizontalNormalizedPosition { get { return m_Normalized.x; } set { normalizedPosition = new Vector2(value, m_Normalized.y); } }
         public float verticalNormalizedPosition { get { return m_Normalized.y; } set { normalizedPosition = new Vector2(m_Normalized.x, value); } }
-
-        public void StopMovement() { velocity = Vector2.zero; }
 
         /// <summary>A wheel step moves the vertical position by scrollSensitivity over the scrollable height.</summary>
         public virtual void OnScroll(PointerEventData data)
@@ -533,14 +430,10 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
 
         private int m_ConstraintCount = 2;
 
-        public Corner startCorner { get; set; }
-        public Axis startAxis { get; set; }
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
@@ -552,10 +445,7 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
-        public void SetLayoutHorizontal() { }
-        public void SetLayoutVertical() { }
     }
 
     public class LayoutElement : UIBehaviour
@@ -565,9 +455,6 @@ namespace UnityEngine.UI
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     // ---------------------------------------------------------------- masks, effects, scaler, raycaster
@@ -575,7 +462,6 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
-        public Rect canvasRect { get { RectTransform rt = transform as RectTransform; return rt != null ? rt.rect : new Rect(0f, 0f, 0f, 0f); } }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -585,16 +471,6 @@ namespace UnityEngine.UI
 
     public class Shadow : BaseMeshEffect
     {
-        private Vector2 m_EffectDistance = new Vector2(1f, -1f);
-
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        /// <summary>Each axis is kept within ±600.</summary>
-        public Vector2 effectDistance
-        {
-            get { return m_EffectDistance; }
-            set { m_EffectDistance = new Vector2(Mathf.Clamp(value.x, -600f, 600f), Mathf.Clamp(value.y, -600f, 600f)); }
-        }
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }
@@ -602,8 +478,6 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters = 0, Millimeters = 1, Inches = 2, Points = 3, Picas = 4 }
 
         private float m_ScaleFactor = 1f;
 
@@ -620,22 +494,10 @@ namespace UnityEngine.UI
                 if (c != null && uiScaleMode == ScaleMode.ConstantPixelSize) c.scaleFactor = m_ScaleFactor;
             }
         }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
-
         public override Camera eventCamera
         {
             get
