@@ -121,8 +121,8 @@ public partial class DynamicRenderer : ObjectRenderer
 public partial class GPUInstancingManager
 {
     public PlanetFactory activeFactory;
-    /// <summary>Object type of each model index.</summary>
-    public EObjectType[] objectTypes = new EObjectType[0];
+    /// <summary>Object type of each model index (0 is the vegetation renderer's).</summary>
+    public EObjectType[] objectTypes = new EObjectType[] { EObjectType.Vegetable };
     public ObjectRenderer[] objRenderers = new ObjectRenderer[0];
     public ObjectRenderer[] prebuildRenderers = new ObjectRenderer[0];
     public VegeRenderer vegeRenderer;
@@ -170,12 +170,6 @@ public partial class GPUInstancingManager
         vegeRenderer.Clear();
     }
 
-    public int AddModel(int modelIndex, int objId, Vector3 pos, Quaternion rot, bool setBuffer = true)
-    {
-        ObjectRenderer r = GetObjectRenderer(modelIndex);
-        return r != null ? r.AddInstance(objId, pos, rot) : 0;
-    }
-
     public void RemoveModel(int modelIndex, int modelId, bool setBuffer = true)
     {
         ObjectRenderer r = GetObjectRenderer(modelIndex);
@@ -186,12 +180,6 @@ public partial class GPUInstancingManager
     {
         ObjectRenderer r = GetObjectRenderer(modelIndex);
         if (r != null) r.AlterInstance(modelId, objId, pos, rot);
-    }
-
-    public int AddPrebuildModel(int modelIndex, int objId, Vector3 pos, Quaternion rot, bool setBuffer = true)
-    {
-        ObjectRenderer r = GetObjectRenderer(modelIndex, true);
-        return r != null ? r.AddInstance(objId, pos, rot) : 0;
     }
 
     public void RemovePrebuildModel(int modelIndex, int modelId, bool setBuffer = true)
