@@ -559,10 +559,6 @@ namespace UnityEngine
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
 
-        public static void BeginGroup(Rect position) { PushOffset(position.position); }
-        public static void BeginGroup(Rect position, string text) { PushOffset(position.position); }
-        public static void BeginGroup(Rect position, GUIStyle style) { PushOffset(position.position); }
-
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { PushOffset(position.position - scrollPosition); return scrollPosition; }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) { PushOffset(position.position - scrollPosition); return scrollPosition; }
         public static void EndScrollView() { PopOffset(); }
@@ -626,14 +622,6 @@ namespace UnityEngine
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
-
-        public static void BeginArea(Rect screenRect) { GUI.PushOffset(screenRect.position); }
-        public static void BeginArea(Rect screenRect, string text) { GUI.PushOffset(screenRect.position); }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { GUI.PushOffset(screenRect.position); }
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) { GUI.PushOffset(screenRect.position); }
 
         /// <summary>Returns the scroll position given.</summary>
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
