@@ -679,7 +679,7 @@ namespace DSPBlueprintOffset {
             if ((skips & 255) == 0 && Stopwatch.GetTimestamp() - start >= budgetTicks) return true;
             return false;
         }
-        private static PlayerAction_Build GetActionBuild() {
+        internal static PlayerAction_Build GetActionBuild() {
             try { Player p = GameMain.mainPlayer; if (p == null) return null; PlayerController pc = p.controller; if (pc == null) return null; return pc.actionBuild; }
             catch { return null; }
         }

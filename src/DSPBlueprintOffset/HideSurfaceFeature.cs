@@ -659,7 +659,7 @@ namespace DSPBlueprintOffset
             }
 
             bool retItems = ReturnItems != null && ReturnItems.Value;
-            PlayerAction_Build ab = retItems && GameMain.mainPlayer != null && GameMain.mainPlayer.controller != null ? GameMain.mainPlayer.controller.actionBuild : null;
+            PlayerAction_Build ab = retItems ? FilterWindow.GetActionBuild() : null;
             int removed = 0;
             foreach (int id in ids)
             {
