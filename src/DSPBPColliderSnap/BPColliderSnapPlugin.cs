@@ -1160,21 +1160,23 @@ namespace DSPBPColliderSnap
                 poolEnd = pool != null ? pool.Length : 0;
             }
             float searchR2 = searchR * searchR;
-            // The cache is reused only for the same factory and entity cursor, a search radius no
-            // more than 1 m above the cached one, and an anchor moved less than max(2 m,
+            // The cache is reused only for the same factory and entity cursor, a search circle
+            // that still lies inside the scanned one, and an anchor moved less than max(2 m,
             // searchR/4); for searchR 33 that is 8.25 m.
             float moveTolerance = searchR * 0.25f;
             if (moveTolerance < 2f) moveTolerance = 2f;
 
-            bool cacheValid = _magnetCacheFactory == factory && _magnetCacheCursor == poolEnd && searchR <= _magnetCacheReject + 1f;
+            bool cacheValid = _magnetCacheFactory == factory && _magnetCacheCursor == poolEnd;
             if (cacheValid)
             {
                 Vector3 moved = anchor - _magnetCacheAnchor;
                 if (moved.sqrMagnitude > moveTolerance * moveTolerance) cacheValid = false;
+                else if (moved.magnitude + searchR > _magnetCacheReject) cacheValid = false;
             }
             if (!cacheValid)
             {
                 MagnetCandIndices.Clear();
+                searchR2 = (searchR + moveTolerance) * (searchR + moveTolerance);
                 // Candidates are selected by entity center distance only; exact intervals are
                 // computed in the next loop.
                 for (int i = 1; i < poolEnd; i++)
@@ -1187,7 +1189,7 @@ namespace DSPBPColliderSnap
                 _magnetCacheAnchor = anchor;
                 _magnetCacheCursor = poolEnd;
                 _magnetCacheFactory = factory;
-                _magnetCacheReject = searchR;
+                _magnetCacheReject = searchR + moveTolerance;
             }
 
             NearbyEntities.Clear();
