@@ -93,7 +93,7 @@ namespace DSPBlueprintOffset
                         break;
                     // Each relay step is ten local cells, re-measured at the current point because
                     // the cell size varies across the sphere.
-                    float step = factory.planet.aux.mainGrid.CalcLocalGridSize(cur * radius, heading);
+                    float step = factory.planet.aux.mainGrid.CalcLocalGridSize(cur * radius, Vector3.Cross(heading, cur).normalized);
                     if (step <= 0.1f || step > 10f)
                         step = grid;
                     // Rotating about the tangent heading by 10·step/radius radians moves cur that
