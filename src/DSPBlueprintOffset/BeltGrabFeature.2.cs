@@ -2,8 +2,8 @@
  * Watches for a left click on a conveyor belt while two configured modifier keys are held, then
  * moves everything on that belt, and breadth-first on the belts feeding it, into the player's
  * inventory. Tick runs the input and raycast checks and rebuilds two lookup tables whenever a
- * fingerprint of factory, traffic and cursors changes. It then walks a shared queue and visited
- * set, calling PickupBeltItems once per belt. Inserters whose insertTarget is a walked belt are
+ * fingerprint of factory, traffic and cursors changes or inserters exist. It then walks a shared
+ * queue and visited set, calling PickupBeltItems once per belt. Inserters whose insertTarget is a walked belt are
  * found through ClawsByTarget: their pickTarget belt joins the walk, and their held cargo goes to
  * the player and is written back. Init must run before Tick, because Tick's first log line reads
  * Modifier1 and Modifier2 without a null check.
@@ -206,12 +206,14 @@ namespace DSPBlueprintOffset
                 // ===== 指纹复核（指针/cursor 均未变则索引仍有效，避免扫描）=====
                 int erc = GetEntityRecycleCursor(factory);
                 // Rebuilds when the factory or traffic is a different object, when either pool
-                // cursor moved, or when the recycle cursor is unreadable or changed. With matching
-                // values, the existing tables are reused without scanning.
+                // cursor moved, or when the recycle cursor is unreadable or changed.
                 if (!ReferenceEquals(_idxFactory, factory) || !ReferenceEquals(_idxTraffic, ct)
                     || _idxBeltCursor != ct.beltCursor
                     || _idxInsCursor != (fs != null ? fs.inserterCursor : -1)
-                    || erc == int.MinValue || _idxEntityRecycle != erc)
+                    || erc == int.MinValue || _idxEntityRecycle != erc
+                    // Inserter slots can be reused without any cursor moving, so any inserters
+                    // force a rebuild on each click.
+                    || inserters != null)
                 {
                     RebuildGrabIndexes(factory, ct, fs);
                 }

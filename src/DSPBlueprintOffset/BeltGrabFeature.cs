@@ -5,7 +5,7 @@
  * onto the current belt and takes them from that belt. Those inserters can also have the cargo
  * they hold sent to the player. Two lookup tables are cached and rebuilt whenever the factory,
  * traffic object, belt or inserter cursor, or entity recycle cursor no longer matches the snapshot
- * taken at the last rebuild. Init must run before Tick so the config entries exist.
+ * taken at the last rebuild, and on every click while inserters exist. Init must run before Tick so the config entries exist.
  */
 using System;
 using System.Collections.Generic;
@@ -30,7 +30,7 @@ namespace DSPBlueprintOffset
     // 另外，往该带放货的分拣器（爪子）若是从另一条传送带取货，
     // 也把那条源带当作上游入队（开关开启时顺便拿走爪子上的在途货物）。
     // 索引（entityId -> beltId、insertTarget -> 爪子列表）带 factory + traffic + cursor 缓存，
-    // 任一传送带/爪子被拆除/新建，cursor 都会变化从而触发重建，避免使用过期索引。
+    // cursor 变化或存在爪子时每次点击都会重建，避免使用过期索引。
     internal static class BeltGrabFeature
     {
         // 配置项（在 Init 中绑定）
@@ -149,7 +149,10 @@ namespace DSPBlueprintOffset
                 if (!ReferenceEquals(_idxFactory, factory) || !ReferenceEquals(_idxTraffic, traffic)
                     || _idxBeltCursor != traffic.beltCursor
                     || _idxInsCursor != (fs != null ? fs.inserterCursor : -1)
-                    || entityCursorNow == int.MinValue || _idxEntityRecycle != entityCursorNow)
+                    || entityCursorNow == int.MinValue || _idxEntityRecycle != entityCursorNow
+                    // Inserter slots can be reused without any cursor moving, so any inserters
+                    // force a rebuild on each click.
+                    || inserters != null)
                 {
                     RebuildGrabIndexes(factory, traffic, fs);
                 }
@@ -310,7 +313,7 @@ namespace DSPBlueprintOffset
 
         /// <summary>
         /// This scans both pools in full, then snapshots the factory, traffic and cursors, so the
-        /// next Tick rebuilds only when one of them changes.
+        /// next Tick can tell whether one of them changed.
         /// </summary>
         private static void RebuildGrabIndexes(PlanetFactory factory, CargoTraffic traffic, FactorySystem fs)
         {

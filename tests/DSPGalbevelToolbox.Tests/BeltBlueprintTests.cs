@@ -61,6 +61,24 @@ namespace DSPGalbevelToolbox.Tests
             Assert.DoesNotContain(Factory.factorySystem.inserterPool, c => c.id > 0 && c.itemCount > 0);
         }
 
+        // A sorter slot the game hands to a new sorter leaves every cursor as it was; the next click still finds its cargo.
+        [Fact]
+        public void P1_SorterSlotReusedForAnotherBeltIsFoundOnTheNextClick()
+        {
+            List<int> belts = BeltEntities();
+            int last = belts[belts.Count - 1];
+            Ray.AimAtEntity(last);
+            EngineHost.RunFrame();
+            Click(KeyCode.LeftShift, KeyCode.LeftControl);
+            InserterComponent[] pool = Factory.factorySystem.inserterPool;
+            int k = System.Array.FindIndex(pool, c => c.id > 0 && c.insertTarget != belts[0]);
+            pool[k].insertTarget = last; pool[k].itemId = 1002; pool[k].itemCount = 2; pool[k].stackCount = 2;
+            int copper = Me.package.GetItemCount(1002);
+            Click(KeyCode.LeftShift, KeyCode.LeftControl);
+            Assert.Equal(copper + 2, Me.package.GetItemCount(1002));
+            Assert.Equal(0, pool[k].itemCount);
+        }
+
         [Fact]
         public void P1_ClickWithoutModifiersOrWithItemInHandTakesNothing()
         {
