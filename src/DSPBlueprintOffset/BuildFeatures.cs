@@ -1882,7 +1882,12 @@ namespace DSPBlueprintOffset
                         _favScanIds.Add(f); _favScanProtos.Add(it);
                     }
                 }
-                if (_favScanIds.Count == 0) return;
+                if (_favScanIds.Count == 0)
+                {
+                    CollectKillRows(planet, astroFilter, timeLevel,
+                        big != null ? big.killFavoriteMask : 0, FavRowsPerColumn);
+                    return;
+                }
                 // Only factory stats within the scope that have both index and pool arrays are
                 // kept, so the per-item loop needs no further null checks on those arrays.
                 FactoryProductionStat[] stats = ps.factoryStatPool;
