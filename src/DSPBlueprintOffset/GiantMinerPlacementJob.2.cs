@@ -1137,7 +1137,7 @@ namespace DSPBlueprintOffset
             Vector3 fwd = rot * Vector3.forward;
             Vector3 rgt = rot * Vector3.right;
             // The fan centre is computed on the 200-radius sphere to match each node's SPos.
-            Vector3 fanCenter = pos.normalized * Scale - fwd * CenterBack;
+            Vector3 fanCenter = pos.normalized * Scale + fwd * CenterBack;
 
             // 扇形内同型矿点计数
             var nodes = _ws.Nodes; int count = 0;
@@ -1748,8 +1748,8 @@ namespace DSPBlueprintOffset
                 }
                 bool paid = false;
                 // The held stack is tried first and any exception there is ignored; otherwise one
-                // item is taken from the package, which counts as paid when itemId comes back as
-                // 0.
+                // item is taken from the package, which counts as paid when count comes back
+                // above 0.
                 if (!_ghostOnlyMiner)
                 {
                     try
@@ -1765,7 +1765,7 @@ namespace DSPBlueprintOffset
                         int itemId = _item.ID;
                         int count = 1;
                         _player.package.TakeTailItems(ref itemId, ref count, out inc, false);
-                        paid = itemId == 0;
+                        paid = count > 0;
                     }
                 }
                 PrebuildData pd = default(PrebuildData);
@@ -2095,7 +2095,7 @@ namespace DSPBlueprintOffset
                         int itemId = _stationItem.ID;
                         int count = 1;
                         _player.package.TakeTailItems(ref itemId, ref count, out inc, false);
-                        paid = itemId == 0;
+                        paid = count > 0;
                     }
                 }
                 PrebuildData pd = default(PrebuildData);
