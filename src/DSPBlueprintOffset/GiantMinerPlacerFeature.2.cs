@@ -246,7 +246,7 @@ namespace DSPBlueprintOffset
                 {
                     // The first progress tip shows at once, when _tipSw is still null. Later ones
                     // need more than 5000 ms on the stopwatch and a non-zero WorksetCount. The
-                    // heartbeat below also restarts this same stopwatch.
+                    // heartbeat below uses its own stopwatch.
                     if (_tipSw == null || (_tipSw.Elapsed.TotalMilliseconds > TipIntervalMs && job.WorksetCount > 0))
                     {
                         if (_tipSw == null) _tipSw = Stopwatch.StartNew(); else _tipSw.Restart();
@@ -263,12 +263,12 @@ namespace DSPBlueprintOffset
                     }
                 }
                 // 日志心跳：每 2s 写一行阶段/进度，最后一次心跳的簇序号/阶段即故障点。
-                if (_tipSw == null || _tipSw.Elapsed.TotalMilliseconds > 2000)
+                if (_hbSw == null || _hbSw.Elapsed.TotalMilliseconds > 2000)
                 {
-                    // The stopwatch is created here if the progress branch did not create it, and
-                    // each heartbeat restarts it. The heartbeat also runs on the frame the job
-                    // finishes, which logs the job's final phase.
-                    if (_tipSw == null) _tipSw = Stopwatch.StartNew(); else _tipSw.Restart();
+                    // The heartbeat stopwatch is created on first use, and each heartbeat restarts
+                    // it. The heartbeat also runs on the frame the job finishes, which logs the
+                    // job's final phase.
+                    if (_hbSw == null) _hbSw = Stopwatch.StartNew(); else _hbSw.Restart();
                     BlueprintOffsetPlugin.LogToolbox(string.Format(
                         "[心跳] 阶段={0} 簇={1}/{2} 已摆={3} 簇耗时={4}ms",
                         job.PhaseName, job.ClusterIdx + 1, job.WorksetCount, job.PlacedCount, job.ClusterElapsedMs));
@@ -977,9 +977,10 @@ namespace DSPBlueprintOffset
         private static float _ugStatusNextAt;
 
         /// <summary>
-        /// Created lazily by LateTick and never reset; the progress tip and the heartbeat share it.
+        /// Created lazily by LateTick and never reset; it times the progress tip.
         /// </summary>
         private static Stopwatch _tipSw;                // 摆放进度提示间隔
+        private static Stopwatch _hbSw;                 // 日志心跳间隔
         private const float TipIntervalMs = 5000f;      // 每 5 秒更新一次
         /// <summary>
         /// Each frame may run past this by up to one Advance call.
