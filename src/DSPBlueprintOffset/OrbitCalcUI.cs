@@ -326,10 +326,11 @@ namespace DSPBlueprintOffset
         // 强制重建弹射器轨道列表
         public void RefreshOrbitList()
         {
-            // Clearing only the id list makes the first enabled orbit fail the comparison in
-            // RefreshOrbitPills. That forces a rebuild of all four lists and the pills instead of
-            // an early return.
+            // Replacing the id list with a single invalid id makes the cached count or the first
+            // enabled orbit fail the comparison in RefreshOrbitPills. That forces a rebuild of all
+            // four lists and the pills instead of an early return.
             _orbitIds.Clear();
+            _orbitIds.Add(-1);
             RefreshOrbitPills();
         }
 
@@ -489,6 +490,7 @@ namespace DSPBlueprintOffset
         /// 0.1 s.
         /// </summary>
         private float _lastUi = -10f;
+        private float _uiDt; // 两次内嵌刷新之间的真实间隔(用于直方图动画)
         private float _lastPills = -10f; // 上次刷新弹射器轨道按钮增删的时刻(限频，免每帧重建)
 
         /// <summary>
@@ -595,7 +597,7 @@ namespace DSPBlueprintOffset
 
         /// <summary>
         /// Drops references to every control and stops any ranking run, but destroys only the pill
-        /// sprite. The UGUI objects under the container are not destroyed here. Scanner outputs and
+        /// sprite and its texture. The UGUI objects under the container are not destroyed here. Scanner outputs and
         /// rank results are kept for a later rebuild.
         /// </summary>
         public void TeardownEmbedded()
@@ -614,7 +616,7 @@ namespace DSPBlueprintOffset
             _ejTargetBtn = null; _ejPopRect = null; _ejPopOpen = false;
             _btnEjRank = null; _rankEjRect = null; _rankEjBoard = null;
             _rankRunning = false; _rankScan = null; _rankPlanets = null;
-            if (_pillSpr != null) { Destroy(_pillSpr); _pillSpr = null; }
+            if (_pillSpr != null) { if (_pillSpr.texture != null) Destroy(_pillSpr.texture); Destroy(_pillSpr); _pillSpr = null; }
             _lastUi = -10f;
         }
 
@@ -626,6 +628,7 @@ namespace DSPBlueprintOffset
             if (!visible || !_embBuilt || _embRoot == null) return;
             float now = Time.realtimeSinceStartup;
             if (now - _lastUi < 0.1f) return; // 10Hz 节流
+            _uiDt = Mathf.Min(now - _lastUi, 0.1f);
             _lastUi = now;
             TickUi();
         }
@@ -806,7 +809,7 @@ namespace DSPBlueprintOffset
             if (o != null)
             {
                 _gammaBars.Set(o, BandsHeaderGamma);                                // 生长期间用屏显插值(文字与条同帧变化)
-                _gammaBars.Tick(Time.deltaTime);
+                _gammaBars.Tick(_uiDt);
                 UguiKit.SetText(_gammaAdvice, o.advice);
                 string est = GammaEstimateText();
                 UguiKit.SetOn(_gammaEstimate.gameObject, est != null);
@@ -818,7 +821,7 @@ namespace DSPBlueprintOffset
             // With a null result, Set hides the rows and header itself.
             if (_rankGammaResult != null) UguiKit.SetOn(_rankGammaRect.gameObject, true);
             _rankGammaBoard.Set(_rankGammaResult, L10n.T("── 星系评分：射线接收器（全纬度带均分÷带数，从高到低） ──", "── Galaxy rank: ray receiver (avg over latitude bands ÷ band count, high → low) ──"));
-            _rankGammaBoard.Tick(Time.deltaTime);
+            _rankGammaBoard.Tick(_uiDt);
         }
 
         // ---- 内嵌构建：页签3 弹射器 ----
@@ -1019,7 +1022,7 @@ namespace DSPBlueprintOffset
             if (o != null)
             {
                 _ejBars.Set(o, BandsHeaderEjector);
-                _ejBars.Tick(Time.deltaTime);
+                _ejBars.Tick(_uiDt);
                 UguiKit.SetText(_ejAdvice, o.advice);
             }
             else
@@ -1028,7 +1031,7 @@ namespace DSPBlueprintOffset
             // exists, and the board hides its own rows while the result is null.
             if (_rankEjResult != null) UguiKit.SetOn(_rankEjRect.gameObject, true);
             _rankEjBoard.Set(_rankEjResult, L10n.T("── 星系评分：轨道弹射器（全纬度带均分÷带数，从高到低） ──", "── Galaxy rank: orbit ejector (avg over latitude bands ÷ band count, high → low) ──"));
-            _rankEjBoard.Tick(Time.deltaTime);
+            _rankEjBoard.Tick(_uiDt);
         }
 
         // 射线接收器原型的额定发电(MW)；取不到返回 0
