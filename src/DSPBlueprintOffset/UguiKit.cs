@@ -447,7 +447,7 @@ namespace DSPBlueprintOffset
                     if (outlineWidth > 0f)
                     {
                         float t = Mathf.Clamp01(dist - (r - outlineWidth) + 0.5f);
-                        c = Color.Lerp(outline, fill, t);
+                        c = Color.Lerp(fill, outline, t);
                     }
                     c.a *= alpha;
                     pixels[y * w + x] = c;
