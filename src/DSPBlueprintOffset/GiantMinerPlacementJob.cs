@@ -56,7 +56,7 @@ namespace DSPBlueprintOffset
         private const float FanF = 7.75f;   // |前后分量| 上限
         private const float FanS = 6.25f;   // |横向分量| 上限
         private const float FanMax2 = 100f; // sqrMagnitude 上限（10m 圆）
-        private const float CenterBack = 10f; // 扇形中心相对摆放点的后移距离
+        private const float CenterBack = 10f; // 摆放点相对扇形中心的后移距离
         /// <summary>
         /// Used as the length of the ground rays and as extra padding on each workset radius. The
         /// padding makes obstacle and other-type vein gathering reach a little beyond the fan
@@ -899,8 +899,8 @@ namespace DSPBlueprintOffset
                 Quaternion.AngleAxis(yaw, up) * _ws.Forward, up);
             Vector3 f = rot * Vector3.forward, r = rot * Vector3.right;
             // The fan centre in Scale space is the normalised pose position scaled to 200 and
-            // moved CenterBack units against the facing.
-            Vector3 sc = pos.normalized * Scale - f * CenterBack;
+            // moved CenterBack units along the facing.
+            Vector3 sc = pos.normalized * Scale + f * CenterBack;
 
             int nodesInFan = 0;
             var wsNodes = _ws.Nodes;

@@ -455,8 +455,8 @@ public partial class BuildTool
         float radius = planet != null ? planet.realRadius : 200f;
         float k = radius / 200f;
         Vector3 f = bp.lrot * Vector3.forward, r = bp.lrot * Vector3.right;
-        // the advanced miner reaches a fan behind it: centre 10 m back, radius 10 m, 7.75 m along, 6.25 m across
-        Vector3 centre = d.isVeinCollector ? bp.lpos - f * (10f * k) : bp.lpos;
+        // the advanced miner reaches a fan ahead of it: centre 10 m forward, radius 10 m, 7.75 m along, 6.25 m across
+        Vector3 centre = d.isVeinCollector ? bp.lpos + f * (10f * k) : bp.lpos;
         List<int> ids = new List<int>();
         VeinData[] veins = factory.veinPool;
         int cursor = veins.Length;
