@@ -688,7 +688,7 @@ namespace DSPBlueprintOffset
         {
             try { if (OrbitCalcUI.Instance != null) OrbitCalcUI.Instance.TeardownEmbedded(); } catch { }
             if (_ugRoot != null) UnityEngine.Object.Destroy(_ugRoot.gameObject);
-            if (_pillSpr != null) UnityEngine.Object.Destroy(_pillSpr);
+            if (_pillSpr != null) { if (_pillSpr.texture != null) UnityEngine.Object.Destroy(_pillSpr.texture); UnityEngine.Object.Destroy(_pillSpr); }
             _ugRoot = null; _pillSpr = null; _calcHost = null;
             for (int t = 0; t < 3; t++) { _ugTabs[t] = null; _ugPanes[t] = null; }
             if (_items != null) for (int i = 0; i < _items.Count; i++) _items[i].Tg = null;
