@@ -96,25 +96,25 @@ namespace DSPBlueprintOffset
                 // 2,147,483,647, and the extra 53 is added to LostValue.
                 long clippedBase = v > int.MaxValue ? int.MaxValue : v;
                 if (v > int.MaxValue) _lostValue += (v - int.MaxValue);   // 超出 int 上限的部分计为未返还
-                int totalValue = (int)clippedBase;
+                int amount = (int)clippedBase;
                 _incByProto.TryGetValue(protoId, out var ic);
                 // Points above int.MaxValue are capped without being counted as lost; LostValue
                 // tracks items only.
                 int totalInc = ic > int.MaxValue ? int.MaxValue : (int)ic;
                 try
                 {
-                    // As this code uses it, refird is the amount the package took. If 70 of 100
+                    // As this code uses it, added is the amount the package took. If 70 of 100
                     // fit, the popup shows 70 and the other 30 go to LostValue.
-                    int refird = player.TryAddItemToPackage(protoId, totalValue, totalInc, true, 0, false);
-                    if (refird > 0) UIItemup.Up(protoId, refird);   // 返还提示，按类型单次提交
-                    if (refird < totalValue) _lostValue += (totalValue - refird);   // 背包装不下的部分计为未返还
+                    int added = player.TryAddItemToPackage(protoId, amount, totalInc, true, 0, false);
+                    if (added > 0) UIItemup.Up(protoId, added);   // 返还提示，按类型单次提交
+                    if (added < amount) _lostValue += (amount - added);   // 背包装不下的部分计为未返还
                 }
                 catch (System.Exception e)
                 {
                     // A throwing call counts the whole amount for this id as lost and makes Flush
                     // return false, but the loop goes on with the remaining ids.
-                    _lostValue += totalValue; allOk = false;   // 遇到异常则计为未返还
-                    FdPlugin.Warn("聚合返还异常（类型 " + protoId + " 共 " + totalValue + " 件未入包）：" + e.Message);
+                    _lostValue += amount; allOk = false;   // 遇到异常则计为未返还
+                    FdPlugin.Warn("聚合返还异常（类型 " + protoId + " 共 " + amount + " 件未入包）：" + e.Message);
                 }
             }
             // Cleared only after the loop, because a dictionary must not change while it is
