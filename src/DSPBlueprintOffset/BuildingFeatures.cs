@@ -85,7 +85,7 @@ namespace DSPBlueprintOffset
             // Storages that IsPlayerPackage rejects fall through to the original count, so free
             // building never inflates other containers.
             if (!BuildFeatures.IsPlayerPackage(__instance)) return true;
-            __result = 888;
+            __result = BuildFeatures.BuilderTakeOverCount;
             return false;
         }
     }
@@ -111,7 +111,7 @@ namespace DSPBlueprintOffset
             if (!BuildFeatures.BuilderModeOn) return true;
             if (!BuildFeatures.IsPlayerPackage(__instance)) return true;
             __1 = 0;
-            __result = 888;
+            __result = BuildFeatures.BuilderTakeOverCount;
             return false;
         }
     }
@@ -132,7 +132,7 @@ namespace DSPBlueprintOffset
                 if (__instance.player != GameMain.data.mainPlayer) return true;
             }
             catch { return true; }
-            __result = 888;
+            __result = BuildFeatures.BuilderTakeOverCount;
             return false;
         }
     }
@@ -247,7 +247,7 @@ namespace DSPBlueprintOffset
         {
             if (!BuildFeatures.BuilderModeOn) return true;
             if (!BuildFeatures.IsPlayerPackage(__0)) return true;
-            __result = 888;
+            __result = BuildFeatures.BuilderTakeOverCount;
             return false;
         }
     }
@@ -308,7 +308,7 @@ namespace DSPBlueprintOffset
                 if (bps == null || bps.Count == 0) return;
                 bool isPaste = __instance is BuildTool_BlueprintPaste;
                 bool anyOtherFail = false;
-                bool hiddenThisCall = false;
+                bool clearedThisCall = false;
                 for (int i = 0; i < bps.Count; i++)
                 {
                     BuildPreview bp = bps[i];
@@ -322,7 +322,7 @@ namespace DSPBlueprintOffset
                         (isPaste && c == EBuildCondition.TransportTooClose))
                     {
                         bp.condition = EBuildCondition.Ok;
-                        hiddenThisCall = true;
+                        clearedThisCall = true;
                     }
                     else if (c != EBuildCondition.Ok)
                     {
@@ -339,7 +339,7 @@ namespace DSPBlueprintOffset
                 EBuildCondition stationBlock = EBuildCondition.Ok;
                 // Station spacing is re-checked only when this call actually cleared a condition.
                 // Otherwise the original result stands untouched.
-                if (hiddenThisCall)
+                if (clearedThisCall)
                 {
                     CheckStationTooClose(__instance, bps, ref __result, ref anyOtherFail, out stationBlock);
                 }
@@ -357,7 +357,7 @@ namespace DSPBlueprintOffset
                             ? L10n.T("距离大型采矿机太近", "Too close to MK2 miner")
                             : L10n.T("物流运输站相隔太近", "Logistics stations are too close");
                     }
-                    else if (hiddenThisCall && !anyOtherFail)
+                    else if (clearedThisCall && !anyOtherFail)
                     {
                         // Clears a leftover error hint only when every failure was a cleared one.
                         // Any other failure keeps the game's own cursor text.
@@ -409,12 +409,12 @@ namespace DSPBlueprintOffset
                         // which leaves out pool entries not matching their slot.
                         if (other == null || other.id != k) continue;
                         if (other.isVeinCollector != isVeins) continue;
-                        float dist = other.isStellar || newStellar ? minValidStellarDistSq : minDistSq;
+                        float thresholdSq = other.isStellar || newStellar ? minValidStellarDistSq : minDistSq;
                         // The existing station's position comes from its entity record, and only
                         // when its entityId is within the entity pool.
                         if (entityPool != null && other.entityId > 0 && other.entityId < entityPool.Length)
                         {
-                            if ((entityPool[other.entityId].pos - npos).sqrMagnitude < dist) { hit = true; break; }
+                            if ((entityPool[other.entityId].pos - npos).sqrMagnitude < thresholdSq) { hit = true; break; }
                         }
                     }
                 }
@@ -434,9 +434,9 @@ namespace DSPBlueprintOffset
                         // A zero threshold means a vein-collector preview next to a stellar
                         // prebuild never counts as too close, because a squared distance is never
                         // below zero.
-                        float dist = isVeins && othStellar ? 0f
+                        float thresholdSq = isVeins && othStellar ? 0f
                                    : othStellar || newStellar ? minValidStellarDistSq : minDistSq;
-                        if ((pb.pos - npos).sqrMagnitude < dist) { hit = true; break; }
+                        if ((pb.pos - npos).sqrMagnitude < thresholdSq) { hit = true; break; }
                     }
                 }
                 // A hit makes anyOtherFail true, which keeps the caller from clearing the cursor
