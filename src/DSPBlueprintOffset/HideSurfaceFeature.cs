@@ -81,10 +81,10 @@ namespace DSPBlueprintOffset
                                                                                .ToString(3);
 
         /// <summary>
-        /// _logOnce gates the startup log. _errLogged is shared by Tick and LateTick, so only the
+        /// _startupLogged gates the startup log. _errLogged is shared by Tick and LateTick, so only the
         /// first exception from either one is reported.
         /// </summary>
-        private static bool _logOnce;
+        private static bool _startupLogged;
         private static bool _errLogged;
 
         // 本模块禁用过碰撞器的行星；关闭透视时据此恢复碰撞器并移出集合。
@@ -276,9 +276,9 @@ namespace DSPBlueprintOffset
             catch { /* 防御：静默跳过 */ }
             // Logged on the first active Tick rather than in Init, so it shows the combos as
             // parsed at that moment.
-            if (!_logOnce)
+            if (!_startupLogged)
             {
-                _logOnce = true;
+                _startupLogged = true;
                 BlueprintOffsetPlugin.LogToolbox(
                     $"[星球透视] 快捷键监听已启动 v{VersionText}" +
                     $"（透视={DSPGalbevelToolbox.HotkeyHub.Format(xrayMain, xrayMods)}，地下清理=按住 {DSPGalbevelToolbox.HotkeyHub.Format(cleanMain, cleanMods)} + 左键；判定层数 {LayersDisplay()}）");
@@ -692,7 +692,7 @@ namespace DSPBlueprintOffset
             /// </summary>
             internal static volatile bool XrayOn = false;
             internal const float XrayPickRayLength = 6000f;
-            internal static float PickRayLength() => XrayOn ? (float)XrayPickRayLength : 480f;
+            internal static float PickRayLength() => XrayOn ? XrayPickRayLength : 480f;
 
             [HarmonyPatch(typeof(RaycastLogic), "GameTick")]
             [HarmonyTranspiler]
@@ -707,7 +707,7 @@ namespace DSPBlueprintOffset
                 foreach (var ci in instructions)
                 {
                     // 只替换第一个 ldc.r4 480，保留其标签与异常块
-                    if (!patched && ci.opcode == OpCodes.Ldc_R4 && ci.operand is float f && f == (float)480f)
+                    if (!patched && ci.opcode == OpCodes.Ldc_R4 && ci.operand is float f && f == 480f)
                     {
                         var repl = new CodeInstruction(OpCodes.Call, helper);
                         repl.blocks = ci.blocks;
