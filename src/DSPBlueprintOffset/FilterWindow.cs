@@ -301,14 +301,13 @@ namespace DSPBlueprintOffset {
             _scanFactory = f;
             bool par = FdPlugin.CfgParallelScan != null && FdPlugin.CfgParallelScan.Value;
             UguiKit.SetText(_progress, "统计中…（多线程）");
-            PlanetFactory fRef = f;
             // The worker writes the result and error before setting the volatile _scanDone. Tick
             // reads _scanDone first, so once it sees true the other two fields are already
             // written.
             System.Threading.ThreadPool.QueueUserWorkItem(_ => {
                 Dictionary<int,int> r = null;
                 string err = null;
-                try { r = DemolishEngine.ScanCounts(fRef, par); }
+                try { r = DemolishEngine.ScanCounts(f, par); }
                 catch (Exception e) { err = e.Message; }
                 _scanResult = r;
                 _scanError = err;
@@ -651,8 +650,7 @@ namespace DSPBlueprintOffset {
                 }
                 // The building itself is refunded under prevPid, which may be the accumulator
                 // variant chosen above, in the amount ObjectAssetValue returns.
-                int gift = ab.ObjectAssetValue(objId);
-                _s._agg.Add(prevPid, gift, 0);
+                _s._agg.Add(prevPid, ab.ObjectAssetValue(objId), 0);
             }
             // The second argument is true only for non-belt entities.
             f.RemoveEntityWithComponents(objId, pool[objId].beltId <= 0);
@@ -734,10 +732,10 @@ namespace DSPBlueprintOffset {
             UguiKit.PillLabel(_btnClose);
             _summary = UguiKit.NewText(_window, "summary", 300f, 0f, 204f, HeaderH, 13, new Color(0.7f, 0.76f, 0.84f), TextAnchor.MiddleRight, false, _font);
             MakeTitleDraggable();
-            _searchInput = MakeSearchInput(_window, 16f, SearchY, 240f, 30f);
-            _btnSelectAll = UguiKit.NewPill(_window, "btnAll", 266f, SearchY, 58f, 30f, "全选", 13, _pillBg, pillStroke, _font, OnClickSelectAll);
-            _btnClear = UguiKit.NewPill(_window, "btnClear", 330f, SearchY, 58f, 30f, "清空", 13, _pillBg, pillStroke, _font, OnClickClear);
-            Text tip = UguiKit.NewText(_window, "searchTip", 398f, SearchY, 146f, 30f, 12, new Color(0.55f, 0.62f, 0.7f), TextAnchor.MiddleLeft, false, _font);
+            _searchInput = MakeSearchInput(_window, 16f, SearchY, 240f, SearchH);
+            _btnSelectAll = UguiKit.NewPill(_window, "btnAll", 266f, SearchY, 58f, SearchH, "全选", 13, _pillBg, pillStroke, _font, OnClickSelectAll);
+            _btnClear = UguiKit.NewPill(_window, "btnClear", 330f, SearchY, 58f, SearchH, "清空", 13, _pillBg, pillStroke, _font, OnClickClear);
+            Text tip = UguiKit.NewText(_window, "searchTip", 398f, SearchY, 146f, SearchH, 12, new Color(0.55f, 0.62f, 0.7f), TextAnchor.MiddleLeft, false, _font);
             tip.text = "输入名称 / ID 过滤";
             BuildList();
             _progress = UguiKit.NewText(_window, "progress", 16f, 400f, 320f, SearchY, 13, new Color(0.85f, 0.88f, 0.92f), TextAnchor.MiddleLeft, false, _font);
