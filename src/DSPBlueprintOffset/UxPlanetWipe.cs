@@ -301,11 +301,11 @@ namespace DSPBlueprintOffset
                         if (mi >= LabComponent.matrixIds.Length) break;
                         // Integer division drops partial matrices; e.g. 7300 served becomes 2, and
                         // any amount under 3600 adds nothing.
-                        int med = lc.matrixServed[mi] / 3600;
+                        int matrixCount = lc.matrixServed[mi] / 3600;
                         // Inc is divided by the same 3600, so it also rounds down per matrix.
-                        int melInc = lc.matrixIncServed != null && mi < lc.matrixIncServed.Length
+                        int matrixInc = lc.matrixIncServed != null && mi < lc.matrixIncServed.Length
                             ? lc.matrixIncServed[mi] / 3600 : 0;
-                        if (LabComponent.matrixIds[mi] > 0 && med > 0) agg.Add(LabComponent.matrixIds[mi], med, melInc);
+                        if (LabComponent.matrixIds[mi] > 0 && matrixCount > 0) agg.Add(LabComponent.matrixIds[mi], matrixCount, matrixInc);
                     }
                 }
             }
@@ -329,8 +329,8 @@ namespace DSPBlueprintOffset
 
                     // Idle and working couriers are summed into one count under the constant item
                     // id 5003.
-                    int workers = dc.idleCourierCount + dc.workCourierCount;
-                    if (workers > 0) agg.Add(5003, workers, 0);
+                    int couriers = dc.idleCourierCount + dc.workCourierCount;
+                    if (couriers > 0) agg.Add(5003, couriers, 0);
                 }
             }
 
@@ -347,17 +347,17 @@ namespace DSPBlueprintOffset
                 && f.defenseSystem.battleBases.buffer != null && ed.battleBaseId < f.defenseSystem.battleBases.buffer.Length)
             {
                 // 战场分析基站：首个舰队中的战机
-                BattleBaseComponent mfbb = f.defenseSystem.battleBases.buffer[ed.battleBaseId];
+                BattleBaseComponent battleBase = f.defenseSystem.battleBases.buffer[ed.battleBaseId];
                 // Only moduleFleets[0] is examined, and its fighters count only when its fleetId
                 // is 0.
-                if (mfbb != null && mfbb.combatModule != null && mfbb.combatModule.moduleFleets != null
-                    && mfbb.combatModule.moduleFleets.Length > 0)
+                if (battleBase != null && battleBase.combatModule != null && battleBase.combatModule.moduleFleets != null
+                    && battleBase.combatModule.moduleFleets.Length > 0)
                 {
-                    ModuleFleet mfl = mfbb.combatModule.moduleFleets[0];
-                    if (mfl.fleetId == 0 && mfl.fighters != null)
-                        for (int fi = mfl.fighters.Length - 1; fi >= 0; fi--)
+                    ModuleFleet fleet = battleBase.combatModule.moduleFleets[0];
+                    if (fleet.fleetId == 0 && fleet.fighters != null)
+                        for (int fi = fleet.fighters.Length - 1; fi >= 0; fi--)
                         {
-                            ModuleFighter ft = mfl.fighters[fi];
+                            ModuleFighter ft = fleet.fighters[fi];
                             // Fighters are refunded with an inc of 0.
                             if (ft.itemId > 0 && ft.count > 0) agg.Add(ft.itemId, ft.count, 0);
                         }
@@ -522,9 +522,9 @@ namespace DSPBlueprintOffset
                     gt.stationPool[gid] = null;
                     if (gt.stationRecycle != null)
                     {
-                        int rc3 = gt.stationRecycleCursor;
-                        if (rc3 >= 0 && rc3 < gt.stationRecycle.Length)
-                        { gt.stationRecycle[rc3] = gid; gt.stationRecycleCursor = rc3 + 1; }
+                        int recycleCursor = gt.stationRecycleCursor;
+                        if (recycleCursor >= 0 && recycleCursor < gt.stationRecycle.Length)
+                        { gt.stationRecycle[recycleCursor] = gid; gt.stationRecycleCursor = recycleCursor + 1; }
                     }
                     // Routes between this station and others are removed before RefreshTraffic
                     // recomputes traffic for the gid.
@@ -649,8 +649,8 @@ namespace DSPBlueprintOffset
             try
             {
                 ConstructionSystem csys = f.constructionSystem;
-                Mecha mecha2 = GameMain.mainPlayer != null ? GameMain.mainPlayer.mecha : null;
-                GameHistoryData hist = mecha2 != null ? mecha2.history : null;
+                Mecha mecha = GameMain.mainPlayer != null ? GameMain.mainPlayer.mecha : null;
+                GameHistoryData hist = mecha != null ? mecha.history : null;
                 if (csys != null && csys.drones != null && csys.drones.buffer != null)
                 {
                     // Drone slot 0 is skipped. ResetDroneTargets works on the buffer element by
@@ -665,7 +665,7 @@ namespace DSPBlueprintOffset
                         if (dc.owner == 0)
                         {
                             if (dc.craftId > 0) f.RemoveCraftWithComponents(dc.craftId);
-                            if (mecha2 != null && mecha2.constructionModule != null) mecha2.constructionModule.droneIdleCount++;
+                            if (mecha != null && mecha.constructionModule != null) mecha.constructionModule.droneIdleCount++;
                         }
                         else
                         {
@@ -686,19 +686,19 @@ namespace DSPBlueprintOffset
                         if (cs.id > 0) csys.RemoveConstructStat(cs.id);
                     }
                 }
-                if (mecha2 != null && mecha2.constructionModule != null)
+                if (mecha != null && mecha.constructionModule != null)
                 {
                     // The mecha's build, repair and auto-reconstruct targets are cleared along
                     // with their counters, so nothing still points at entities of the old factory.
-                    mecha2.constructionModule.autoReconstructTargetTotalCount = 0;
-                    mecha2.constructionModule.buildTargetTotalCount = 0;
-                    mecha2.constructionModule.repairTargetTotalCount = 0;
-                    mecha2.constructionModule.autoReconstructTargets = null;
-                    mecha2.constructionModule.buildTargets = null;
-                    mecha2.constructionModule.repairTargets = null;
-                    mecha2.constructionModule.tmpTargets = null;
-                    mecha2.constructionModule.tmpTargetsHash = null;
-                    mecha2.constructionModule.checkItemCursor = 0;
+                    mecha.constructionModule.autoReconstructTargetTotalCount = 0;
+                    mecha.constructionModule.buildTargetTotalCount = 0;
+                    mecha.constructionModule.repairTargetTotalCount = 0;
+                    mecha.constructionModule.autoReconstructTargets = null;
+                    mecha.constructionModule.buildTargets = null;
+                    mecha.constructionModule.repairTargets = null;
+                    mecha.constructionModule.tmpTargets = null;
+                    mecha.constructionModule.tmpTargetsHash = null;
+                    mecha.constructionModule.checkItemCursor = 0;
                 }
             }
             catch (Exception exCDM) { Warn("建造无人机清理异常：" + exCDM.Message); }
