@@ -15,7 +15,7 @@ using UnityEngine.UI;
 
 namespace DSPBlueprintOffset
 {
-    // 筛选入口放在拆除工具条第一格 F1 的左侧（问题2/4）。
+    // 筛选入口放在拆除工具条第一格 F1 的左侧。
     // 克隆 UIBuildMenu 静息态的"多数派"快捷键按钮，不克隆隐藏的槽。
     internal static class FilterButtonController
     {
@@ -73,8 +73,8 @@ namespace DSPBlueprintOffset
         /// Also sets the occupancy probe: the probe sits one pitch left of F1, with a radius of
         /// 0.45 pitch, both scaled by F1's world scale.
         /// </summary>
-        private const float Pitch = 52f; // F1/F2/F3 单格中心距（已求证）
-        private static bool _geoLogged;  // 立项验证：只打一次生效落点供抓图
+        private const float Pitch = 52f; // F1/F2/F3 单格中心距
+        private static bool _geoLogged;  // 只打一次生效落点供抓图
         private static string _lastOcc;  // 占位日志去重
         /// <summary>
         /// Starts far negative so that frameCount minus it is at least 60 and the first Create is
@@ -84,13 +84,13 @@ namespace DSPBlueprintOffset
         /// <summary>
         /// Starts far negative so that the first Place runs the occupancy check straight away.
         /// </summary>
-        private static float _lastOccAt = -999f;  // 占位检测 0.5s 一次（问题2选项A）
+        private static float _lastOccAt = -999f;  // 占位检测 0.5s 一次
         /// <summary>
         /// Shared corner buffer for GetWorldCorners, so CenterWorld allocates nothing per call.
         /// </summary>
-        private static readonly Vector3[] _wc = new Vector3[4];
+        private static readonly Vector3[] _worldCorners = new Vector3[4];
 
-        // F1 布局缓存（问题1根因4）：F1 geo 静稳后缓存，locked 期间不再 GetComponent
+        // F1 布局缓存：F1 geo 静稳后缓存，locked 期间不再 GetComponent
         private static Vector2 _f1AnchorMin, _f1AnchorMax, _f1Pivot, _f1SizeDelta, _f1Pos;
         /// <summary>
         /// When false, Place rewrites all five layout values even if they match the cached ones.
@@ -159,7 +159,7 @@ namespace DSPBlueprintOffset
             Place(menu);
             if (!_placed)
             {
-                Hide(); // 求证：UI 异常。失败关闭——按钮永不误出
+                Hide(); // UI 异常。失败关闭——按钮永不误出
                 return;
             }
 
@@ -173,18 +173,18 @@ namespace DSPBlueprintOffset
                 return;
             }
 
-            // 裁定D（问题2/3）：拆除面板静稳后选右侧同行原版按钮的静息态；locked 期间不复检。
+            // 拆除面板静稳后选右侧同行原版按钮的静息态；locked 期间不复检。
             if (!_lookLocked) StabilizeLook(menu);
         }
 
-        // D：只在切换到拆除面板后静稳（连续满足 N 帧）才选多数派静息态；
+        // 只在切换到拆除面板后静稳（连续满足 N 帧）才选多数派静息态；
         // 激活态只允许它已稳定 >= N 帧后才保留（瞬态不锁）；超时应用最后稳定态。
         private static void StabilizeLook(UIBuildMenu menu)
         {
             // Example: the majority look S/C is first seen with stable=1, then matches on 19 more
             // frames and locks on the 20th. A different look in between restarts the count at 1.
-            Sprite sOf; Color cOf; GameObject protoOf;
-            if (!MajorityRootLook(menu, out sOf, out cOf, out protoOf))
+            Sprite sprite; Color color; GameObject proto;
+            if (!MajorityRootLook(menu, out sprite, out color, out proto))
             {
                 // Frames with no majority still count toward the 600-frame timeout, but they leave
                 // the pending candidate and its count untouched.
@@ -193,24 +193,24 @@ namespace DSPBlueprintOffset
             }
             // A matching look with alpha at most 0.5 falls to the else branch and is re-seeded at
             // 1 each frame, so a translucent look can never reach 20 and lock before timeout.
-            if (_pendSpr == sOf && ColorDistance(_pendCol, cOf) < 0.01f && cOf.a > 0.5f)
+            if (_pendSpr == sprite && ColorDistance(_pendCol, color) < 0.01f && color.a > 0.5f)
             {
                 // Pre-increment: the seeding frame gives 1, so 19 further matching frames are
                 // needed.
                 if (++_pendStable >= 20) // 20 帧稳定 ≈ 0.33s@60fps；覆盖帧间抖动
                 {
-                    Color iaRest;
+                    Color iconColor;
                     // The icon colour comes from the prototype sampled on the locking frame; if
                     // none qualifies, _restIconCol keeps its earlier value (null at first).
-                    if (protoOf != null && TryVanillaIconColor(protoOf, out iaRest))
-                        _restIconCol = iaRest;
-                    ApplyLook(sOf, cOf);
+                    if (proto != null && TryVanillaIconColor(proto, out iconColor))
+                        _restIconCol = iconColor;
+                    ApplyLook(sprite, color);
                     return;
                 }
             }
             else
             {
-                _pendSpr = sOf; _pendCol = cOf; _pendStable = 1;
+                _pendSpr = sprite; _pendCol = color; _pendStable = 1;
             }
             _lookFrames++;
             // After 600 frames (about 10 s at 60 fps), the last pending look is applied if its
@@ -398,8 +398,8 @@ namespace DSPBlueprintOffset
                 // already show a majority look.
                 hover.Base = bimg.color;
                 {
-                    Color retC;
-                    if (MajorityRootColor(menu, out retC)) hover.Base = retC;
+                    Color majorityColor;
+                    if (MajorityRootColor(menu, out majorityColor)) hover.Base = majorityColor;
                 }
                 hover.Scale = 1f;
                 _hover = hover;
@@ -421,7 +421,7 @@ namespace DSPBlueprintOffset
             }
         }
 
-        // 从根层取样式原型（问题3根治）：不取"前三个 active"——F1 静息就是激活态。
+        // 从根层取样式原型：不取"前三个 active"——F1 静息就是激活态。
         // 静息图标在克隆源 Image.color（与 FdHover.Base 同一设计源）。
         private static GameObject PickRestProto(UIBuildMenu menu)
         {
@@ -449,7 +449,7 @@ namespace DSPBlueprintOffset
                     n++;
                     sb.Append("\n  ").Append(candidates[i].name).Append(" 根spr=").Append(img.sprite.name)
                       .Append(" 根col=").Append(img.color);
-                    // 求证X：打印图标子层静息态颜色，供看图验证
+                    // 打印图标子层静息态颜色，供看图验证
                     var childImgs = candidates[i].gameObject.GetComponentsInChildren<Image>(true);
                     for (int k = 0; k < childImgs.Length; k++)
                     {
@@ -476,8 +476,8 @@ namespace DSPBlueprintOffset
                 // 仅当至少两个候选外观一致（多数派）才选取，避免基于任意默认样式误克隆
                 if (bestI >= 0 && bestVotes >= 2) return protos[bestI];
                 // 退而取颜色投票最多的原版按钮
-                var vp = PickVanillaProto(menu);
-                if (vp != null) return vp;
+                var vanillaProto = PickVanillaProto(menu);
+                if (vanillaProto != null) return vanillaProto;
                 // 最后退回 F1；F1 不可见时返回 null 走 FD 兜底
                 return menu.uxSingleButton != null && menu.uxSingleButton.gameObject.activeInHierarchy
                     ? menu.uxSingleButton.gameObject : null;
@@ -503,7 +503,7 @@ namespace DSPBlueprintOffset
                     if (img == null || img.sprite == null) continue;
                     sprs[n] = img.sprite; cols[n] = img.color; gos[n] = candidates[i].gameObject; n++;
                 }
-                // 选"多数派"而非"任意互距<0.02"——防偶然相近（教训7可移植性要点：防盲克隆）
+                // 选"多数派"而非"任意互距<0.02"——防偶然相近
                 for (int i = 0; i < n; i++)
                 {
                     int votes = 0;
@@ -520,14 +520,13 @@ namespace DSPBlueprintOffset
             return false;
         }
 
-        // 根多数派外观选择（教训7：选静息态而非最后激活态）。
+        // 根多数派外观选择（选静息态而非最后激活态）。
         // 返回 true 且 rest 有效时才可信替换 Hover.Base；否则维持现有颜色。
         private static bool MajorityRootColor(UIBuildMenu menu, out Color rest)
         {
             // The sprite and prototype outputs are discarded; the colour is meaningful only when
             // this returns true.
-            Sprite _s; GameObject _g;
-            return MajorityRootLook(menu, out _s, out rest, out _g);
+            return MajorityRootLook(menu, out _, out rest, out _);
         }
 
         // 返回颜色最具代表性的游戏按钮（克隆替代 FD 兜底）。
@@ -597,7 +596,7 @@ namespace DSPBlueprintOffset
             return Mathf.Sqrt(dr * dr + dg * dg + db * db + da * da);
         }
 
-        // 原版克隆体固化（求证2/3根治）：
+        // 原版克隆体固化：
         // 断开所有游戏脚本引用（动态获取，编译器校验，无反射）
         //    只移除 MonoBehaviour（游戏组件/FD Button 都继承自 MonoBehaviour），
         //    保留 UI 原基础件（Image/Text/Outline/Shadow）
@@ -607,16 +606,16 @@ namespace DSPBlueprintOffset
             // explicit keep list, while every other behaviour is removed at once so later
             // GetComponent calls no longer see it.
             var monos = go.GetComponentsInChildren<MonoBehaviour>(true);
-            var keep = new System.Collections.Generic.List<MonoBehaviour>();
+            var toRemove = new System.Collections.Generic.List<MonoBehaviour>();
             for (int i = 0; i < monos.Length; i++)
             {
                 var m = monos[i];
                 if (m == null) continue;
                 if (m is Image || m is Text || m is Outline || m is Shadow) continue;
-                keep.Add(m);
+                toRemove.Add(m);
             }
-            for (int i = 0; i < keep.Count; i++)
-                UnityEngine.Object.DestroyImmediate(keep[i]);
+            for (int i = 0; i < toRemove.Count; i++)
+                UnityEngine.Object.DestroyImmediate(toRemove[i]);
         }
 
         // 克隆体漏斗替换状态：换成 FD 静态漏斗 Sprite；子层一律关闭 raycastTarget
@@ -681,7 +680,7 @@ namespace DSPBlueprintOffset
             _icon = CreateFunnelIcon((RectTransform)go.transform, s);
         }
 
-        // 结构/求证：一次性打印克隆体的 Image 子层清单（类型/sprite/颜色/尺寸）
+        // 结构：一次性打印克隆体的 Image 子层清单（类型/sprite/颜色/尺寸）
         private static bool _dumpLogged;
         /// <summary>
         /// The flag is set before the walk so that an exception still prevents any later dump.
@@ -788,7 +787,7 @@ namespace DSPBlueprintOffset
             // already sits in place.
             _placed = true;
 
-            // 问题2选项A 占位检测（0.5s 一次，UI 存在时才执行，有控件才打日志）
+            // 占位检测（0.5s 一次，UI 存在时才执行，有控件才打日志）
             float now = Time.unscaledTime;
             if (now - _lastOccAt >= 0.5f)
             {
@@ -796,7 +795,7 @@ namespace DSPBlueprintOffset
                 string occ;
                 // Probe centre is F1's world centre shifted left by Pitch × world scale; at scale
                 // 0.5 that is a 26-unit shift with an 11.7-unit radius.
-                SlotOccupied(CenterWorld(refRect) + Vector3.left * (Pitch * ((Transform)refRect).lossyScale.x), Pitch * ((Transform)refRect).lossyScale.x, out occ);
+                SlotOccupied(CenterWorld(refRect) + Vector3.left * (Pitch * refRect.lossyScale.x), Pitch * refRect.lossyScale.x, out occ);
                 // 占位去重：去掉距离后缀再比较，距离漂移时不刷日志
                 string occB = occ;
                 // Cuts from "(" onward so that only the occupant's name is compared.
@@ -821,15 +820,15 @@ namespace DSPBlueprintOffset
                     refRect.anchorMin, refRect.anchorMax, refRect.sizeDelta, refRect.pivot));
                 try
                 {
-                    var line = (Transform)refRect ?? null;
-                    if (line != null)
+                    Transform f1 = refRect;
+                    if (f1 != null)
                     {
-                        var parent = line.parent;
+                        var parent = f1.parent;
                         if (parent != null)
                         {
                             var bSb = new StringBuilder();
                             bSb.Append("整行地图 父=").Append(parent.name)
-                              .Append(" 尺度=").Append(((Transform)refRect).lossyScale.x.ToString("F3"));
+                              .Append(" 尺度=").Append(refRect.lossyScale.x.ToString("F3"));
                             for (int i = 0; i < parent.childCount; i++)
                             {
                                 var c = parent.GetChild(i) as RectTransform;
@@ -853,19 +852,19 @@ namespace DSPBlueprintOffset
             return a != null && b != null && a.anchorMin == b.anchorMin && a.anchorMax == b.anchorMax;
         }
 
-        // 问题2选项A：检测左一槽是否有游戏控件（只读）
+        // 检测左一槽是否有游戏控件（只读）
         private static bool SlotOccupied(Vector3 slotW, float pitchW, out string occupier)
         {
             // Scans the button's own parent, the host, and skips the button itself and hidden
             // children; the first visible child within the radius is reported.
             occupier = null;
-            var parent = _btn.transform.parent as Transform;
+            var parent = _btn.transform.parent;
             if (parent == null) return false;
             float radius = pitchW * 0.45f; // 槽宽 52 的 0.45（软约束，短粗）
 
             for (int i = 0; i < parent.childCount; i++)
             {
-                var child = parent.GetChild(i) as Transform;
+                var child = parent.GetChild(i);
                 if (child == _btn.transform) continue;
                 if (!child.gameObject.activeInHierarchy) continue; // 隐藏模式下控件都是关的
                 var rt = child as RectTransform;
@@ -910,16 +909,16 @@ namespace DSPBlueprintOffset
             return t != null && t.gameObject.activeInHierarchy ? t : null;
         }
 
-        // 视觉中心（4 角坐标算术平均，不用 rect.center）——沿用 v1
+        // 视觉中心（4 角坐标算术平均，不用 rect.center）
         private static Vector3 CenterWorld(RectTransform t)
         {
             // The mean of the four world corners matches the rectangle's visual centre even when
             // pivots or anchors are off-centre.
-            t.GetWorldCorners(_wc);
-            return (_wc[0] + _wc[1] + _wc[2] + _wc[3]) * 0.25f;
+            t.GetWorldCorners(_worldCorners);
+            return (_worldCorners[0] + _worldCorners[1] + _worldCorners[2] + _worldCorners[3]) * 0.25f;
         }
 
-        // 裁定B复检：按钮与同行原版按钮的平面距离须 ≤ 400（按 Canvas 缩放）。
+        // 按钮与同行原版按钮的平面距离须 ≤ 400（按 Canvas 缩放）。
         private static bool VerifyNearRow(UIBuildMenu menu)
         {
             try
@@ -927,7 +926,7 @@ namespace DSPBlueprintOffset
                 // Prefers the chain button. The check passes whenever no reference is measurable,
                 // when it is inactive, or when anything throws; only a real measured distance can
                 // fail it.
-                var rowAny = (Component)menu.uxChainButton ?? (Component)menu.uxAreaButton ?? (Component)menu.uxSingleButton;
+                var rowAny = menu.uxChainButton ?? menu.uxAreaButton ?? menu.uxSingleButton;
                 if (rowAny == null || _btn == null) return true;
                 var rowRt = rowAny.transform as RectTransform;
                 if (rowRt == null || !rowRt.gameObject.activeInHierarchy) return true;
@@ -1009,11 +1008,11 @@ namespace DSPBlueprintOffset
             var sprite = SpriteGen.FunnelSprite();
             var img = UguiKit.NewImage(parent, "icon", 0f, 0f, size, size, sprite, IdleTint, Image.Type.Simple, false);
             img.preserveAspect = true;
-            var int_rt = img.transform as RectTransform;
-            int_rt.anchorMin = new Vector2(0.5f, 0.5f);
-            int_rt.anchorMax = new Vector2(0.5f, 0.5f);
-            int_rt.pivot = new Vector2(0.5f, 0.5f);
-            int_rt.anchoredPosition = Vector2.zero;
+            var iconRt = img.transform as RectTransform;
+            iconRt.anchorMin = new Vector2(0.5f, 0.5f);
+            iconRt.anchorMax = new Vector2(0.5f, 0.5f);
+            iconRt.pivot = new Vector2(0.5f, 0.5f);
+            iconRt.anchoredPosition = Vector2.zero;
             return img;
         }
 
