@@ -1188,10 +1188,10 @@ namespace DSPBlueprintOffset
                 }
                 // The compass uses only the planet minimap. Unlike the statistics panel, it does
                 // not fall back to the space minimap.
-                RawImage ry = _globe.minimap;
+                RawImage minimap = _globe.minimap;
                 UIMinimap3DControl mc = _globe.minimapControl;
-                if (ry == null || !ry.enabled || mc == null || mc.cam == null || mc.globeBodyRenderer == null) return;
-                if (!ry.gameObject.activeInHierarchy) return;
+                if (minimap == null || !minimap.enabled || mc == null || mc.cam == null || mc.globeBodyRenderer == null) return;
+                if (!minimap.gameObject.activeInHierarchy) return;
 
                 // 只读小地图相机的 localPosition / localRotation
                 Transform camTr = mc.cam.transform;
@@ -1221,8 +1221,8 @@ namespace DSPBlueprintOffset
                 if (Vector3.Dot(upPreferLocal, toCamTarget) > 0f) {
                     upL = upPreferLocal;
                 } else {
-                    Vector3 flat = -toCamTarget;
-                    Vector3 f = upPreferLocal - flat * Vector3.Dot(upPreferLocal, flat);  // ProjectOnPlane
+                    Vector3 planeNormal = -toCamTarget;
+                    Vector3 f = upPreferLocal - planeNormal * Vector3.Dot(upPreferLocal, planeNormal);  // ProjectOnPlane
                     if (f.sqrMagnitude < 1e-6f) return;
                     upL = f.normalized;
                 }
@@ -1234,14 +1234,14 @@ namespace DSPBlueprintOffset
                 ProjectMinimapLocal(pLocal, camLocal, camLocalRot, mc.cam.fieldOfView, mc.cam.aspect, out pL);
 
                 // 小地图在屏幕上的包围盒（GUI 坐标 y 向下）
-                RectTransform mapRt = ry.rectTransform;
+                RectTransform mapRt = minimap.rectTransform;
                 // Screen-space bounding box of the minimap's four world corners, taken with the
                 // canvas camera (null for overlay canvases, which RectTransformUtility accepts).
                 // Screen y grows upward, so GUI positions below are flipped with Screen.height.
                 if (_compassCorners == null) _compassCorners = new Vector3[4];
                 Vector3[] cs = _compassCorners;
                 mapRt.GetWorldCorners(cs);
-                Camera uiCam = ry.canvas != null ? ry.canvas.worldCamera : null;
+                Camera uiCam = minimap.canvas != null ? minimap.canvas.worldCamera : null;
                 for (int i = 0; i < 4; i++) cs[i] = (Vector3)RectTransformUtility.WorldToScreenPoint(uiCam, cs[i]);
                 float minX = Mathf.Min(Mathf.Min(cs[0].x, cs[1].x), Mathf.Min(cs[2].x, cs[3].x));
                 float maxX = Mathf.Max(Mathf.Max(cs[0].x, cs[1].x), Mathf.Max(cs[2].x, cs[3].x));
@@ -1377,9 +1377,9 @@ namespace DSPBlueprintOffset
                 for (int y = 0; y < sz; y++)
                     for (int x = 0; x < sz; x++)
                     {
-                        float dy = (x - 4f) / 19f;
-                        float dy2 = (1f - dy) * half;
-                        bool inside = x >= 4f && Mathf.Abs(y - 11.5f) <= dy2;
+                        float along = (x - 4f) / 19f;
+                        float halfHeight = (1f - along) * half;
+                        bool inside = x >= 4f && Mathf.Abs(y - 11.5f) <= halfHeight;
                         t.SetPixel(x, y, inside ? CompassColor : Color.clear);
                     }
                 t.Apply();
@@ -1459,10 +1459,10 @@ namespace DSPBlueprintOffset
                 }
                 // Falls back to the space minimap when the planet minimap is hidden, so the panel
                 // also shows while no planet minimap is active.
-                RawImage ry = _globe.minimap;            // 优先普通小地图，否则用太空小地图
-                if (ry == null || !ry.enabled || !ry.gameObject.activeInHierarchy)
-                    ry = _globe.spaceMinimap;
-                if (ry == null || !ry.enabled || !ry.gameObject.activeInHierarchy) return;
+                RawImage minimap = _globe.minimap;            // 优先普通小地图，否则用太空小地图
+                if (minimap == null || !minimap.enabled || !minimap.gameObject.activeInHierarchy)
+                    minimap = _globe.spaceMinimap;
+                if (minimap == null || !minimap.enabled || !minimap.gameObject.activeInHierarchy) return;
 
                 UIRoot ur = UIRoot.instance;
                 UIStatisticsWindow statWin = ur != null && ur.uiGame != null ? ur.uiGame.statWindow : null;
@@ -1474,11 +1474,11 @@ namespace DSPBlueprintOffset
                 RefreshPowerStats(planet, statWin, timeLevel);
 
                 // 位置用小地图 RectTransform 世界 4 角的屏幕包围盒。
-                RectTransform rt = ry.rectTransform;
+                RectTransform rt = minimap.rectTransform;
                 if (_compassCorners == null) _compassCorners = new Vector3[4];
                 Vector3[] c = _compassCorners;
                 rt.GetWorldCorners(c);
-                Camera cam = ry.canvas != null ? ry.canvas.worldCamera : null;
+                Camera cam = minimap.canvas != null ? minimap.canvas.worldCamera : null;
                 for (int i = 0; i < 4; i++) c[i] = (Vector3)RectTransformUtility.WorldToScreenPoint(cam, c[i]);
                 float minX = Mathf.Min(Mathf.Min(c[0].x, c[1].x), Mathf.Min(c[2].x, c[3].x));
                 float maxX = Mathf.Max(Mathf.Max(c[0].x, c[1].x), Mathf.Max(c[2].x, c[3].x));
@@ -1556,16 +1556,16 @@ namespace DSPBlueprintOffset
                 if (groupBottom < groupTotalH) groupBottom = groupTotalH;   // 屏幕太矮时保底
                 float groupY = groupBottom - groupTotalH;
 
-                // scopeDdRect, despite its name, holds the time button on the upper row and is
+                // timeBtnRect holds the time button on the upper row and is
                 // timeDdW wide. scopeBtnRect holds the scope button one row lower, the scope menu
                 // opens 4px under it, and the time popup sits directly above the time button.
-                Rect scopeDdRect = new Rect(fx, groupY, timeDdW, ddH);
+                Rect timeBtnRect = new Rect(fx, groupY, timeDdW, ddH);
                 Rect scopeBtnRect = new Rect(fx, groupY + ddH, scopeDdW, ddH);
                 Rect scopeMenuRect = new Rect(scopeBtnRect.x, scopeBtnRect.yMax + 4f, scopeDdW,
                         ddH * Mathf.Max(1, _astroNames.Count) + 8f);
                 // Six 40px items plus 10px padding.
-                float timePopH = ddH * 6f + 10f;
-                Rect timePopRect = new Rect(scopeDdRect.x, scopeDdRect.y - timePopH, timeDdW, timePopH);
+                float timePopH = ddH * FavTimeLevelCount + 10f;
+                Rect timePopRect = new Rect(timeBtnRect.x, timeBtnRect.y - timePopH, timeDdW, timePopH);
                 Color prevBg = GUI.backgroundColor;
                 GUI.backgroundColor = Color.white;
                 {
@@ -1577,12 +1577,12 @@ namespace DSPBlueprintOffset
                     // Shadow labels are drawn 2px down-right before the buttons, so the button
                     // text sits on top of its own shadow.
                     GUI.Label(new Rect(scopeBtnRect.x + 2f, scopeBtnRect.y + 2f, scopeDdW, ddH), bcScopeText, _powerDdStyle);
-                    GUI.Label(new Rect(scopeDdRect.x + 2f, scopeDdRect.y + 2f, timeDdW, ddH), bcTimeText, _powerDdStyle);
+                    GUI.Label(new Rect(timeBtnRect.x + 2f, timeBtnRect.y + 2f, timeDdW, ddH), bcTimeText, _powerDdStyle);
                     _powerDdStyle.normal.textColor = prevNc;
                     // Clicking one dropdown button toggles its menu and closes the other.
                     if (GUI.Button(scopeBtnRect, bcScopeText, _powerDdStyle))
                     { _powerScopeOpen = !_powerScopeOpen; _powerTimeOpen = false; }
-                    if (GUI.Button(scopeDdRect, bcTimeText, _powerDdStyle))
+                    if (GUI.Button(timeBtnRect, bcTimeText, _powerDdStyle))
                     { _powerTimeOpen = !_powerTimeOpen; _powerScopeOpen = false; }
                     Rect genRect = new Rect(fx, groupBottom - lh * 2f, 400f, lh);
                     Rect conRect = new Rect(fx, groupBottom - lh * 1f, 400f, lh);
@@ -1670,7 +1670,7 @@ namespace DSPBlueprintOffset
                         // buttons.
                         if (cev0 != null && cev0.type == EventType.MouseDown
                             && !scopeBtnRect.Contains(cev0.mousePosition) && !scopeMenuRect.Contains(cev0.mousePosition)
-                            && !scopeDdRect.Contains(cev0.mousePosition) && !timePopRect.Contains(cev0.mousePosition))
+                            && !timeBtnRect.Contains(cev0.mousePosition) && !timePopRect.Contains(cev0.mousePosition))
                         { _powerScopeOpen = false; _powerTimeOpen = false; }   // 点下拉外收起
                         if (_powerScopeOpen)
                         {
@@ -1716,7 +1716,7 @@ namespace DSPBlueprintOffset
                         {
                             // Items are stacked in reverse: level 0 ends at the bottom next to the
                             // button (fy 5) and Total at the top (fy 0).
-                            for (int i = 0; i < 6; i++)
+                            for (int i = 0; i < FavTimeLevelCount; i++)
                             {
                                 float fy = 5 - i;   // 5,4,…,0（从上到下）
                                 Rect ir = new Rect(timePopRect.x, timePopRect.y + 4f + fy * ddH, timeDdW, ddH);
@@ -1761,7 +1761,7 @@ namespace DSPBlueprintOffset
                     _astroNames.Clear();
                     _astroValues.Clear();
                     UIComboBox box = GetPanelAstroBox(statWin);
-                    int bz;
+                    int astroFilter;
                     long cap;
                     ProductionStatistics prod;
                     long consumed;
@@ -1786,10 +1786,10 @@ namespace DSPBlueprintOffset
                     // The filter comes from the statistics window, or -1 when there is none.
                     // Filter 0 with no current planet becomes -1, so an empty scope falls back to
                     // all-galaxy numbers.
-                    bz = statWin != null ? statWin.astroFilter : -1;
-                    if (bz == 0 && planet == null) bz = -1;   // 无当前星球时退回全星区
-                    _astroEff = bz;
-                    _astroSelIdx = _astroValues.IndexOf(bz);
+                    astroFilter = statWin != null ? statWin.astroFilter : -1;
+                    if (astroFilter == 0 && planet == null) astroFilter = -1;   // 无当前星球时退回全星区
+                    _astroEff = astroFilter;
+                    _astroSelIdx = _astroValues.IndexOf(astroFilter);
 
                     // ② 发电性能
                     cap = 0L;
@@ -1799,7 +1799,7 @@ namespace DSPBlueprintOffset
                         // planet's astroId (or 0 without a planet), and any other filter is passed
                         // as is. Example: filter 0 on a planet with astroId 305 calls
                         // RefreshPowerGenerationCapacites(305).
-                        int powerAstro = bz == -1 ? 0 : bz == 0 ? (planet != null ? planet.astroId : 0) : bz;
+                        int powerAstro = astroFilter == -1 ? 0 : astroFilter == 0 ? (planet != null ? planet.astroId : 0) : astroFilter;
                         if (prod != null) { prod.RefreshPowerGenerationCapacites(powerAstro); cap = prod.totalGenCapacity; }
                     }
 
@@ -1807,7 +1807,7 @@ namespace DSPBlueprintOffset
                     consumed = 0L;
                     // The load sums energyServed over every power network of the factories in
                     // scope. Indexes outside the factories array and null factories are skipped.
-                    BuildAstroFactoryList(planet, bz, _astroScopeIdx);
+                    BuildAstroFactoryList(planet, astroFilter, _astroScopeIdx);
                     factories = GameMain.data.factories;
                     for (int i = 0; i < _astroScopeIdx.Count; i++)
                     {
@@ -1831,7 +1831,7 @@ namespace DSPBlueprintOffset
 
                     // Bumping the text version tells the IMGUI draw to remeasure row widths.
                     _favTextVersion++;
-                    RefreshFavoriteRows(planet, bz, timeLevel);
+                    RefreshFavoriteRows(planet, astroFilter, timeLevel);
                 }
             }
             catch { }
@@ -1855,10 +1855,10 @@ namespace DSPBlueprintOffset
                 ProductionStatistics ps = gd != null && gd.statistics != null ? gd.statistics.production : null;
                 if (ps == null || ps.favoriteIds == null) return;
                 UIRoot ur = UIRoot.instance;
-                UIStatisticsWindow big = ur != null && ur.uiGame != null ? ur.uiGame.statWindow : null;
+                UIStatisticsWindow statWin = ur != null && ur.uiGame != null ? ur.uiGame.statWindow : null;
                 // With no statistics window the favourite mask is 0, and any nonzero favourite
                 // entry counts.
-                int fm = big != null ? big.favoriteMask : 0;
+                int favMask = statWin != null ? statWin.favoriteMask : 0;
                 double div;
                 int fi, fj;
                 // Slot trace: level 2 reads production from total[3] and consumption from
@@ -1867,7 +1867,7 @@ namespace DSPBlueprintOffset
                 if (timeLevel == 5) { fi = 6; fj = 13; div = 1.0; }
                 else { fi = timeLevel + 1; fj = timeLevel + 8; div = FavLevelDivisors[timeLevel]; }
                 BuildAstroFactoryList(planet, astroFilter, _favScopeIdx);
-                bool maskOn = fm != 0;
+                bool maskOn = favMask != 0;
                 int favCount = ps.favoriteIds.Length;
                 {
                     for (int f = 1; f < favCount; f++)   // favoriteIds[0] 不使用
@@ -1876,7 +1876,7 @@ namespace DSPBlueprintOffset
                         // With a mask, an entry counts when its bits overlap the mask: mask 2
                         // accepts 3 but skips 1. Without a mask, any nonzero entry counts. Index 0
                         // is skipped and ids without an item prototype are dropped.
-                        if (maskOn ? (iv & fm) == 0 : iv == 0) continue;
+                        if (maskOn ? (iv & favMask) == 0 : iv == 0) continue;
                         ItemProto it = LDB.items.Select(f);
                         if (it == null) continue;
                         _favScanIds.Add(f); _favScanProtos.Add(it);
@@ -1885,7 +1885,7 @@ namespace DSPBlueprintOffset
                 if (_favScanIds.Count == 0)
                 {
                     CollectKillRows(planet, astroFilter, timeLevel,
-                        big != null ? big.killFavoriteMask : 0, FavRowsPerColumn);
+                        statWin != null ? statWin.killFavoriteMask : 0, FavRowsPerColumn);
                     return;
                 }
                 // Only factory stats within the scope that have both index and pool arrays are
@@ -1951,7 +1951,7 @@ namespace DSPBlueprintOffset
                 // Kill rows fill whatever is left of the 15 rows: 12 item rows leave room for at
                 // most 3 kill rows, and 15 leave none.
                 CollectKillRows(planet, astroFilter, timeLevel,
-                    big != null ? big.killFavoriteMask : 0, FavRowsPerColumn - _favItemIds.Count);   // 剩余行放击杀
+                    statWin != null ? statWin.killFavoriteMask : 0, FavRowsPerColumn - _favItemIds.Count);   // 剩余行放击杀
             }
             catch { }
         }
@@ -2312,17 +2312,17 @@ namespace DSPBlueprintOffset
                     }
                 }
                 catch { }
-                RectTransform cmpRt = parent as RectTransform;
-                if (cmpRt == null) { UnityEngine.Object.Destroy(go); return; }
-                Canvas cmpCv = cmpRt.GetComponentInParent<Canvas>();
-                Camera cmpCam = cmpCv != null ? cmpCv.worldCamera : null;
+                RectTransform parentRt = parent as RectTransform;
+                if (parentRt == null) { UnityEngine.Object.Destroy(go); return; }
+                Canvas parentCanvas = parentRt.GetComponentInParent<Canvas>();
+                Camera parentCam = parentCanvas != null ? parentCanvas.worldCamera : null;
                 Vector2 localPos;
                 // Converts the chosen screen point into the parent's local space. If the point
                 // cannot be mapped, the clone is destroyed and the next tick retries.
-                if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(cmpRt, new Vector2(screenX, screenY), cmpCam, out localPos))
+                if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRt, new Vector2(screenX, screenY), parentCam, out localPos))
                 { UnityEngine.Object.Destroy(go); return; }
                 // 换算为相对锚点的 anchoredPosition
-                Rect pr = cmpRt.rect;
+                Rect pr = parentRt.rect;
                 // anchoredPosition is measured from the anchor reference point, which is the
                 // anchor box lerped by the pivot. Example: anchors both at (1,0) in a parent rect
                 // spanning -100..100 by -50..50 give pivotLocal (100,-50); a local point (90,-20)
@@ -2457,12 +2457,12 @@ namespace DSPBlueprintOffset
                     false);
                 EntityData[] pool = f.entityPool;
                 PlanetPhysics pp = GameMain.localPlanet.physics;
-                ColliderContainer[] coliders = pp != null ? pp.colChunks : null;
+                ColliderContainer[] colliders = pp != null ? pp.colChunks : null;
                 // Each belt is refreshed only if its slot is still live after the connection
                 // change; each refresh covers its belt renderer, its path renderer and its path
                 // UVs.
-                if (ct.beltPool[b1].id == b1) { ct.AlterBeltRenderer(b1, pool, coliders, false); ct.AlterPathRenderer(ct.beltPool[b1].segPathId, false); ct.RefreshPathUV(ct.beltPool[b1].segPathId); }
-                if (ct.beltPool[b2].id == b2) { ct.AlterBeltRenderer(b2, pool, coliders, false); ct.AlterPathRenderer(ct.beltPool[b2].segPathId, false); ct.RefreshPathUV(ct.beltPool[b2].segPathId); }
+                if (ct.beltPool[b1].id == b1) { ct.AlterBeltRenderer(b1, pool, colliders, false); ct.AlterPathRenderer(ct.beltPool[b1].segPathId, false); ct.RefreshPathUV(ct.beltPool[b1].segPathId); }
+                if (ct.beltPool[b2].id == b2) { ct.AlterBeltRenderer(b2, pool, colliders, false); ct.AlterPathRenderer(ct.beltPool[b2].segPathId, false); ct.RefreshPathUV(ct.beltPool[b2].segPathId); }
                 // The collider-dirty flag is set so the planet's physics colliders are rebuilt for
                 // the changed belts.
                 if (pp != null) pp.isPlanetPhysicsColliderDirty = true;
@@ -2582,10 +2582,10 @@ namespace DSPBlueprintOffset
                     _globe = UnityEngine.Object.FindObjectOfType<UIPlanetGlobe>();
                     if (_globe == null) { UguiCompassHide(); return; }
                 }
-                RawImage ry = _globe.minimap;
+                RawImage minimap = _globe.minimap;
                 UIMinimap3DControl mc = _globe.minimapControl;
-                if (ry == null || !ry.enabled || mc == null || mc.cam == null || mc.globeBodyRenderer == null) { UguiCompassHide(); return; }
-                if (!ry.gameObject.activeInHierarchy) { UguiCompassHide(); return; }
+                if (minimap == null || !minimap.enabled || mc == null || mc.cam == null || mc.globeBodyRenderer == null) { UguiCompassHide(); return; }
+                if (!minimap.gameObject.activeInHierarchy) { UguiCompassHide(); return; }
 
                 Transform camTr = mc.cam.transform;
                 Vector3 camLocal = camTr.localPosition;
@@ -2607,19 +2607,19 @@ namespace DSPBlueprintOffset
                 }
                 else
                 {
-                    Vector3 flat = -toCamTarget;
-                    Vector3 f = upPreferLocal - flat * Vector3.Dot(upPreferLocal, flat);
+                    Vector3 planeNormal = -toCamTarget;
+                    Vector3 f = upPreferLocal - planeNormal * Vector3.Dot(upPreferLocal, planeNormal);
                     if (f.sqrMagnitude < 1e-6f) { UguiCompassHide(); return; }
                     upL = f.normalized;
                 }
                 Vector2 nT;
                 ProjectMinimapLocal(bodyLocal + upL * R, camLocal, camLocalRot, mc.cam.fieldOfView, mc.cam.aspect, out nT);
 
-                RectTransform mapRt = ry.rectTransform;
+                RectTransform mapRt = minimap.rectTransform;
                 if (_compassCorners == null) _compassCorners = new Vector3[4];
                 Vector3[] cs = _compassCorners;
                 mapRt.GetWorldCorners(cs);
-                Camera uiCam = ry.canvas != null ? ry.canvas.worldCamera : null;
+                Camera uiCam = minimap.canvas != null ? minimap.canvas.worldCamera : null;
                 for (int i = 0; i < 4; i++) cs[i] = (Vector3)RectTransformUtility.WorldToScreenPoint(uiCam, cs[i]);
                 float minX = Mathf.Min(Mathf.Min(cs[0].x, cs[1].x), Mathf.Min(cs[2].x, cs[3].x));
                 float maxX = Mathf.Max(Mathf.Max(cs[0].x, cs[1].x), Mathf.Max(cs[2].x, cs[3].x));
@@ -2886,10 +2886,10 @@ namespace DSPBlueprintOffset
                     _globe = UnityEngine.Object.FindObjectOfType<UIPlanetGlobe>();
                     if (_globe == null) { UguiPowerHide(); return; }
                 }
-                RawImage ry = _globe.minimap;
-                if (ry == null || !ry.enabled || !ry.gameObject.activeInHierarchy)
-                    ry = _globe.spaceMinimap;
-                if (ry == null || !ry.enabled || !ry.gameObject.activeInHierarchy) { UguiPowerHide(); return; }
+                RawImage minimap = _globe.minimap;
+                if (minimap == null || !minimap.enabled || !minimap.gameObject.activeInHierarchy)
+                    minimap = _globe.spaceMinimap;
+                if (minimap == null || !minimap.enabled || !minimap.gameObject.activeInHierarchy) { UguiPowerHide(); return; }
 
                 UIRoot ur = UIRoot.instance;
                 UIStatisticsWindow statWin = ur != null && ur.uiGame != null ? ur.uiGame.statWindow : null;
@@ -2897,11 +2897,11 @@ namespace DSPBlueprintOffset
                 if (timeLevel < 0 || timeLevel > 5) timeLevel = 0;
                 RefreshPowerStats(planet, statWin, timeLevel);
 
-                RectTransform mapRt = ry.rectTransform;
+                RectTransform mapRt = minimap.rectTransform;
                 if (_compassCorners == null) _compassCorners = new Vector3[4];
                 Vector3[] cs = _compassCorners;
                 mapRt.GetWorldCorners(cs);
-                Camera uiCam = ry.canvas != null ? ry.canvas.worldCamera : null;
+                Camera uiCam = minimap.canvas != null ? minimap.canvas.worldCamera : null;
                 for (int i = 0; i < 4; i++) cs[i] = (Vector3)RectTransformUtility.WorldToScreenPoint(uiCam, cs[i]);
                 float minX = Mathf.Min(Mathf.Min(cs[0].x, cs[1].x), Mathf.Min(cs[2].x, cs[3].x));
                 float maxX = Mathf.Max(Mathf.Max(cs[0].x, cs[1].x), Mathf.Max(cs[2].x, cs[3].x));
@@ -3054,7 +3054,7 @@ namespace DSPBlueprintOffset
             // button. Items are stacked in reverse as in the IMGUI menu.
             UguiKit.SetOn(_ugTimePopup, _powerTimeOpen);
             if (!_powerTimeOpen) return;
-            float popH = ddH * 6f + 10f;
+            float popH = ddH * FavTimeLevelCount + 10f;
             UgSetRect(_ugTimePopup, x, timeY - popH, w, popH);
             int level = PowerTimeLevel != null ? PowerTimeLevel.Value : 0;
             if (level < 0 || level > 5) level = 0;
@@ -3065,7 +3065,7 @@ namespace DSPBlueprintOffset
             {
                 _ugTimeKey = key;
                 UgClearChildren(_ugTimePopup);
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < FavTimeLevelCount; i++)
                 {
                     int idx = i;
                     float fy = 5 - i;   // 5,4,…,0（从上到下）
@@ -3105,7 +3105,7 @@ namespace DSPBlueprintOffset
                 for (int i = 0; i < favRows; i++)
                 {
                     UgFavRow row = new UgFavRow();
-                    UnityEngine.UI.Image icon = UguiKit.NewRect(_ugFavRoot, "icon" + i, 0f, 0f, 32f, 32f).gameObject.AddComponent<UnityEngine.UI.Image>();
+                    UnityEngine.UI.Image icon = UguiKit.NewRect(_ugFavRoot, "icon" + i, 0f, 0f, FavIconSize, FavIconSize).gameObject.AddComponent<UnityEngine.UI.Image>();
                     icon.raycastTarget = false;
                     icon.preserveAspect = true;
                     row.Icon = icon;
@@ -3125,13 +3125,13 @@ namespace DSPBlueprintOffset
                 {
                     UguiKit.SetOn(row.Icon, true);
                     if (row.Icon.sprite != sp) row.Icon.sprite = sp;
-                    UgSetRect(row.Icon.transform as RectTransform, left, y, 32f, 32f);
+                    UgSetRect(row.Icon.transform as RectTransform, left, y, FavIconSize, FavIconSize);
                 }
                 else
                 {
                     UguiKit.SetOn(row.Icon, false);
                 }
-                float tx = left + 32f + 8f;
+                float tx = left + FavIconSize + 8f;
                 UgPowerPairPos(row.ProdShadow, row.ProdText, tx, y);
                 UguiKit.SetText(row.ProdShadow, _favProdTexts[i]);
                 UguiKit.SetText(row.ProdText, _favProdTexts[i]);
@@ -3143,7 +3143,7 @@ namespace DSPBlueprintOffset
                 {
                     // The consumption text uses a fixed column 96px plus 32px after the production
                     // text, unlike the IMGUI path, which measures each text's width.
-                    UgPowerPairPos(row.ConsShadow, row.ConsText, tx + UgFavNumW + 32f, y);
+                    UgPowerPairPos(row.ConsShadow, row.ConsText, tx + UgFavNumW + FavNumGap, y);
                     UguiKit.SetText(row.ConsShadow, _favConsTexts[i]);
                     UguiKit.SetText(row.ConsText, _favConsTexts[i]);
                     UguiKit.SetColor(row.ConsText, FavConsColor);
