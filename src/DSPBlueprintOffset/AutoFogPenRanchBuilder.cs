@@ -88,18 +88,18 @@ namespace DSPBlueprintOffset
                 float ringMeters = ringGrids * grid;
                 while (true)
                 {
-                    Vector3 heading = Vector3.ProjectOnPlane(east, cur).normalized;
-                    if (heading.sqrMagnitude < 1e-6f)
+                    Vector3 axis = Vector3.ProjectOnPlane(east, cur).normalized;
+                    if (axis.sqrMagnitude < 1e-6f)
                         break;
                     // Each relay step is ten local cells, re-measured at the current point because
                     // the cell size varies across the sphere.
-                    float step = factory.planet.aux.mainGrid.CalcLocalGridSize(cur * radius, Vector3.Cross(heading, cur).normalized);
+                    float step = factory.planet.aux.mainGrid.CalcLocalGridSize(cur * radius, Vector3.Cross(axis, cur).normalized);
                     if (step <= 0.1f || step > 10f)
                         step = grid;
-                    // Rotating about the tangent heading by 10·step/radius radians moves cur that
+                    // Rotating about the tangent axis by 10·step/radius radians moves cur that
                     // many metres across the surface; step 1.257 on radius 200 gives about 3.6
                     // degrees.
-                    cur = Quaternion.AngleAxis(10f * step / radius * Mathf.Rad2Deg, heading) * cur;
+                    cur = Quaternion.AngleAxis(10f * step / radius * Mathf.Rad2Deg, axis) * cur;
                     cur = cur.normalized;
                     walked += 10f * step;
                     // Ends the chain once the next point would come within two grids of the ring.
@@ -152,10 +152,9 @@ namespace DSPBlueprintOffset
                 Vector3 dir = dirs[i];
                 if (items[i] == ItemBeacon)
                 {
-                    int size = GridSizeOf(items[i]);
                     // Only the beacon is snapped before the test, and the snapped direction is
                     // what gets stored for placement.
-                    dir = factory.planet.aux.mainGrid.SnapTo(dir, size).normalized;
+                    dir = factory.planet.aux.mainGrid.SnapTo(dir, GridSizeOf(items[i])).normalized;
                 }
                 float tolerance = items[i] == ItemPylon ? pylonTolerance : 2.5f;
                 // Spots are tested only against what existed before this call; planned spots are
@@ -246,8 +245,8 @@ namespace DSPBlueprintOffset
             // by the azimuth about up, and up is then rotated by that angle about the resulting
             // axis.
             float angle = meters / planetRadius * Mathf.Rad2Deg;
-            Vector3 heading = Quaternion.AngleAxis(azDeg, up) * east;
-            return (Quaternion.AngleAxis(angle, heading) * up).normalized;
+            Vector3 axis = Quaternion.AngleAxis(azDeg, up) * east;
+            return (Quaternion.AngleAxis(angle, axis) * up).normalized;
         }
 
         private static int GridSizeOf(int itemId)
