@@ -292,15 +292,15 @@ namespace DSPBlueprintOffset
         private TechProto BestUnmetPre(GameHistoryData h, TechProto tech)
         {
             TechProto best = null;
-            AppendUnmetPre(h, tech, tech.PreTechs, ref best);
-            AppendUnmetPre(h, tech, tech.PreTechsImplicit, ref best);
+            UpdateBestUnmetPre(h, tech, tech.PreTechs, ref best);
+            UpdateBestUnmetPre(h, tech, tech.PreTechsImplicit, ref best);
             return best;
         }
 
         /// <summary>
         /// best is passed by ref so both prerequisite lists compete for one winner.
         /// </summary>
-        private void AppendUnmetPre(GameHistoryData h, TechProto tech, int[] pres, ref TechProto best)
+        private void UpdateBestUnmetPre(GameHistoryData h, TechProto tech, int[] pres, ref TechProto best)
         {
             if (pres == null) return;
             for (int i = 0; i < pres.Length; i++)
