@@ -172,8 +172,7 @@ namespace DSPBlueprintOffset
                 if (!_on) return;
                 // Unscaled delta keeps the interval in real seconds whatever Time.timeScale is.
                 _timer += Time.unscaledDeltaTime;
-                float interval = IntervalSeconds();
-                if (_timer >= interval)
+                if (_timer >= IntervalSeconds())
                 {
                     // Set to zero rather than reduced by the interval, so any time past the
                     // interval is dropped.
