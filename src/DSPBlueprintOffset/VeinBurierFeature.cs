@@ -250,9 +250,7 @@ namespace DSPBlueprintOffset
             PlanetFactory factory = planet?.factory;
             if (factory == null) return;
 
-            bool isBuried = VeinReformTracker.IsBuried(factory);
-
-            if (!isBuried)
+            if (!VeinReformTracker.IsBuried(factory))
             {
                 BuryVeins(planet, factory);
                 return;
