@@ -250,11 +250,11 @@ namespace DSPBlueprintOffset
                     else _tipSw.Restart();
                     // Shows the cluster number as 1-based, capped at the total. ClusterIdx 9 of 10
                     // reads 10/10, and an index of 10 also reads 10/10.
-                    int askCluster = Math.Min(job.ClusterIdx + 1, job.WorksetCount);
+                    int shownCluster = Math.Min(job.ClusterIdx + 1, job.WorksetCount);
                     ShowTip("[GM] " + L10n.T(
-                        "规划中 " + askCluster + "/" + job.WorksetCount +
+                        "规划中 " + shownCluster + "/" + job.WorksetCount +
                         " 簇，已摆 " + job.PlacedCount + " 台…",
-                        "Planning " + askCluster + "/" + job.WorksetCount +
+                        "Planning " + shownCluster + "/" + job.WorksetCount +
                         " clusters, " + job.PlacedCount + " placed…"));
                 }
                 // 每 2 秒一条日志心跳，顺带修正本星球矿机开采速度
@@ -536,7 +536,6 @@ namespace DSPBlueprintOffset
                 // − 40. Example: with realRadius 200, veins closer than 160 to the centre are
                 // skipped. Oil is always skipped.
                 float minR = planet.realRadius - 40f; // 地表 40m 内的才算可摆点
-                HashSet<int> seen = new HashSet<int>();
                 Dictionary<int, int> counts = new Dictionary<int, int>();
                 // Starts at 1 and requires v.id == vi, which skips slot 0 and freed slots.
                 for (int vi = 1; vi < veins.Length; vi++)
@@ -561,7 +560,6 @@ namespace DSPBlueprintOffset
                     string name = vp != null ? vp.name : ((EVeinType)(byte)t).ToString();
                     _filterNames.Add(name + " ×" + kv.Value);
                     _filterSel.Add(true); // 默认全选
-                    seen.Add(t);
                 }
                 // Runs after every row defaults to checked, so a saved selection overrides the
                 // defaults.
