@@ -339,23 +339,23 @@ namespace DSPBlueprintOffset
         internal static ItemProto FindStation()
         {
             // Scans every item proto and keeps the power node with the largest powerCoverRadius.
-            // The comparison is strict, so on a tie the first proto found wins. Because bestR2
+            // The comparison is strict, so on a tie the first proto found wins. Because bestRadius
             // starts at 0, a radius of 0 or less is never chosen. Returns null when no power node
             // qualifies.
             ItemProto best = null;
-            float bestR2 = 0f;
+            float bestRadius = 0f;
             foreach (ItemProto proto in LDB.items.dataArray)
             {
                 if (proto == null || proto.prefabDesc == null) continue;
                 PrefabDesc desc = proto.prefabDesc;
                 if (!desc.isPowerNode) continue;
-                if (desc.powerCoverRadius <= bestR2) continue; // 严格大于
+                if (desc.powerCoverRadius <= bestRadius) continue; // 严格大于
                 best = proto;
-                bestR2 = desc.powerCoverRadius;
+                bestRadius = desc.powerCoverRadius;
             }
             if (best != null)
             {
-                BlueprintOffsetPlugin.LogToolbox("卫星配电站 = item " + best.ID + " " + best.name + " (coverRadius=" + bestR2 + ")");
+                BlueprintOffsetPlugin.LogToolbox("卫星配电站 = item " + best.ID + " " + best.name + " (coverRadius=" + bestRadius + ")");
             }
             return best;
         }
@@ -384,15 +384,15 @@ namespace DSPBlueprintOffset
             {
                 // Walks station slots 1..stationCursor-1 and keeps only vein collectors whose id
                 // matches their slot and whose minerId points at a miner slot with a matching id.
-                // Each such miner's speed is set to cap×100 where it differs. Example: a config
+                // Each such miner's speed is set to pct×100 where it differs. Example: a config
                 // value of 250 gives want 25000; a miner already at 25000 is skipped, and one at
                 // 10000 is rewritten and counted. It logs and shows a tip only when something
                 // changed, so repeated heartbeat calls stay silent once all miners match.
-                int cap = ClampMiningSpeedPct();
+                int pct = ClampMiningSpeedPct();
                 // ClampMiningSpeedPct never returns less than 100, so this return means exactly
                 // the 100% setting. In that case no miner is touched, including any already above
                 // 100%.
-                if (cap <= 100) return; // 100% 时保持游戏原生速度
+                if (pct <= 100) return; // 100% 时保持游戏原生速度
                 if (planet == null || planet.factory == null) return;
                 PlanetTransport transport = planet.factory.transport;
                 FactorySystem factorySystem = planet.factory.factorySystem;
@@ -410,7 +410,7 @@ namespace DSPBlueprintOffset
                     if (minerId <= 0 || minerId >= factorySystem.minerCursor) continue;
                     MinerComponent miner = factorySystem.minerPool[minerId];
                     if (miner.id != minerId) continue;
-                    int want = cap * 100; // 游戏档位为"开采速度(%)×100"
+                    int want = pct * 100; // 游戏档位为"开采速度(%)×100"
                     if (miner.speed == want) continue;
                     miner.speed = want;
                     factorySystem.minerPool[minerId] = miner; // 结构体写回（值语义，读出来改了不写回=没改）
@@ -418,10 +418,10 @@ namespace DSPBlueprintOffset
                 }
                 if (fixedCount > 0)
                 {
-                    BlueprintOffsetPlugin.LogToolbox("[大矿机摆放] 存量速度修正: 本星球 " + fixedCount.ToString() + " 台大矿机开采速度统一为 " + cap.ToString() + "%");
+                    BlueprintOffsetPlugin.LogToolbox("[大矿机摆放] 存量速度修正: 本星球 " + fixedCount.ToString() + " 台大矿机开采速度统一为 " + pct.ToString() + "%");
                     ShowTip(L10n.T(
-                        "已将本星球 " + fixedCount.ToString() + " 台大矿机的开采速度统一为 " + cap.ToString() + "%",
-                        "Mining speed of " + fixedCount.ToString() + " giant miner(s) on this planet set to " + cap.ToString() + "%"));
+                        "已将本星球 " + fixedCount.ToString() + " 台大矿机的开采速度统一为 " + pct.ToString() + "%",
+                        "Mining speed of " + fixedCount.ToString() + " giant miner(s) on this planet set to " + pct.ToString() + "%"));
                 }
             }
             catch (Exception ex)
@@ -550,7 +550,6 @@ namespace DSPBlueprintOffset
                 // its position is at least realRadius − 40 from the planet centre; counts are
                 // grouped by type.
                 float solidR = planet.realRadius - 40f;
-                HashSet<int> seen = new HashSet<int>();
                 Dictionary<int, int> typeCount = new Dictionary<int, int>();
                 // Starting at 1 skips slot 0.
                 for (int i = 1; i < veins.Length; i++)
@@ -576,7 +575,6 @@ namespace DSPBlueprintOffset
                     string nm = vp != null ? vp.name : ((EVeinType)(byte)typeVal).ToString();
                     _filterNames.Add(nm + " ×" + kv.Value);
                     _filterSel.Add(true); // 默认全选
-                    seen.Add(typeVal);
                 }
                 // Restoring runs after the lists are rebuilt, so saved types that are absent on
                 // this planet are ignored.
