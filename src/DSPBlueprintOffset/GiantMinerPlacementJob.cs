@@ -455,15 +455,15 @@ namespace DSPBlueprintOffset
             }
             // 2) 工厂里已有的矿机预建造：其参数中记录的矿脉也算 claimed + covered，
             //    避免新摆的大矿机与之重复
-            var proto = _factory.prebuildPool;
+            var prebuildPool = _factory.prebuildPool;
             // 按 protoId 缓存对应的 prefabDesc
             var prefabByProto = new Dictionary<int, PrefabDesc>();
             // Vein miner prebuilds keep their vein ids from index 0, and vein collectors keep them
             // from ParamOffset. The loop reads paramCount - off entries and stops at the array
             // end. Ids that are not positive or were filtered out are skipped.
-            for (int i = 1; i < proto.Length; i++)
+            for (int i = 1; i < prebuildPool.Length; i++)
             {
-                var pd = proto[i];
+                var pd = prebuildPool[i];
                 if (pd.protoId <= 0 || pd.parameters == null) continue;
                 PrefabDesc pbd;
                 if (!prefabByProto.TryGetValue(pd.protoId, out pbd))
@@ -667,7 +667,7 @@ namespace DSPBlueprintOffset
                 for (int i = 0; i < _planetObstacles.Count && _clusterObstacles.Count < MaxClusterObstacles; i++)
                 {
                     var p = _planetObstacles[i];
-                    if ((float)(p.Center - _ws.Center).sqrMagnitude <= _clusterR2) _clusterObstacles.Add(p);
+                    if ((p.Center - _ws.Center).sqrMagnitude <= _clusterR2) _clusterObstacles.Add(p);
                 }
                 _gatherPhase = 1;
                 BlueprintOffsetPlugin.LogToolbox(string.Format("[簇收集0完] 簇{0} 障碍={1} 缓存={2}",
@@ -774,7 +774,7 @@ namespace DSPBlueprintOffset
         {
             // The first 24 requests form a ring at CenterBack from the centroid. Each yaw is the
             // ring angle plus 180°, rounded and wrapped, so angle 210° gives yaw 30.
-            if (_centEnumIdx < 24)
+            if (_centEnumIdx < YawCount)
             {
                 int yi = _centEnumIdx++;
                 float ang = yi * YawStep * Mathf.Deg2Rad;
@@ -1017,29 +1017,29 @@ namespace DSPBlueprintOffset
         }
 
         // 接地点检查：地表层射线须命中且不低于星球半径；同一点若水面明显高于地表则视为水下
-        private bool LandPointOk(Vector3 p, float lo)
+        private bool LandPointOk(Vector3 p, float landOffset)
         {
             // A ray is cast from 3 m above the point downward for up to QueryRadius with the first
             // layer mask. The hit must be no lower than realRadius - 0.3 - landOffset.
             Vector3 up = p.normalized;
 
             // 1) 地表层射线
-            RaycastHit ownHit;
-            if (!Physics.Raycast(p + up * 3f, -up, out ownHit, QueryRadius,
+            RaycastHit groundHit;
+            if (!Physics.Raycast(p + up * 3f, -up, out groundHit, QueryRadius,
                 8704, QueryTriggerInteraction.Ignore)) return false;
-            if (ownHit.point.magnitude < _realRadius - 0.3f - lo) return false;
+            if (groundHit.point.magnitude < _realRadius - 0.3f - landOffset) return false;
 
             // 2) 水面层射线
-            float minH = 1000f;
-            RaycastHit terrHit2;
-            // A second ray with another mask is cast up to 20 m. Without a hit, minH stays 1000,
+            float waterDist = 1000f;
+            RaycastHit waterHit;
+            // A second ray with another mask is cast up to 20 m. Without a hit, waterDist stays 1000,
             // so the comparison below cannot reject.
-            if (Physics.Raycast(p + up * 3f, -up, out terrHit2, 20f, 16, QueryTriggerInteraction.Ignore))
-                minH = terrHit2.distance;
+            if (Physics.Raycast(p + up * 3f, -up, out waterHit, 20f, 16, QueryTriggerInteraction.Ignore))
+                waterDist = waterHit.distance;
 
             // The first hit may lie at most 0.27 m plus the land offset deeper than the second.
             // With offset 0, distances of 3.5 and 3.0 reject the point and 3.2 and 3.0 pass.
-            if (ownHit.distance - minH > 0.27f + lo)
+            if (groundHit.distance - waterDist > 0.27f + landOffset)
                 return false;
             return true;
         }
@@ -1326,13 +1326,13 @@ namespace DSPBlueprintOffset
             // veins in the preview parameters.
             if (c.Buried != null)
                 for (int k = 0; k < c.Buried.Count; k++) BuryIfNeeded(c.Buried[k]);
-            var prev = _preview;
-            prev.ResetAll();
-            prev.item = _item;
-            prev.desc = _desc;
-            prev.lpos = c.Pos; prev.lrot = c.Rot;
-            prev.lpos2 = c.Pos; prev.lrot2 = c.Rot;
-            prev.condition = EBuildCondition.Ok;
+            var preview = _preview;
+            preview.ResetAll();
+            preview.item = _item;
+            preview.desc = _desc;
+            preview.lpos = c.Pos; preview.lrot = c.Rot;
+            preview.lpos2 = c.Pos; preview.lrot2 = c.Rot;
+            preview.condition = EBuildCondition.Ok;
             // The tool's temporary hand holds one miner item for the check.
             GmpCompat.SetTmpInhand(_tool, _item.ID, 1);
 
@@ -1359,7 +1359,7 @@ namespace DSPBlueprintOffset
                 ColliderData[] savedReq = null;
                 // Counts the relaxation steps used. The loop runs at most 1 + BcRelaxSteps.Length
                 // native checks and retries only when the failure is BlockForBuilding.
-                int notDue = 0;
+                int relaxStep = 0;
                 bool condOk = false;
                 try
                 {
@@ -1370,9 +1370,9 @@ namespace DSPBlueprintOffset
                         condOk = _tool.CheckBuildConditions()
                             && _preview.condition == EBuildCondition.Ok
                             && _preview.coverObjId == 0 && _preview.parameters != null;
-                        int _cond = (int)_preview.condition;
-                        if (condOk || _cond != (int)EBuildCondition.BlockForBuilding
-                            || notDue >= BcRelaxSteps.Length) break;
+                        int cond = (int)_preview.condition;
+                        if (condOk || cond != (int)EBuildCondition.BlockForBuilding
+                            || relaxStep >= BcRelaxSteps.Length) break;
                         // The prefab's shared collider array is copied once before the first
                         // change. The inner finally copies it back, so other users of the prefab
                         // never see the shrunk sizes.
@@ -1381,20 +1381,20 @@ namespace DSPBlueprintOffset
                             savedReq = new ColliderData[_desc.buildColliders.Length];
                             Array.Copy(_desc.buildColliders, savedReq, savedReq.Length);
                         }
-                        float f = BcRelaxSteps[notDue];
-                        var _bcs = _desc.buildColliders;
-                        for (int k = 0; k < _bcs.Length; k++)
+                        float f = BcRelaxSteps[relaxStep];
+                        var cols = _desc.buildColliders;
+                        for (int k = 0; k < cols.Length; k++)
                         {
-                            var x = _bcs[k];
+                            var x = cols[k];
                             // Each step scales the original extents, not the previous step's.
                             // Tries run at 1, then 0.55, then 0.32 of the saved size.
                             x.ext = savedReq[k].ext * f;
-                            _bcs[k] = x;
+                            cols[k] = x;
                         }
-                        notDue++;
+                        relaxStep++;
                         _preview.condition = EBuildCondition.Ok;
                         if (_diagVerbose)
-                            BlueprintOffsetPlugin.LogToolbox(string.Format("[放宽34] 罩点={0} 档位={1}(×{2}) pos={3}", c.Reach.Length, notDue, f, c.Pos));
+                            BlueprintOffsetPlugin.LogToolbox(string.Format("[放宽34] 罩点={0} 档位={1}(×{2}) pos={3}", c.Reach.Length, relaxStep, f, c.Pos));
                     }
                 }
                 catch (Exception ex)
@@ -1450,9 +1450,9 @@ namespace DSPBlueprintOffset
                     catch (Exception) { /* 失败则退为虚影 */ }
                     if (!fromInv && _player.package != null)
                     {
-                        int gid = _item.ID; int cnt = 1;
-                        _player.package.TakeTailItems(ref gid, ref cnt, ref inc, false);
-                        fromInv = gid != 0;   // 取到了物品 → 实体；否则虚影
+                        int itemId = _item.ID; int cnt = 1;
+                        _player.package.TakeTailItems(ref itemId, ref cnt, ref inc, false);
+                        fromInv = itemId != 0;   // 取到了物品 → 实体；否则虚影
                     }
                 }
                 var tempPrebuild = new PrebuildData();
@@ -1628,7 +1628,7 @@ namespace DSPBlueprintOffset
             float maxR = 0f;
             var bcc = _desc.buildCollider;
             if (bcc.idType != 0)
-                _halfDiagonal = (float)Mathf.Sqrt(bcc.ext.x * bcc.ext.x + bcc.ext.z * bcc.ext.z);
+                _halfDiagonal = Mathf.Sqrt(bcc.ext.x * bcc.ext.x + bcc.ext.z * bcc.ext.z);
             if (cols != null)
                 for (int i = 0; i < cols.Length; i++)
                 {
@@ -1656,8 +1656,8 @@ namespace DSPBlueprintOffset
         {
             // 记录星球上所有电磁弹射器的位置，其周边为保护区
             var protoIds = new HashSet<int>();
-            foreach (var pd in LDB.items.dataArray)
-                if (pd != null && pd.prefabDesc != null && pd.prefabDesc.isEjector) protoIds.Add(pd.ID);
+            foreach (var item in LDB.items.dataArray)
+                if (item != null && item.prefabDesc != null && item.prefabDesc.isEjector) protoIds.Add(item.ID);
             var entP = _factory.entityPool;
             for (int i = 1; i < entP.Length; i++)
                 if (entP[i].protoId > 0 && protoIds.Contains(entP[i].protoId))
@@ -1931,7 +1931,7 @@ namespace DSPBlueprintOffset
             {
                 var wp = _gridWalk[_gridWalkIdx];
                 int t = _gridTry;
-                var spot = StationSpot(wp, (t % 24) * 15f, 1.5f * (t / 24));
+                var spot = StationSpot(wp, (t % StationYawCount) * 15f, 1.5f * (t / StationYawCount));
                 bool ok = TryPlaceStation(spot);
                 probed++;
                 _gridTry++;
@@ -2023,14 +2023,14 @@ namespace DSPBlueprintOffset
             rc = _planet.aux.ReformSnap(wp, 1, FlattenBrush, 0, 0, _flattenPoints, _flattenIndices, platform, ref center);
             if (rc <= 0) return false;
             center = center.normalized * targetRadius;  // 垫到目标半径
-            float num = FlattenRadiusFactor * 10f;
-            int num2 = 0, num3 = 0;
-            _factory.ComputeFlattenTerrainReform(_flattenPoints, center, num, rc, ref num2, ref num3, 3f, 1f);
+            float radius = FlattenRadiusFactor * FlattenBrush;
+            int costSand = 0, getSand = 0;
+            _factory.ComputeFlattenTerrainReform(_flattenPoints, center, radius, rc, ref costSand, ref getSand, 3f, 1f);
             // The difference between the two counts from ComputeFlattenTerrainReform is compared
             // with the player's sand before any terrain changes.
-            int need = num2 - num3;
+            int need = costSand - getSand;
             if (need > 0 && _player.sandCount < need) { _gridFlatNoSand++; return false; }
-            _factory.FlattenTerrainReform(center, num, FlattenBrush, false, false, 3f);
+            _factory.FlattenTerrainReform(center, radius, FlattenBrush, false, false, 3f);
             // Sand is taken only when the difference is positive.
             if (need > 0) _player.SetSandCount(_player.sandCount - need, ESandSource.None);
             _gridFlatOk++;
@@ -2084,13 +2084,13 @@ namespace DSPBlueprintOffset
                 var pt = _stationLandPoints[i]; pt.y = 0;
                 if (!LandPointOk(pose.position + pose.rotation * pt, _stationLandOffset)) return false;
             }
-            var prev = _preview;
-            prev.ResetAll();
-            prev.item = _stationItem;
-            prev.desc = _stationDesc;
-            prev.lpos = p; prev.lrot = rot;
-            prev.lpos2 = p; prev.lrot2 = rot;
-            prev.condition = EBuildCondition.Ok;
+            var preview = _preview;
+            preview.ResetAll();
+            preview.item = _stationItem;
+            preview.desc = _stationDesc;
+            preview.lpos = p; preview.lrot = rot;
+            preview.lpos2 = p; preview.lrot2 = rot;
+            preview.condition = EBuildCondition.Ok;
             GmpCompat.SetTmpInhand(_tool, _stationItem.ID, 1);
             var cmd = _player.controller.cmd;
             var testSave = cmd.test;
@@ -2119,8 +2119,8 @@ namespace DSPBlueprintOffset
                 }
                 if (!condOk)
                 {
-                    int _cfc = (int)_preview.condition;
-                    _condFails.TryGetValue(_cfc, out int _cfp); _condFails[_cfc] = _cfp + 1;
+                    int cfc = (int)_preview.condition;
+                    _condFails.TryGetValue(cfc, out int cfp); _condFails[cfc] = cfp + 1;
                     return false;
                 }
                 // The item is taken from hand first and then from the inventory, as for miners. A
@@ -2137,9 +2137,9 @@ namespace DSPBlueprintOffset
                     catch (Exception) { }
                     if (!fromInv && _player.package != null)
                     {
-                        int gid = _stationItem.ID; int cnt = 1;
-                        _player.package.TakeTailItems(ref gid, ref cnt, ref inc, false);
-                        fromInv = gid != 0;
+                        int itemId = _stationItem.ID; int cnt = 1;
+                        _player.package.TakeTailItems(ref itemId, ref cnt, ref inc, false);
+                        fromInv = itemId != 0;
                     }
                 }
                 var tempPrebuild = new PrebuildData();
