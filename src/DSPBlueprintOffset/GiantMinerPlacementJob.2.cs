@@ -576,7 +576,7 @@ namespace DSPBlueprintOffset
             VeinData[] pool = _factory.veinPool;
             // Points more than 40 below the nominal surface are not collected; this also keeps
             // points buried at realRadius − 50 by an earlier run out of the node list.
-            float realR = _realRadius - 40f; // 深埋地下的矿点不收集
+            float minDist = _realRadius - 40f; // 深埋地下的矿点不收集
 
             for (int i = 1; i < pool.Length; i++)
             {
@@ -591,7 +591,7 @@ namespace DSPBlueprintOffset
                 {
                     continue; // 只收指定类型
                 }
-                if (v.pos.magnitude < realR)
+                if (v.pos.magnitude < minDist)
                 {
                     continue;
                 }
@@ -676,7 +676,7 @@ namespace DSPBlueprintOffset
             VeinGroup[] groups = _factory.veinGroups;
             int groupLen = groups == null ? 0 : groups.Length;
             var byGroup = new Dictionary<int, List<int>>();
-            var looseByType = new List<int>();
+            var noGroup = new List<int>();
             for (int i = 0; i < _nodes.Count; i++)
             {
                 // Group indices from 1 to groupLen − 1 form clusters directly; index 0 or
@@ -694,7 +694,7 @@ namespace DSPBlueprintOffset
                 }
                 else
                 {
-                    looseByType.Add(i);
+                    noGroup.Add(i);
                 }
             }
             // Margin covers CenterBack plus the fan radius scaled by _kScale plus 2, e.g. (10 +
@@ -706,16 +706,16 @@ namespace DSPBlueprintOffset
                 // together.
                 AddWorksetsSplit(kv.Value, _nodes[kv.Value[0]].Type, kv.Key, margin);
             }
-            if (looseByType.Count > 0)
+            if (noGroup.Count > 0)
             {
                 // 无组矿点按(类型,距离连通)聚成伪簇
                 var byType = new Dictionary<EVeinType, List<int>>();
-                for (int i = 0; i < looseByType.Count; i++)
+                for (int i = 0; i < noGroup.Count; i++)
                 {
-                    EVeinType tp = _nodes[looseByType[i]].Type;
+                    EVeinType tp = _nodes[noGroup[i]].Type;
                     List<int> cl;
                     if (!byType.TryGetValue(tp, out cl)) { cl = new List<int>(); byType[tp] = cl; }
-                    cl.Add(looseByType[i]);
+                    cl.Add(noGroup[i]);
                 }
                 foreach (KeyValuePair<EVeinType, List<int>> kv in byType)
                 {
@@ -928,7 +928,7 @@ namespace DSPBlueprintOffset
             int rows = Mathf.Max(1, Mathf.CeilToInt(sy / step));
             if (cols * rows * YawCount > MaxCandidatesPerCluster)
             {
-                float grow = Mathf.Sqrt(cols * rows * YawCount / 6000f);
+                float grow = Mathf.Sqrt(cols * rows * YawCount / (float)MaxCandidatesPerCluster);
                 step *= grow;
                 cols = Mathf.Max(1, Mathf.CeilToInt(sx / step));
                 rows = Mathf.Max(1, Mathf.CeilToInt(sy / step));
@@ -1306,7 +1306,7 @@ namespace DSPBlueprintOffset
             return true;
         }
 
-        private bool LandPointOk(Vector3 p, float lo)
+        private bool LandPointOk(Vector3 p, float landOffset)
         {
             Vector3 up = p.normalized;
             // Rays start 3 above the point and go toward the planet centre, ignoring triggers.
@@ -1319,7 +1319,7 @@ namespace DSPBlueprintOffset
             }
             // A hit below realRadius − 0.3 − landOffset is too deep, e.g. under 199.7 on a 200 m
             // planet with offset 0.
-            if (hit.point.magnitude < _realRadius - 0.3f - lo)
+            if (hit.point.magnitude < _realRadius - 0.3f - landOffset)
             {
                 return false;
             }
@@ -1331,9 +1331,9 @@ namespace DSPBlueprintOffset
             {
                 wd = wh.distance;
             }
-            // Fails when the first ray travelled more than 0.27 + lo beyond the second ray's hit,
-            // e.g. 3.5 against 3.0 with lo 0.
-            if (hit.distance - wd > 0.27f + lo)
+            // Fails when the first ray travelled more than 0.27 + landOffset beyond the second ray's hit,
+            // e.g. 3.5 against 3.0 with landOffset 0.
+            if (hit.distance - wd > 0.27f + landOffset)
             {
                 return false;
             }
