@@ -610,18 +610,18 @@ namespace DSPBlueprintOffset
             if (!TryParseCell(_inZ, out oz)) { Tip(BadNum("Z", _inZ)); return; }
 
             // 缩放/旋转参数：缩放空白=1.0、旋转空白=0.0。
-            float sx, sy, sz, lrad;
+            float sx, sy, sz, rotDeg;
             if (!TryParseScale(_lsx, 1f, out sx)) { Tip(BadNum("缩放 X", _lsx)); return; }
             if (!TryParseScale(_lsy, 1f, out sy)) { Tip(BadNum("缩放 Y", _lsy)); return; }
             if (!TryParseScale(_lsz, 1f, out sz)) { Tip(BadNum("缩放 Z", _lsz)); return; }
-            if (!TryParseScale(_lrot, 0f, out lrad)) { Tip(BadNum("旋转角度", _lrot)); return; }
+            if (!TryParseScale(_lrot, 0f, out rotDeg)) { Tip(BadNum("旋转角度", _lrot)); return; }
             // Checked after rounding, so a tiny scale such as 0.00001 becomes 0.1 after * 10000,
             // rounds to 0, and is rejected here.
             if (sx == 0f || sy == 0f || sz == 0f) { Tip(L10n.T("缩放比例不能为 0", "Scale cannot be 0")); return; }
 
             // Any scale other than exactly 1 counts as a transform; a rotation counts only if its
             // magnitude is at least 0.0001 degrees.
-            bool xform = sx != 1f || sy != 1f || sz != 1f || !(Mathf.Abs(lrad) < 0.0001f);
+            bool xform = sx != 1f || sy != 1f || sz != 1f || !(Mathf.Abs(rotDeg) < 0.0001f);
             bool offs = ox != 0f || oy != 0f || oz != 0f;
 
             BlueprintData data;
@@ -636,7 +636,7 @@ namespace DSPBlueprintOffset
                 // The transform returns its result through out data, which replaces the clone that
                 // the offset step and the clipboard then use; a non-null string is an error
                 // message and stops the whole confirm.
-                string xe = BlueprintOffsetPlugin.LinearTransformBlueprint(data, sx, sy, sz, lrad, _lxAnchor, _lyAnchor, _lrotCombo / 2, _lrotCombo % 2, out data);
+                string xe = BlueprintOffsetPlugin.LinearTransformBlueprint(data, sx, sy, sz, rotDeg, _lxAnchor, _lyAnchor, _lrotCombo / 2, _lrotCombo % 2, out data);
                 if (xe != null) { Tip(xe); return; }
             }
             if (offs)
@@ -648,8 +648,8 @@ namespace DSPBlueprintOffset
             string what;
             // The summary is formatted with the invariant culture so decimals always use a dot,
             // whatever the system locale.
-            if (xform && offs) what = string.Format(System.Globalization.CultureInfo.InvariantCulture, L10n.T("缩放/旋转 ({0:F2}, {1:F2}, {2:F2})×{3:F2}° + 平移 ({4:F4}, {5:F4}, {6:F4})", "scale/rot ({0:F2}, {1:F2}, {2:F2}) ×{3:F2}° + move ({4:F4}, {5:F4}, {6:F4})"), sx, sy, sz, lrad, ox, oy, oz);
-            else if (xform) what = string.Format(System.Globalization.CultureInfo.InvariantCulture, L10n.T("线性变换 (缩放 {0:F4}, {1:F4}, {2:F4}；旋转 {3:F4}°)", "linear (scale {0:F4}, {1:F4}, {2:F4}; rot {3:F4}°)"), sx, sy, sz, lrad);
+            if (xform && offs) what = string.Format(System.Globalization.CultureInfo.InvariantCulture, L10n.T("缩放/旋转 ({0:F2}, {1:F2}, {2:F2})×{3:F2}° + 平移 ({4:F4}, {5:F4}, {6:F4})", "scale/rot ({0:F2}, {1:F2}, {2:F2}) ×{3:F2}° + move ({4:F4}, {5:F4}, {6:F4})"), sx, sy, sz, rotDeg, ox, oy, oz);
+            else if (xform) what = string.Format(System.Globalization.CultureInfo.InvariantCulture, L10n.T("线性变换 (缩放 {0:F4}, {1:F4}, {2:F4}；旋转 {3:F4}°)", "linear (scale {0:F4}, {1:F4}, {2:F4}; rot {3:F4}°)"), sx, sy, sz, rotDeg);
             else if (offs) what = string.Format(System.Globalization.CultureInfo.InvariantCulture, L10n.T("偏移 ({0:F4}, {1:F4}, {2:F4})", "offset ({0:F4}, {1:F4}, {2:F4})"), ox, oy, oz);
             else what = L10n.T("原样（未偏移未变换）", "as-is (no offset, no transform)");
 
