@@ -260,12 +260,12 @@ namespace DSPBlueprintOffset
             {
                 // Looked up once per frame. Null means the active tool is not BuildTool_Path or
                 // the player objects are missing.
-                BuildTool_Path _tp = ActiveBeltTool();
+                BuildTool_Path beltTool = ActiveBeltTool();
                 if (_windowOpen)
                 {
                     // Leaving the belt tool while the window is open both discards the input and
                     // removes the height.
-                    if (_tp == null) { CloseWindow(false); Disarm(true, "退出传送带建造"); return; }
+                    if (beltTool == null) { CloseWindow(false); Disarm(true, "退出传送带建造"); return; }
                     // 快捷键关窗：工具内再按下同一快捷键
                     if (bhMods != null && bhMods.Length > 0 && KeyDownWithMods(bhMain, bhMods))
                         CloseWindow(false);
@@ -275,10 +275,10 @@ namespace DSPBlueprintOffset
                 }
                 // With no window open, leaving the belt tool removes an active height and zeroes
                 // the last tool's altitude.
-                if (_armed && _tp == null) { Disarm(true, "退出传送带建造"); return; }
+                if (_armed && beltTool == null) { Disarm(true, "退出传送带建造"); return; }
                 // VFInput.inputing is checked so the hotkey isn't taken while the game reports
                 // text input in progress.
-                if (_tp != null && !VFInput.inputing && KeyDownWithMods(bhMain, bhMods))
+                if (beltTool != null && !VFInput.inputing && KeyDownWithMods(bhMain, bhMods))
                     OpenWindow();
             }
             catch { }
@@ -435,7 +435,7 @@ namespace DSPBlueprintOffset
                 return;
             }
             // Keeps the armed state from before this apply, for the tip chosen below.
-            bool vWas = _armed;
+            bool wasArmed = _armed;
             _heightMeters = v;
             _armed = !(v == 0f);
             // The trimmed text, unit suffix included, is kept so reopening prefills exactly what
@@ -451,9 +451,9 @@ namespace DSPBlueprintOffset
             {
                 // Disarm also clears the continuation point and zeroes the last tool's altitude.
                 // _armed is put back first, so an active height set to 0 gets Disarm's tip.
-                _armed = vWas;
+                _armed = wasArmed;
                 Disarm(true, L10n.T("输入 0", "input 0"));
-                if (!vWas)
+                if (!wasArmed)
                     Tip(L10n.T("传送带定高：已是贴地状态", "Belt height: already at ground level"));
             }
             else
@@ -468,9 +468,9 @@ namespace DSPBlueprintOffset
         /// <summary>解除定高，回到贴地状态。</summary>
         static void Disarm(bool resetTool, string reason)
         {
-            // vWas limits the tip and log to a real armed-to-off change; calling Disarm when
+            // wasArmed limits the tip and log to a real armed-to-off change; calling Disarm when
             // already off only resets state.
-            bool vWas = _armed;
+            bool wasArmed = _armed;
             _armed = false;
             _heightMeters = 0f;
             // Clearing the continuation keeps a later height from pinning its first segment to an
@@ -481,7 +481,7 @@ namespace DSPBlueprintOffset
                 // Puts the vanilla altitude back to 0 on the last tool the patch saw.
                 try { _lastTool.altitude = 0; } catch { }
             }
-            if (vWas)
+            if (wasArmed)
             {
                 Tip(L10n.T("传送带定高已解除（" + reason + "），恢复贴地", "Belt height removed (" + reason + "), belts snap to ground again"));
                 BlueprintOffsetPlugin.LogToolbox("[BH] 定高已解除（" + reason + "）");
@@ -561,14 +561,14 @@ namespace DSPBlueprintOffset
             // The typed value is rounded to 4 decimals before unit conversion; 1.23456 becomes
             // 1.2346.
             v = Mathf.Round(v * 10000f) / 10000f;   // 最多 4 位小数
-            int vLim = 64;
-            try { if (MaxLayersEntry != null && MaxLayersEntry.Value > 0) vLim = MaxLayersEntry.Value; } catch { }
+            int maxLayers = 64;
+            try { if (MaxLayersEntry != null && MaxLayersEntry.Value > 0) maxLayers = MaxLayersEntry.Value; } catch { }
             // With the default cap of 64 layers, 3 layers gives 4 m. By contrast, 100 layers gives
             // 133.33 m, which is clamped to 64 × 1.3333334 = 85.3333376 and rounded to 85.3333.
             meters = (mode == 0) ? v : v * LayerMeters;
-            float vCap = vLim * LayerMeters;
-            meters = Mathf.Clamp(meters, -vCap, vCap);
-            meters = Mathf.Round(meters * 10000f) / 10000f;   // 夹紧后再落盘到 4 位，防乘性误差漂到 ±vCap±ulp
+            float capMeters = maxLayers * LayerMeters;
+            meters = Mathf.Clamp(meters, -capMeters, capMeters);
+            meters = Mathf.Round(meters * 10000f) / 10000f;   // 夹紧后再落盘到 4 位，防乘性误差漂到 ±capMeters±ulp
             return true;
         }
 
