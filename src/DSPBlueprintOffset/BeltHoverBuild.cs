@@ -20,7 +20,7 @@ namespace DSPBlueprintOffset
         private const int WindowId = 16978;
         private const string FieldControl = "hoverbuild-field";
         // 生成半径下限 = 星球半径 × 此系数
-        internal const float BeltBaseMeters = 0.2f;
+        internal const float MinRadiusFactor = 0.2f;
 
         private static bool _windowOpen;
         private static bool _winPlaced;
@@ -328,7 +328,7 @@ namespace DSPBlueprintOffset
         // 半径相对基准面的层数（每层 1.3333334 单位）
         private static float LayersAbove(float radius, float datum)
         {
-            return (radius - datum) / 1.3333334f;
+            return (radius - datum) / BeltHeightInput.LayerMeters;
         }
 
         private static string F4(float v)
@@ -413,7 +413,7 @@ namespace DSPBlueprintOffset
             return true;
         }
 
-        private static Vector3 FindEndFromChain(PlanetFactory factory, BeltComponent belt, CargoPath path, int i1)
+        private static Vector3 FindEndFromChain(PlanetFactory factory, BeltComponent belt, CargoPath path, int endIndex)
         {
             try
             {
@@ -424,7 +424,7 @@ namespace DSPBlueprintOffset
                     if (id <= 0 || id >= factory.cargoTraffic.beltPool.Length) continue;
                     BeltComponent bb = factory.cargoTraffic.beltPool[id];
                     if (bb.id == 0 || bb.entityId <= 0 || bb.entityId >= factory.entityPool.Length) continue;
-                    if (bb.segPivotOffset + bb.segIndex == i1) return factory.entityPool[bb.entityId].pos;
+                    if (bb.segPivotOffset + bb.segIndex == endIndex) return factory.entityPool[bb.entityId].pos;
                 }
             }
             catch { }
@@ -456,8 +456,8 @@ namespace DSPBlueprintOffset
             // 有地面数据时以地面为 0 层，否则以悬停带自身半径为 0 层；每层 1.3333334 单位。
             float realR = factory.planet.realRadius;
             bool hasGround = groundRadius > 0f;
-            float targetR = hasGround ? groundRadius + value * 1.3333334f : beltRadius + value * 1.3333334f;
-            float minR = Mathf.Max(1f, realR * BeltBaseMeters);
+            float targetR = hasGround ? groundRadius + value * BeltHeightInput.LayerMeters : beltRadius + value * BeltHeightInput.LayerMeters;
+            float minR = Mathf.Max(1f, realR * MinRadiusFactor);
             if (targetR < minR) targetR = minR;
             // 无地面数据时离地层数为 NaN
             float levelAboveGround = hasGround ? LayersAbove(targetR, groundRadius) : float.NaN;
@@ -465,7 +465,7 @@ namespace DSPBlueprintOffset
             Vector3 n1 = p1.normalized * targetR;
             Vector3 n2 = p2.normalized * targetR;
             Vector3 radial = n1.normalized;
-            Vector3 dirRaw = n2.normalized;
+            Vector3 radial2 = n2.normalized;
             Vector3 tangent = n2 - n1;
             if (tangent.magnitude < 0.0001f)
             {
@@ -482,7 +482,7 @@ namespace DSPBlueprintOffset
             pd2.protoId = (short)protoId;
             pd2.pos = n1; pd2.pos2 = n2;
             pd2.rot = Quaternion.LookRotation(tangentDir, radial);
-            pd2.rot2 = Quaternion.LookRotation(tangentDir, dirRaw);
+            pd2.rot2 = Quaternion.LookRotation(tangentDir, radial2);
             return Commit(factory, player, pd2, protoId, value, levelAboveGround, levelAboveSea);
         }
 
@@ -542,7 +542,7 @@ namespace DSPBlueprintOffset
             Font font = UguiHost.Font;
             Color bg = new Color(0.13f, 0.13f, 0.14f, 0.96f), green = BlueprintOffsetPlugin.ApplyGreen;
             Sprite bgSprite = UguiKit.SpriteFrom(UguiKit.GenRounded(32, 32, 8f, Color.white, Color.clear, 0f), new Vector4(8f, 8f, 8f, 8f));
-            Color respLoss = new Color(0.85f, 0.9f, 0.95f, 1f);
+            Color textColor = new Color(0.85f, 0.9f, 0.95f, 1f);
 
             _ugRoot = UguiKit.NewRect(canvas, "HB_HoverWin", 0f, 0f, 264f, 232f);
             // 锚点与轴心置于画布中心。
@@ -555,16 +555,16 @@ namespace DSPBlueprintOffset
             Image headerImg = header.gameObject.AddComponent<Image>(); headerImg.color = new Color(0f, 0f, 0f, 0f); headerImg.raycastTarget = true;
             UguiKit.MakeDraggable(header, _ugRoot);
             UguiKit.NewText(header, "t", 8f, 0f, 248f, 26f, 15, Color.white, TextAnchor.MiddleLeft, true, font, false).text = L10n.T("悬浮传送带", "Hover Belt");
-            UguiKit.NewText(_ugRoot, "desc", 8f, 30f, 248f, 42f, 12, respLoss, TextAnchor.MiddleLeft, false, font, true).text =
+            UguiKit.NewText(_ugRoot, "desc", 8f, 30f, 248f, 42f, 12, textColor, TextAnchor.MiddleLeft, false, font, true).text =
                 L10n.T("在鼠标所指传送带正上/下方生成一格同向悬浮带（只改 Z，不动 XY）。", "Creates one same-direction hover belt above/below the belt under your cursor (Z only, XY unchanged).");
-            _ugInfoText = UguiKit.NewText(_ugRoot, "info", 8f, 74f, 248f, 30f, 12, respLoss, TextAnchor.MiddleLeft, false, font, true);
-            _ugInhandText = UguiKit.NewText(_ugRoot, "inhand", 8f, 106f, 248f, 18f, 12, respLoss, TextAnchor.MiddleLeft, false, font, false);
+            _ugInfoText = UguiKit.NewText(_ugRoot, "info", 8f, 74f, 248f, 30f, 12, textColor, TextAnchor.MiddleLeft, false, font, true);
+            _ugInhandText = UguiKit.NewText(_ugRoot, "inhand", 8f, 106f, 248f, 18f, 12, textColor, TextAnchor.MiddleLeft, false, font, false);
             UguiKit.NewText(_ugRoot, "zLb", 8f, 130f, 70f, 22f, 14, Color.white, TextAnchor.MiddleLeft, false, font, false).text = L10n.T("离地(层)", "Layers");
             _ugInput = NewUguiInputField(_ugRoot, "zField", 80f, 130f, 176f, 22f, font);
             UguiKit.NewPill(_ugRoot, "buildBtn", 8f, 158f, 120f, 26f, L10n.T("生成", "Build"), 14, bgSprite, green, font, UguiTryBuild);
             UguiKit.NewPill(_ugRoot, "cancelBtn", 136f, 158f, 120f, 26f, L10n.T("取消", "Cancel"), 14, bgSprite, new Color(0.75f, 0.34f, 0.34f, 1f), font,
                 () => { _windowOpen = false; });
-            _ugHelpText = UguiKit.NewText(_ugRoot, "help", 8f, 190f, 248f, 40f, 11, respLoss, TextAnchor.MiddleLeft, false, font, true);
+            _ugHelpText = UguiKit.NewText(_ugRoot, "help", 8f, 190f, 248f, 40f, 11, textColor, TextAnchor.MiddleLeft, false, font, true);
 
             _ugBuilt = true;
             _ugSyncPending = true;
