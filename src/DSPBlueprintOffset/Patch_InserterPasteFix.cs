@@ -811,8 +811,8 @@ namespace DSPBlueprintOffset
                 case '\u3002': return '.';
             }
             // Control and C1 characters, and those matched by IsInvisible, map to the drop marker.
-            if (c < ' ' || (c >= 127 && c <= 159)) return '\0';
-            if (IsInvisible(c)) return '\0';
+            if (c < ' ' || (c >= 127 && c <= 159)) return InvisibleMark;
+            if (IsInvisible(c)) return InvisibleMark;
             return c;
         }
 
