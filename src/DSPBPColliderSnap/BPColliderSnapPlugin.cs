@@ -413,10 +413,10 @@ namespace DSPBPColliderSnap
 
             // BepInEx 5 加载顶层DLL（DirectoryName=plugins）时 Info.Location 常退化成 plugins，
             // 必须再回退到 plugins\<NAME>，禁止写到 plugins 根目录
-            string d = dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (string.Equals(Path.GetFileName(d), "plugins", StringComparison.OrdinalIgnoreCase))
+            string trimmedDir = dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (string.Equals(Path.GetFileName(trimmedDir), "plugins", StringComparison.OrdinalIgnoreCase))
             {
-                dir = Path.Combine(d, NAME);
+                dir = Path.Combine(trimmedDir, NAME);
             }
 
             try { Directory.CreateDirectory(dir); } catch { }
@@ -473,10 +473,10 @@ namespace DSPBPColliderSnap
         /// </summary>
         private void ParseHotkey()
         {
-            if (!string.IsNullOrEmpty(_hotkey?.Value) && DSPGalbevelToolbox.HotkeyHub.TryParse(_hotkey.Value, out var mh, out var mh2))
+            if (!string.IsNullOrEmpty(_hotkey?.Value) && DSPGalbevelToolbox.HotkeyHub.TryParse(_hotkey.Value, out var parsedMain, out var parsedMods))
             {
-                _mainKey = mh;
-                _modifierKeys = mh2 ?? new KeyCode[0];
+                _mainKey = parsedMain;
+                _modifierKeys = parsedMods ?? new KeyCode[0];
                 var hotkeyDisplay = new List<string> { _mainKey.ToString() };
                 for (int i = 0; i < _modifierKeys.Length; i++) hotkeyDisplay.Add(_modifierKeys[i].ToString());
                 // The display text is sorted by name, so it can differ from the config order:
@@ -648,7 +648,7 @@ namespace DSPBPColliderSnap
         /// </summary>
         private static Vector3 _magnetCacheAnchor;
         private static PlanetFactory _magnetCacheFactory;
-        private static float _magnetCacheReject;
+        private static float _magnetCacheScanRadius;
 
         private static float Round2Int(float d)
         {
@@ -767,7 +767,7 @@ namespace DSPBPColliderSnap
 
             // 高纬度放宽：纬度 15°~35° 之间线性生效
             float slack = Mathf.Max(0f, inst._hiLatSlack.Value);
-            float absLatDeg = Mathf.Abs(lat0) * 57.29578f;
+            float absLatDeg = Mathf.Abs(lat0) * Mathf.Rad2Deg;
             // Example with slack 0.4 m: at 25° latitude the factor is (25-15)/20 = 0.5, so
             // clearance is 0.2 m; at 10° it is 0 and at 40° it is the full 0.4 m.
             float clearance = slack * Mathf.Clamp((absLatDeg - 15f) / 20f, 0f, 1f);
@@ -1171,7 +1171,7 @@ namespace DSPBPColliderSnap
             {
                 Vector3 moved = anchor - _magnetCacheAnchor;
                 if (moved.sqrMagnitude > moveTolerance * moveTolerance) cacheValid = false;
-                else if (moved.magnitude + searchR > _magnetCacheReject) cacheValid = false;
+                else if (moved.magnitude + searchR > _magnetCacheScanRadius) cacheValid = false;
             }
             if (!cacheValid)
             {
@@ -1189,7 +1189,7 @@ namespace DSPBPColliderSnap
                 _magnetCacheAnchor = anchor;
                 _magnetCacheCursor = poolEnd;
                 _magnetCacheFactory = factory;
-                _magnetCacheReject = searchR + moveTolerance;
+                _magnetCacheScanRadius = searchR + moveTolerance;
             }
 
             NearbyEntities.Clear();
@@ -1422,9 +1422,9 @@ namespace DSPBPColliderSnap
         /// rad = 0.1 m, kept under a 7 m threshold. Larger shifts, or a NaN shift (the negated
         /// comparison), return 0.
         /// </summary>
-        private static float CenterShiftLatImpl(int count, float tmin, float tmax, float planetRadius, float lateral)
+        private static float CenterShiftLatImpl(int count, float entityMin, float entityMax, float planetRadius, float lateral)
         {
-            float center = (tmin + tmax) * 0.5f;
+            float center = (entityMin + entityMax) * 0.5f;
             float nearest = 0f;
             float nearestDist = float.MaxValue;
             for (int i = 0; i < count; i++)
@@ -1446,9 +1446,9 @@ namespace DSPBPColliderSnap
         /// Longitude counterpart of CenterShiftLatImpl, measuring the threshold with meters per
         /// radian of longitude at the anchor.
         /// </summary>
-        private static float CenterShiftLngImpl(int count, float tmin, float tmax, float metersPerLng, float lateral)
+        private static float CenterShiftLngImpl(int count, float entityMin, float entityMax, float metersPerLng, float lateral)
         {
-            float center = (tmin + tmax) * 0.5f;
+            float center = (entityMin + entityMax) * 0.5f;
             float nearest = 0f;
             float nearestDist = float.MaxValue;
             for (int i = 0; i < count; i++)
@@ -1644,7 +1644,7 @@ namespace DSPBPColliderSnap
                 float cosLat = Mathf.Max(Mathf.Abs(Mathf.Cos(lat0)), 0.0001f);
                 sb.AppendFormat(CultureInfo.InvariantCulture,
                     "星球半径 R={0:F2} m；锚点纬度={1:F2}°；1 格北向={2:F3} m；1 格东向(锚点)={3:F3} m{4}",
-                    radius, lat0 * 57.29578f, BlueprintUtils.GetLatitudeRadPerGrid(seg) * radius,
+                    radius, lat0 * Mathf.Rad2Deg, BlueprintUtils.GetLatitudeRadPerGrid(seg) * radius,
                     BlueprintUtils.GetLongitudeRadPerGrid(lat0, seg) * radius * cosLat, Environment.NewLine);
 
                 BlueprintBuilding[] buildings = bp.buildings;
@@ -1741,7 +1741,7 @@ namespace DSPBPColliderSnap
                 sb.AppendLine("========== 实摆验证 v2.2.0：精确几何预测 vs 游戏实际摆放（第1份拷贝，锚点切平面米） ==========");
                 sb.AppendFormat(CultureInfo.InvariantCulture,
                     "yaw={0:F0}(象限{1}) 纬度={2:F2}° 每格北向={3:F3}m 每格经度={4:F6}rad{5}",
-                    tool.yaw, yawQ, lat0 * 57.29578f, latRadPerGrid * planet.realRadius, lngStep, Environment.NewLine);
+                    tool.yaw, yawQ, lat0 * Mathf.Rad2Deg, latRadPerGrid * planet.realRadius, lngStep, Environment.NewLine);
 
                 // Capped at the preview count and at 20 buildings; bpPool entry i is paired with
                 // bp.buildings[i].
