@@ -27,16 +27,16 @@ namespace DSPGalbevelToolbox
 
                 // Trimming first matters: for a path ending in a separator, GetDirectoryName would
                 // return the same folder rather than its parent.
-                string senderDir = Path.GetDirectoryName(
+                string parentDir = Path.GetDirectoryName(
                     targetDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-                if (string.IsNullOrEmpty(senderDir) || !Directory.Exists(senderDir)) return;
+                if (string.IsNullOrEmpty(parentDir) || !Directory.Exists(parentDir)) return;
 
                 // 找最新的同名 cfg；跳过目标目录和以 "." / "_" 开头的目录。
                 string newest = null;
                 // Starting at MinValue lets any real timestamp win; the strict > keeps the first
                 // folder listed when two times tie.
                 DateTime newestUtc = DateTime.MinValue;
-                foreach (string sibling in Directory.GetDirectories(senderDir))
+                foreach (string sibling in Directory.GetDirectories(parentDir))
                 {
                     if (string.Equals(sibling, targetDir, StringComparison.OrdinalIgnoreCase)) continue;
                     string name = Path.GetFileName(sibling) ?? string.Empty;
