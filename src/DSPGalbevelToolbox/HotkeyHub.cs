@@ -144,11 +144,11 @@ namespace DSPGalbevelToolbox
                 // TrySet as main U with modifiers [LeftAlt]. An entry whose default does not parse
                 // is skipped and not counted.
                 if (!TryParse(all[i].Default, out dm, out dmods)) continue;
-                string reason = null;
+                string reply = null;
                 // A throwing TrySet is swallowed and left uncounted, so one failing feature does
                 // not stop the reset of the rest.
-                try { reason = all[i].TrySet != null ? all[i].TrySet(dm, dmods) : null; } catch { }
-                if (!string.IsNullOrEmpty(reason)) ok++;
+                try { reply = all[i].TrySet != null ? all[i].TrySet(dm, dmods) : null; } catch { }
+                if (!string.IsNullOrEmpty(reply)) ok++;
             }
             return ok;
         }
