@@ -108,13 +108,13 @@ namespace DSPBlueprintOffset
         /// </summary>
         internal static float ApplyBothEndIndent(BuildPreview bp, PlanetGrid mainGrid, float ind)
         {
-            Vector3 len = bp.lpos2 - bp.lpos;
-            float l = len.magnitude;
-            if (l < 0.001f) return -1f;
-            Vector3 u = len / l; // unit A→B
+            Vector3 span = bp.lpos2 - bp.lpos;
+            float length = span.magnitude;
+            if (length < 0.001f) return -1f;
+            Vector3 u = span / length; // unit A→B
 
             // 限制单侧伸入量，使伸出后总长不超过 7.35。
-            ind = Mathf.Min(ind, (7.35f - l) * 0.5f);
+            ind = Mathf.Min(ind, (7.35f - length) * 0.5f);
             if (ind <= 0.02f) return -1f;
 
             if (mainGrid != null)
