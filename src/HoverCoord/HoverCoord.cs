@@ -465,9 +465,9 @@ namespace HoverCoord
             }
 
             builder.Append(" #").Append(entity.id).Append('\n');
-            bool zh0 = L10n.IsChinese;
-            builder.Append(zh0 ? "经度 " : "Lng ").Append(F4(longitude * Mathf.Rad2Deg)).Append("°");
-            builder.Append(zh0 ? "    纬度 " : "    Lat ").Append(F4(latitude * Mathf.Rad2Deg)).Append("°\n");
+            bool zh = L10n.IsChinese;
+            builder.Append(zh ? "经度 " : "Lng ").Append(F4(longitude * Mathf.Rad2Deg)).Append("°");
+            builder.Append(zh ? "    纬度 " : "    Lat ").Append(F4(latitude * Mathf.Rad2Deg)).Append("°\n");
             builder.Append("X ").Append(F4(longitudeGrid));
             builder.Append("    Y ").Append(F4(latitudeGrid));
             builder.Append("    Z ").Append(F4(layer));
@@ -476,32 +476,32 @@ namespace HoverCoord
                 builder.Append('\n');
                 // Length uses the model's z size and width its x size, both in cells; height uses
                 // y in layers.
-                builder.Append(zh0 ? "当前模型体积 长 " : "Model size L ").Append(F4(modelSize.z / cellSize)).Append(zh0 ? "格" : "");
-                builder.Append(zh0 ? "    宽 " : "    W ").Append(F4(modelSize.x / cellSize)).Append(zh0 ? "格" : "");
-                builder.Append(zh0 ? "    高 " : "    H ").Append(F4(modelSize.y / LayerHeight)).Append(zh0 ? "层" : "");
+                builder.Append(zh ? "当前模型体积 长 " : "Model size L ").Append(F4(modelSize.z / cellSize)).Append(zh ? "格" : "");
+                builder.Append(zh ? "    宽 " : "    W ").Append(F4(modelSize.x / cellSize)).Append(zh ? "格" : "");
+                builder.Append(zh ? "    高 " : "    H ").Append(F4(modelSize.y / LayerHeight)).Append(zh ? "层" : "");
             }
 
             NearbyScanResult scan = ScanNearby(planet, entity, longitudeGrid, latitudeGrid, segment, cellSize, category);
             if (scan.hasGapX || scan.hasGapZ)
             {
-                builder.Append('\n').Append(zh0 ? "最近模型碰撞距离 " : "Nearest collider dist ");
-                builder.Append(zh0 ? "X轴 " : "X-axis ").Append(scan.hasGapX ? (F4(scan.gapXCells) + (zh0 ? "格" : "")) : (zh0 ? "无" : "n/a"));
-                builder.Append(zh0 ? "    Y轴 " : "    Y-axis ").Append(scan.hasGapZ ? (F4(scan.gapZCells) + (zh0 ? "格" : "")) : (zh0 ? "无" : "n/a"));
+                builder.Append('\n').Append(zh ? "最近模型碰撞距离 " : "Nearest collider dist ");
+                builder.Append(zh ? "X轴 " : "X-axis ").Append(scan.hasGapX ? (F4(scan.gapXCells) + (zh ? "格" : "")) : (zh ? "无" : "n/a"));
+                builder.Append(zh ? "    Y轴 " : "    Y-axis ").Append(scan.hasGapZ ? (F4(scan.gapZCells) + (zh ? "格" : "")) : (zh ? "无" : "n/a"));
             }
 
             if (category != null)
             {
                 // Spacing is in world units and shown in cells; for example 15 / 1.2566 ≈ 11.94
                 // cells.
-                builder.Append('\n').Append(category).Append(zh0 ? " 最小间距 " : " min spacing ").Append(F4(spacing / cellSize)).Append(zh0 ? "格" : "");
+                builder.Append('\n').Append(category).Append(zh ? " 最小间距 " : " min spacing ").Append(F4(spacing / cellSize)).Append(zh ? "格" : "");
                 if (scan.hasSameTower)
                 {
-                    builder.Append(zh0 ? "    最近同类中心 " : "    nearest same-type ").Append(F4(scan.towerCenterCells)).Append(zh0 ? "格" : "");
+                    builder.Append(zh ? "    最近同类中心 " : "    nearest same-type ").Append(F4(scan.towerCenterCells)).Append(zh ? "格" : "");
                     // The too-close note appears when the nearest same-category centre distance,
                     // in cells, is below the minimum spacing in cells.
                     if (scan.towerCenterCells < (spacing / cellSize))
                     {
-                        builder.Append(zh0 ? " (相隔太近)" : " (too close)");
+                        builder.Append(zh ? " (相隔太近)" : " (too close)");
                     }
                 }
             }
@@ -775,22 +775,22 @@ namespace HoverCoord
                 Vector3 otherAxisZ = HorizontalDir(other.rot * Vector3.forward, n);
                 // Projects the other building's half-extents onto the hovered building's X and Z
                 // axes, so a neighbour rotated 90° contributes its z extent along X.
-                float thrX = otherHalf.x * Mathf.Abs(Vector3.Dot(otherAxisX, selfAxisX)) + otherHalf.z * Mathf.Abs(Vector3.Dot(otherAxisZ, selfAxisX));
-                float thrZ = otherHalf.x * Mathf.Abs(Vector3.Dot(otherAxisX, selfAxisZ)) + otherHalf.z * Mathf.Abs(Vector3.Dot(otherAxisZ, selfAxisZ));
+                float otherHalfX = otherHalf.x * Mathf.Abs(Vector3.Dot(otherAxisX, selfAxisX)) + otherHalf.z * Mathf.Abs(Vector3.Dot(otherAxisZ, selfAxisX));
+                float otherHalfZ = otherHalf.x * Mathf.Abs(Vector3.Dot(otherAxisX, selfAxisZ)) + otherHalf.z * Mathf.Abs(Vector3.Dot(otherAxisZ, selfAxisZ));
 
                 // A neighbour counts for the X gap only if its latitude distance is within the
                 // summed Z half-extents, meaning the two footprints overlap across X. The gap is
                 // the longitude distance minus the summed X half-extents and can be negative when
                 // they overlap.
-                bool lonOverlap = (dLatGridAbs * latPitchWorld <= (selfHalf.z + thrZ));
-                float gapX = (dLonGridAbs * lonPitchWorld) - (selfHalf.x + thrX);
+                bool lonOverlap = (dLatGridAbs * latPitchWorld <= (selfHalf.z + otherHalfZ));
+                float gapX = (dLonGridAbs * lonPitchWorld) - (selfHalf.x + otherHalfX);
                 if (lonOverlap && gapX < bestGapX)
                 {
                     bestGapX = gapX;
                 }
 
-                bool latOverlap = (dLonGridAbs * lonPitchWorld <= (selfHalf.x + thrX));
-                float gapZ = (dLatGridAbs * latPitchWorld) - (selfHalf.z + thrZ);
+                bool latOverlap = (dLonGridAbs * lonPitchWorld <= (selfHalf.x + otherHalfX));
+                float gapZ = (dLatGridAbs * latPitchWorld) - (selfHalf.z + otherHalfZ);
                 if (latOverlap && gapZ < bestGapZ)
                 {
                     bestGapZ = gapZ;
