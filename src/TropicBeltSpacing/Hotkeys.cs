@@ -59,19 +59,19 @@ namespace TropicBeltSpacing
             if (_mainVk < 0) return false;   // 未解析成功或主键无法映射为虚拟键（如 Mouse0）
 
             // ---------------- 主键 + 所有修饰键均按下 → 这一帧是候选触发 ----------------
-            bool now = (GetAsyncKeyState(_mainVk) & 0x8000) != 0;
+            bool comboDown = (GetAsyncKeyState(_mainVk) & 0x8000) != 0;
             // The high bit 0x8000 of GetAsyncKeyState is set while the key is physically down,
             // whichever window has focus; the main key was tested just above and each modifier is
             // tested here.
-            if (now && _modVks != null)
+            if (comboDown && _modVks != null)
             {
                 for (int i = 0; i < _modVks.Length; i++)
-                    if ((GetAsyncKeyState(_modVks[i]) & 0x8000) == 0) { now = false; break; }
+                    if ((GetAsyncKeyState(_modVks[i]) & 0x8000) == 0) { comboDown = false; break; }
             }
-            bool fire = now && !_wasDown;   // 仅在「未按→按下」的边沿触发，按住不会重复
+            bool fire = comboDown && !_wasDown;   // 仅在「未按→按下」的边沿触发，按住不会重复
             // The latch updates before the gates below, so a press rejected for focus or typing is
             // used up and does not fire later while the key stays held.
-            _wasDown = now;
+            _wasDown = comboDown;
             if (!fire) return false;
 
             // ---------------- 门槛：游戏必须已聚焦 ----------------
@@ -133,7 +133,7 @@ namespace TropicBeltSpacing
             if (v >= (int)KeyCode.Keypad0 && v <= (int)KeyCode.Keypad9) return v - ((int)KeyCode.Keypad0 - 0x60); // 小键盘 0~9
             // A~Z：Unity 小写 'a'~'z'（KeyCode 97~122）→ VK 'A'~'Z' = 65~90
             if (v >= (int)KeyCode.A && v <= (int)KeyCode.Z) return v - 32;
-            switch ((int)k)
+            switch (v)
             {
                 // Tab, Return, Escape and Space have the same numbers as their Win32 codes (9, 13,
                 // 27, 32), so they pass through unchanged.
