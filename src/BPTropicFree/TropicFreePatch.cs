@@ -46,7 +46,7 @@ namespace BPTropicFree
         private const int LastTropicCondition  = 48;
 
         // ---------- 错误报告门控 ----------
-        private static bool _errorOnce;
+        private static bool _errorLogged;
 
         // 摆放统计日志节流（每秒最多一条）
         private static int _pendingLogCount;
@@ -90,8 +90,8 @@ namespace BPTropicFree
                 // Only the first exception in a session is logged, so a fault repeating on every
                 // refresh cannot flood the log; that refresh keeps whatever Core wrote before
                 // throwing.
-                if (_errorOnce) { return; }
-                _errorOnce = true;
+                if (_errorLogged) { return; }
+                _errorLogged = true;
                 TropicFreeFeature.LogError("[BPTropicFree] RefreshBuildPreview 后置补丁异常（本会话内不再重复报告）：" + ex);
             }
         }
@@ -133,7 +133,7 @@ namespace BPTropicFree
             // Base pitch in radians per cell for this segment count; north-south it is used
             // unchanged at every latitude, so the blueprint's north-south size stays fixed.
             float latitudePitch = BlueprintUtils.GetLatitudeRadPerGrid(segmentCnt);
-            float pr = planet.realRadius;
+            float planetRadius = planet.realRadius;
 
             // ---------- 每区域偏移（经纬弧度） ----------
             float[] areaOffLng = null, areaOffLat = null;
@@ -152,11 +152,11 @@ namespace BPTropicFree
                 lat0 = Mathf.Clamp(lat0, -HalfPi, HalfPi);
                 // 统一刚性格距 = 基准格 lat/segment，经向再按锚点纬度做 1/cos 补偿，
                 // 所有建筑 = 光标锚点 + 蓝图格数 × 格距 → 蓝图物理尺寸恒定不变形，cos 连续。
-                float w = Mathf.Clamp(Mathf.Cos(Mathf.Abs(lat0)), 0.2F, 1F);
+                float cosLat = Mathf.Clamp(Mathf.Cos(Mathf.Abs(lat0)), 0.2F, 1F);
                 // East-west cells shrink by cos(latitude), so the longitude pitch is divided by
                 // it: at 60° cos is 0.5 and lngPitch doubles; cos is floored at 0.2, so near the
                 // poles the pitch grows at most fivefold.
-                float lngPitch = latitudePitch / w;
+                float lngPitch = latitudePitch / cosLat;
                 float latPitch = latitudePitch;
 
                 for (int k = 0; k < bldgCount; ++k)
@@ -224,8 +224,8 @@ namespace BPTropicFree
                             // Position is the direction scaled to planet radius plus the stored
                             // height steps; unlike the paired branch, the previous length of lpos
                             // is not kept.
-                            preview.lpos  = udir  * (pr + bb.localOffset_z  * HeightStep + HeightBase);
-                            preview.lpos2 = udir2 * (pr + bb.localOffset_z2 * HeightStep + HeightBase);
+                            preview.lpos  = udir  * (planetRadius + bb.localOffset_z  * HeightStep + HeightBase);
+                            preview.lpos2 = udir2 * (planetRadius + bb.localOffset_z2 * HeightStep + HeightBase);
                             // 旋转量 = 原 yaw - dir90 个 90°
                             preview.lrot  = Maths.SphericalRotation(udir,  bb.yaw  - dir90 * 90F);
                             // With dir90 = 2, a stored yaw of 270 becomes 90.
