@@ -262,7 +262,7 @@ namespace TropicBeltSpacing
                 float h0 = first.magnitude, dh = last.magnitude - h0;
                 bool pure = Mathf.Abs(dh) > FlatMeters && ArcAngle(first, last) * h0 < SameColumnMeters;
                 bool vertical = pure || (forceVertical && Mathf.Abs(dh) > FlatMeters) || IsNearVertical(first, last);
-                string done = null;
+                string thinLabel = null;
 
                 if (vertical)
                 {
@@ -273,9 +273,9 @@ namespace TropicBeltSpacing
                     }
                     if (pure)
                     {
-                        if (ModConfig.VerticalThin.Value && ThinColumn(snaps, ref count)) done = "纯竖直抽稀";
+                        if (ModConfig.VerticalThin.Value && ThinColumn(snaps, ref count)) thinLabel = "纯竖直抽稀";
                         result = count;
-                        LogThin(done, snaps, count);
+                        LogThin(thinLabel, snaps, count);
                         return;
                     }
                     if (BuildVerticalL(snaps, ref count))
