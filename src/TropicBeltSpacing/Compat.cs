@@ -37,11 +37,11 @@ namespace TropicBeltSpacing
                 return;
             }
 
-            Type lb = null;
+            Type longerBeltsType = null;
             // A throwing lookup is treated like "not found", so when there is no such type nothing
             // is patched.
-            try { lb = AccessTools.TypeByName("LongerBelts"); } catch { lb = null; }
-            if (lb == null)
+            try { longerBeltsType = AccessTools.TypeByName("LongerBelts"); } catch { longerBeltsType = null; }
+            if (longerBeltsType == null)
             {
                 Status = "路径生成：原版网格折弯（R 键可切换）";
                 return;
@@ -50,7 +50,7 @@ namespace TropicBeltSpacing
             // Counts successful patches, from 0 to 2, and chooses between the two final status
             // messages.
             int patched = 0;
-            MethodInfo snap = AccessTools.Method(lb, "LongerSnapLineNonAlloc");
+            MethodInfo snap = AccessTools.Method(longerBeltsType, "LongerSnapLineNonAlloc");
             if (snap != null)
             {
                 try
@@ -62,7 +62,7 @@ namespace TropicBeltSpacing
                 }
                 catch (Exception e) { Plugin.LogError("接管 LongerBelts.LongerSnapLineNonAlloc 失败: " + e.Message); }
             }
-            MethodInfo geo = AccessTools.Method(lb, "LongerGeodesic");
+            MethodInfo geo = AccessTools.Method(longerBeltsType, "LongerGeodesic");
             if (geo != null)
             {
                 try
