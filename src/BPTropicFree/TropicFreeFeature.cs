@@ -92,8 +92,7 @@ namespace BPTropicFree
             try
             {
                 if (ModConfig.ToggleHotKey == null) return "U + LeftAlt";
-                KeyboardShortcut s = ModConfig.ToggleHotKey.Value;
-                return s.ToString();
+                return ModConfig.ToggleHotKey.Value.ToString();
             }
             catch { return "U + LeftAlt"; }
         }
