@@ -482,8 +482,7 @@ namespace TropicBeltSpacing
         {
             // A key that is present with an empty value returns an empty string, not null, so it
             // still counts as present.
-            string raw = ReadRawCfgValue(cfg, section, key);
-            return raw != null;
+            return ReadRawCfgValue(cfg, section, key) != null;
         }
 
         // 读磁盘原文里的浮点值：先按 InvariantCulture 解析，失败再按当前区域设置解析。
