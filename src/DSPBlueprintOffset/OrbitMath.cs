@@ -121,8 +121,7 @@ namespace DSPBlueprintOffset
                                     VectorLF3 bodyPos, double bodyRadius)
         {
             if (bodyRadius <= 1.0) return false;
-            VectorLF3 origin = muzzleWorld;
-            VectorLF3 rel = bodyPos - origin;               // origin -> body center
+            VectorLF3 rel = bodyPos - muzzleWorld;          // muzzle -> body center
             // proj is the distance along the ray to the point closest to the body centre, which
             // holds only if dirToTarget is unit length. Bodies behind the muzzle are rejected
             // before the distance test.
