@@ -59,7 +59,7 @@ namespace DSPBlueprintOffset
         {
             // With a zero sphere term, dot 0 gives 0.5 and dot 0.05 gives 0.8. Dot ≥ 1/12 (about
             // 0.083) clamps to 1, and dot ≤ −1/12 clamps to 0.
-            return OrbitMath.Clamp01((Vector3.Dot(samples.sunLocal[i].normalized, zenith.normalized) + sphereFactor) * 6f + 0.5f);
+            return OrbitMath.Clamp01((Vector3.Dot(samples.sunLocal[i].normalized, zenith.normalized) + sphereFactor) * OrbitMath.StrengthSlope + OrbitMath.StrengthOffset);
         }  // SamplePoint
 
         protected override void FinishScan()
@@ -85,18 +85,18 @@ namespace DSPBlueprintOffset
 
             // Spins per orbit; for example, an orbital period of 100 and a rotation period of 40
             // give 2.5. It is 1.0 when the planet is missing or either period is ≤ 1.
-            double fastRotationPeriods = (planet != null && planet.rotationPeriod > 1.0 && planet.orbitalPeriod > 1.0)
+            double spinsPerOrbit = (planet != null && planet.rotationPeriod > 1.0 && planet.orbitalPeriod > 1.0)
                 ? planet.orbitalPeriod / planet.rotationPeriod
                 : 1.0;
             // The example's 2.5 counts as fast; a rotation period of 80 gives 1.25 and takes the
             // tilt-based branch.
-            bool fastRotator = fastRotationPeriods >= 1.5;
+            bool fastRotator = spinsPerOrbit >= 1.5;
 
             if (fastRotator)
             {
                 sb.AppendFormat(
                     L10n.T("快自转行星（自转 {0:F1} 圈/公转）：全年视角各纬度日照均分（≈50%）；本图按单个自转周期（当前季节）计算，差异来自地轴倾角 {1:F1}° + 轨道倾角的季节偏差，偏夏季的半球略高。这类行星纬度影响小，按上图微差选点即可；半年后季节反转，最优半球随之对调。", "Fast rotator ({0:F1} spins/orbit): over a full year every latitude gets an equal share of daylight (~50%). This chart averages one rotation period (current season): the spread comes from the seasonal bias of axial tilt {1:F1}° + orbit inclination — the summer hemisphere scores slightly higher. Latitude matters little here; follow the chart's small differences. Half a year later the seasons flip and the best hemisphere swaps."),
-                    fastRotationPeriods, Mathf.Abs(obliquity));
+                    spinsPerOrbit, Mathf.Abs(obliquity));
             }
             else
             {
@@ -116,26 +116,26 @@ namespace DSPBlueprintOffset
                 && planet.rotationPeriod > 1.0 && samples.count > 0)
             {
                 // The middle sample's sun direction is taken as the fixed subsolar point.
-                OrbitMath.DirToLatLon(samples.sunLocal[samples.count / 2].normalized, out float tidalSL, out float tidalSO);
+                OrbitMath.DirToLatLon(samples.sunLocal[samples.count / 2].normalized, out float subsolarLat, out float subsolarLon);
                 // About 85.2°, the angle from the subsolar point within which dot stays ≥ 1/12.
-                float tidalDec = Mathf.Acos(1f / 12f) * Mathf.Rad2Deg;
+                float fullPowerHalfAngle = Mathf.Acos(1f / 12f) * Mathf.Rad2Deg;
                 // The threshold is sphereFactor ≥ 1/12, the level at which dot 0 alone already
                 // reaches score 1.
                 if (fullyWrapped)
                 {
                     sb.AppendFormat(
                         L10n.T("潮汐锁定 + 戴森球全包：按全包计算（加法项 {0:F3}≥1/12）——全球满效率 100%，直射点（纬度 {1:F1}°，经度 {2:F1}°）与昼夜面不影响效率，任意经纬度可建。", "Tidal lock + complete sphere: computed as fully wrapped (additive term {0:F3}≥1/12) — global 100%; the subsolar point (lat {1:F1}°, lon {2:F1}°) and the day/night split don't matter — build anywhere."),
-                        sphereFactor, tidalSL, tidalSO);
+                        sphereFactor, subsolarLat, subsolarLon);
                 }
                 else
                 {
                     // Both edges are clamped to the poles; a subsolar latitude of 10° gives a band
                     // from −75.2° to 90°.
-                    float tidalDayTop = Mathf.Min(90f, tidalSL + tidalDec);
-                    float tidalDayBot = Mathf.Max(-90f, tidalSL - tidalDec);
+                    float tidalDayTop = Mathf.Min(90f, subsolarLat + fullPowerHalfAngle);
+                    float tidalDayBot = Mathf.Max(-90f, subsolarLat - fullPowerHalfAngle);
                     sb.AppendFormat(
                         L10n.T("潮汐锁定：太阳恒定于直射点（纬度 {0:F1}°，经度 {1:F1}°）。向阳面纬度 {2:F1}~{3:F1}°（直射点 ±{4:F1}°，dot≥1/12 即满功率 100%）；背阳面（经度 {5:F1}±90° 的另一半球）效率 0，勿建。柱状图已按此恒定几何计算。", "Tidal lock: the sun sits fixed at the subsolar point (lat {0:F1}°, lon {1:F1}°). Day side latitudes {2:F1}~{3:F1}° (subsolar ±{4:F1}°, dot≥1/12 means full 100%); night side (the hemisphere at lon {5:F1}±90°) has 0 efficiency — don't build there. The histogram already uses this fixed geometry."),
-                        tidalSL, tidalSO, tidalDayBot, tidalDayTop, tidalDec, tidalSO);
+                        subsolarLat, subsolarLon, tidalDayBot, tidalDayTop, fullPowerHalfAngle, subsolarLon);
                 }
                 sb.AppendLine();
             }
