@@ -315,7 +315,7 @@ namespace DSPBlueprintOffset
             float raw = OrbitMath.EjectorElevSin(snap.rot[i], target, muzzle, zenith);
             // 0.08715574 and 0.8660254 are the sines of 5° and 60°; values exactly on either bound
             // still count as open.
-            if (raw < 0.08715574f || raw > 0.8660254f) return 0f;   // 仰角窗口
+            if (raw < OrbitMath.SinMinElev || raw > OrbitMath.SinMaxElev) return 0f;   // 仰角窗口
             // Without occlusion or without other bodies, an open elevation window is enough.
             if (!occlusionOn || snap.othersPerSample == 0) return 1f;
             // 射线遮挡判定（方向=发射器→帆轨目标点）
@@ -370,7 +370,7 @@ namespace DSPBlueprintOffset
             sb.AppendLine();
             // The equator score at longitude 0 is the baseline for every relative gain below; all
             // table entries also use longitude 0.
-            float equatorLat = LatScore(0f, 0f);
+            float equatorScore = LatScore(0f, 0f);
             float bestLat = 0f, gainBest = float.NegativeInfinity, gainWorst = float.PositiveInfinity;
             // 当前纬度标记
             bool currentOn = currentLatDeg <= 90f;
@@ -393,9 +393,9 @@ namespace DSPBlueprintOffset
                     // The gain skips the 0° entries and needs a nonzero baseline: an equator score
                     // of 0.40 and 0.50 at 30° gives +25%; with a zero baseline, best and worst
                     // keep their infinite starting values.
-                    if (a > 0 && equatorLat > 0.0001f)
+                    if (a > 0 && equatorScore > 0.0001f)
                     {
-                        float gain = sc / equatorLat - 1f;
+                        float gain = sc / equatorScore - 1f;
                         if (gain > gainBest) { gainBest = gain; bestLat = s * a; }
                         if (gain < gainWorst) gainWorst = gain;
                     }
@@ -406,7 +406,7 @@ namespace DSPBlueprintOffset
             if (currentOn)
             {
                 float currentVal = LatScore(currentLatDeg, 0f);
-                float cgain = equatorLat > 0.0001f ? currentVal / equatorLat - 1f : 0f;
+                float cgain = equatorScore > 0.0001f ? currentVal / equatorScore - 1f : 0f;
                 // The two-section format forces an explicit sign, e.g. 0.125 prints as +12.5% and
                 // -0.05 as -5.0%.
                 sb.AppendFormat(L10n.T("当前位置（{0}纬 {1:F1}°）全年可弹射 {2:P0}，相对赤道 {3:+0.0%;-0.0%}；表中【】为当前纬度档。",
@@ -422,10 +422,10 @@ namespace DSPBlueprintOffset
             // Assumes at least 720 samples; takes the largest absolute latitude of the star
             // direction in the planet's rotating frame, found by applying invRot to the world
             // direction.
-            for (int ti = 0; ti < 720; ti++)
+            for (int ti = 0; ti < OrbitMath.SampleCount; ti++)
             {
-                Vector3 sunLocal = (Vector3)(samples.starPos - samples.planetPos[ti]).normalized;
-                float latSun = Mathf.Abs(Mathf.Asin(Mathf.Clamp((samples.invRot[ti] * sunLocal).y, -1f, 1f)) * Mathf.Rad2Deg);
+                Vector3 sunDirWorld = (Vector3)(samples.starPos - samples.planetPos[ti]).normalized;
+                float latSun = Mathf.Abs(Mathf.Asin(Mathf.Clamp((samples.invRot[ti] * sunDirWorld).y, -1f, 1f)) * Mathf.Rad2Deg);
                 if (latSun > tropic) tropic = latSun;
             }
             sb.AppendFormat(L10n.T("回归线 ≈ ±{0:F1}°；", "Tropic ≈ ±{0:F1}°;"), tropic);
