@@ -93,11 +93,11 @@ namespace DSPBlueprintOffset
                 Quaternion inv = Quaternion.Inverse(rot);
                 s.invRot[i] = inv;
                 VectorLF3 toSun = s.starPos - pos;
-                double sl = toSun.magnitude;
+                double sunDist = toSun.magnitude;
                 // Dividing only when the distance exceeds 1 avoids dividing by zero. The rotated
                 // vector is normalized again, so sunLocal is unit length whenever planet and star
                 // are apart.
-                if (sl > 1.0) toSun = toSun / sl;
+                if (sunDist > 1.0) toSun = toSun / sunDist;
                 Vector3 uDir = inv * new Vector3((float)toSun.x, (float)toSun.y, (float)toSun.z);
                 s.sunLocal[i] = uDir.normalized;
                 // other bodies at the same sample time
@@ -131,7 +131,7 @@ namespace DSPBlueprintOffset
             /// </summary>
             static int _planetId = -1;
             static bool _occ;
-            static int _n;
+            static int _sampleCount;
             static bool _rotWin;
             static double _t0;
             static ScanSamples _cached;
@@ -153,14 +153,14 @@ namespace DSPBlueprintOffset
                 // more.
                 if (_cached != null && _planetId == planet.id && _occ == withOcclusion
                     && _rotWin == rotationWindow
-                    && _n == sampleCount && Math.Abs(GameMain.gameTime - _t0) < cadence)
+                    && _sampleCount == sampleCount && Math.Abs(GameMain.gameTime - _t0) < cadence)
                     return _cached;
                 // An override of 0 makes Build fall back to the orbital period, which is also the
                 // period the cadence used in that case.
                 ScanSamples s = ScanSamples.Build(planet, sampleCount, withOcclusion,
                     rotationWindow && planet.rotationPeriod > 1.0 ? planet.rotationPeriod : 0d);
                 _cached = s; _planetId = planet.id; _occ = withOcclusion; _rotWin = rotationWindow;
-                _n = sampleCount; _t0 = GameMain.gameTime;
+                _sampleCount = sampleCount; _t0 = GameMain.gameTime;
                 return s;
             }
         }
