@@ -51,9 +51,9 @@ namespace DSPBlueprintOffset
         private static int _lastSh;
         /// <summary>
         /// Holds one flag per feature id, where true means that feature draws with IMGUI; its size
-        /// of 8 matches FeatureCount.
+        /// is FeatureCount.
         /// </summary>
-        private static readonly bool[] _fallback = new bool[8];
+        private static readonly bool[] _fallback = new bool[FeatureCount];
         /// <summary>
         /// Sentinel meaning no language has been read yet, so the first reading is stored without
         /// being reported as a change.
