@@ -942,13 +942,12 @@ namespace DSPBlueprintOffset
 
         private void AddPickRow(RectTransform pop, PlanetData p, string label, int row)
         {
-            var chosen = p;
             // With no explicit target, the null row 0 matches the null _calcTargetPlanet, so the
             // default entry is the highlighted one.
             bool sel = (p == _calcTargetPlanet);
             // The click stores the chosen planet, which may be null for current, and closes both
             // popups. The next Calc* call reads _calcTargetPlanet.
-            var b = UguiKit.NewPill(pop, "row" + row, 0f, row * 24f, 464f, 22f, label, 11, _pillSpr, (sel ? Accent : Neutral), _embFont, () => { _calcTargetPlanet = chosen; CloseTargetPops(); });
+            var b = UguiKit.NewPill(pop, "row" + row, 0f, row * 24f, 464f, 22f, label, 11, _pillSpr, (sel ? Accent : Neutral), _embFont, () => { _calcTargetPlanet = p; CloseTargetPops(); });
             UguiKit.SetPillColor(b, sel ? Accent : Neutral);
         }
 
@@ -1056,7 +1055,7 @@ namespace DSPBlueprintOffset
             _ejector = null; // 与弹射器互斥
             // The arguments follow the same order StartRankPlanet uses: 720 samples, occlusion
             // flag off and receiver-mode flag on.
-            _samples = ScanSamples.SampleCache.Get(planet, 720, false, true);
+            _samples = ScanSamples.SampleCache.Get(planet, OrbitMath.SampleCount, false, true);
             _gamma = new GammaScanner();
             _gamma.target = planet;
             // The reset comes before Start, so the bars grow from zero when this scan's output is
@@ -1080,7 +1079,7 @@ namespace DSPBlueprintOffset
             }
             _gamma = null;
             // Occlusion follows the tab's toggle, and the receiver-mode flag is off.
-            _samples = ScanSamples.SampleCache.Get(planet, 720, _occlusionOn, false);
+            _samples = ScanSamples.SampleCache.Get(planet, OrbitMath.SampleCount, _occlusionOn, false);
             _ejector = new EjectorScanner();
             _ejector.planet = planet;
             // ToArray copies the lists, so a later pill refresh cannot change the arrays of a scan
@@ -1091,13 +1090,13 @@ namespace DSPBlueprintOffset
             _ejector.occlusionOn = _occlusionOn;
             // 目标为当前星球时传入玩家所在纬度，否则传 999（无当前纬度）
             bool onHome = (planet == GameMain.data.localPlanet);
-            Vector3 mp = (GameMain.mainPlayer != null) ? GameMain.mainPlayer.position : Vector3.zero;
-            float lr = mp.magnitude;
+            Vector3 playerPos = (GameMain.mainPlayer != null) ? GameMain.mainPlayer.position : Vector3.zero;
+            float playerDist = playerPos.magnitude;
             // The player position is treated as a vector from the planet centre: latitude = asin(y
             // / length). For example, (0, 100, 100) gives asin(0.707) = 45°. 999 marks "no current
             // latitude" when the target is another planet or the position is within 1 unit of the
             // origin.
-            _ejector.currentLatDeg = (onHome && lr > 1f) ? Mathf.Asin(Mathf.Clamp(mp.y / lr, -1f, 1f)) * Mathf.Rad2Deg : 999f;
+            _ejector.currentLatDeg = (onHome && playerDist > 1f) ? Mathf.Asin(Mathf.Clamp(playerPos.y / playerDist, -1f, 1f)) * Mathf.Rad2Deg : 999f;
             _ejBars.ResetAnim(); // 新扫描 → 直方图从 0 重新生长
             _ejector.Start(_samples);
         }
@@ -1149,7 +1148,7 @@ namespace DSPBlueprintOffset
         {
             var p = _rankPlanets[_rankIdx];
             bool occOn = !_rankGammaMode && _occlusionOn;
-            var samples = ScanSamples.SampleCache.Get(p, 720, occOn, _rankGammaMode);
+            var samples = ScanSamples.SampleCache.Get(p, OrbitMath.SampleCount, occOn, _rankGammaMode);
             SteppedGridScanner scan;
             if (_rankGammaMode) { scan = new GammaScanner() { target = p }; }
             else
@@ -1248,9 +1247,9 @@ namespace DSPBlueprintOffset
                     float rowY = 16f + i * 19f;
                     lb._labels[i] = UguiKit.NewText(parent, "lb" + i, 0f, rowY, 56f, 16f, 11, TextMain, TextAnchor.MiddleLeft, false, font, false, false);
                     lb._labels[i].text = string.Format("{0,3}~{1,3}", start, end); // 等宽格式
-                    ((Graphic)UguiKit.NewImage(parent, "barBg" + i, 60f, rowY + 1f, 246f, 13f, null, BarBg, Image.Type.Simple, false)).raycastTarget = false; // 底框
+                    UguiKit.NewImage(parent, "barBg" + i, 60f, rowY + 1f, 246f, 13f, null, BarBg, Image.Type.Simple, false).raycastTarget = false; // 底框
                     lb._fills[i] = UguiKit.NewImage(parent, "bar" + i, 60f, rowY + 1f, 10f, 13f, null, Accent, Image.Type.Simple, false);
-                    ((Graphic)lb._fills[i]).raycastTarget = false;
+                    lb._fills[i].raycastTarget = false;
                     lb._pcts[i] = UguiKit.NewText(parent, "pc" + i, 312f, rowY, 56f, 16f, 11, TextSub, TextAnchor.MiddleLeft, false, font, false, false);
                 }
                 return lb;
@@ -1346,9 +1345,9 @@ namespace DSPBlueprintOffset
                 {
                     float rowY = 18f + r * 19f; // 顶部 16px 标题 + 2px 间隙、行距 19
                     rb._names[r] = UguiKit.NewText(parent, "rankName" + r, 0f, rowY, 120f, 16f, 11, TextMain, TextAnchor.MiddleLeft, false, font, false, false);
-                    ((Graphic)UguiKit.NewImage(parent, "rankBg" + r, 124f, rowY + 1f, 246f, 13f, null, BarBg, Image.Type.Simple, false)).raycastTarget = false;
+                    UguiKit.NewImage(parent, "rankBg" + r, 124f, rowY + 1f, 246f, 13f, null, BarBg, Image.Type.Simple, false).raycastTarget = false;
                     rb._fills[r] = UguiKit.NewImage(parent, "rankBar" + r, 124f, rowY + 1f, 10f, 13f, null, Accent, Image.Type.Simple, false);
-                    ((Graphic)rb._fills[r]).raycastTarget = false;
+                    rb._fills[r].raycastTarget = false;
                     rb._pcts[r] = UguiKit.NewText(parent, "rankPct" + r, 376f, rowY, 88f, 16f, 11, TextSub, TextAnchor.MiddleLeft, false, font, false, false);
                 }
                 // Starts with the header and all rows hidden until a ranking result arrives.
