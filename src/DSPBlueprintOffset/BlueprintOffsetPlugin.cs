@@ -573,8 +573,7 @@ namespace DSPBlueprintOffset
                 SwitchItem it = items[i];
                 if (it.Act != null)
                 {
-                    SwitchItem a = it;
-                    UguiKit.NewPill(pane, it.Name, 12f, y, 300f, 22f, L10n.T(it.Zh, it.En), 13, _pillSpr, ApplyGreen, f, () => RunAction(a));
+                    UguiKit.NewPill(pane, it.Name, 12f, y, 300f, 22f, L10n.T(it.Zh, it.En), 13, _pillSpr, ApplyGreen, f, () => RunAction(it));
                 }
                 else
                 {
