@@ -1159,7 +1159,6 @@ namespace DSPBPColliderSnap
             {
                 poolEnd = pool != null ? pool.Length : 0;
             }
-            float searchR2 = searchR * searchR;
             // The cache is reused only for the same factory and entity cursor, a search circle
             // that still lies inside the scanned one, and an anchor moved less than max(2 m,
             // searchR/4); for searchR 33 that is 8.25 m.
@@ -1176,20 +1175,21 @@ namespace DSPBPColliderSnap
             if (!cacheValid)
             {
                 MagnetCandIndices.Clear();
-                searchR2 = (searchR + moveTolerance) * (searchR + moveTolerance);
+                float scanR = searchR + moveTolerance;
+                float scanR2 = scanR * scanR;
                 // Candidates are selected by entity center distance only; exact intervals are
                 // computed in the next loop.
                 for (int i = 1; i < poolEnd; i++)
                 {
                     EntityData ent = pool[i];
                     if (ent.id == 0 || ent.modelIndex <= 0) continue;
-                    if ((ent.pos - anchor).sqrMagnitude > searchR2) continue;
+                    if ((ent.pos - anchor).sqrMagnitude > scanR2) continue;
                     MagnetCandIndices.Add(i);
                 }
                 _magnetCacheAnchor = anchor;
                 _magnetCacheCursor = poolEnd;
                 _magnetCacheFactory = factory;
-                _magnetCacheScanRadius = searchR + moveTolerance;
+                _magnetCacheScanRadius = scanR;
             }
 
             NearbyEntities.Clear();
