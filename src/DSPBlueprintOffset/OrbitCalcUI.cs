@@ -490,7 +490,7 @@ namespace DSPBlueprintOffset
         /// 0.1 s.
         /// </summary>
         private float _lastUi = -10f;
-        private float _uiDt; // 两次内嵌刷新之间的真实间隔(用于直方图动画)
+        private const float UiInterval = 0.1f; // 内嵌刷新节流间隔，也是每次刷新直方图动画推进的时长
         private float _lastPills = -10f; // 上次刷新弹射器轨道按钮增删的时刻(限频，免每帧重建)
 
         /// <summary>
@@ -627,8 +627,7 @@ namespace DSPBlueprintOffset
             // while the game is paused.
             if (!visible || !_embBuilt || _embRoot == null) return;
             float now = Time.realtimeSinceStartup;
-            if (now - _lastUi < 0.1f) return; // 10Hz 节流
-            _uiDt = Mathf.Min(now - _lastUi, 0.1f);
+            if (now - _lastUi < UiInterval) return; // 10Hz 节流
             _lastUi = now;
             TickUi();
         }
@@ -809,7 +808,7 @@ namespace DSPBlueprintOffset
             if (o != null)
             {
                 _gammaBars.Set(o, BandsHeaderGamma);                                // 生长期间用屏显插值(文字与条同帧变化)
-                _gammaBars.Tick(_uiDt);
+                _gammaBars.Tick(UiInterval);
                 UguiKit.SetText(_gammaAdvice, o.advice);
                 string est = GammaEstimateText();
                 UguiKit.SetOn(_gammaEstimate.gameObject, est != null);
@@ -821,7 +820,7 @@ namespace DSPBlueprintOffset
             // With a null result, Set hides the rows and header itself.
             if (_rankGammaResult != null) UguiKit.SetOn(_rankGammaRect.gameObject, true);
             _rankGammaBoard.Set(_rankGammaResult, L10n.T("── 星系评分：射线接收器（全纬度带均分÷带数，从高到低） ──", "── Galaxy rank: ray receiver (avg over latitude bands ÷ band count, high → low) ──"));
-            _rankGammaBoard.Tick(_uiDt);
+            _rankGammaBoard.Tick(UiInterval);
         }
 
         // ---- 内嵌构建：页签3 弹射器 ----
@@ -1021,7 +1020,7 @@ namespace DSPBlueprintOffset
             if (o != null)
             {
                 _ejBars.Set(o, BandsHeaderEjector);
-                _ejBars.Tick(_uiDt);
+                _ejBars.Tick(UiInterval);
                 UguiKit.SetText(_ejAdvice, o.advice);
             }
             else
@@ -1030,7 +1029,7 @@ namespace DSPBlueprintOffset
             // exists, and the board hides its own rows while the result is null.
             if (_rankEjResult != null) UguiKit.SetOn(_rankEjRect.gameObject, true);
             _rankEjBoard.Set(_rankEjResult, L10n.T("── 星系评分：轨道弹射器（全纬度带均分÷带数，从高到低） ──", "── Galaxy rank: orbit ejector (avg over latitude bands ÷ band count, high → low) ──"));
-            _rankEjBoard.Tick(_uiDt);
+            _rankEjBoard.Tick(UiInterval);
         }
 
         // 射线接收器原型的额定发电(MW)；取不到返回 0
