@@ -1882,12 +1882,6 @@ namespace DSPBlueprintOffset
                         _favScanIds.Add(f); _favScanProtos.Add(it);
                     }
                 }
-                if (_favScanIds.Count == 0)
-                {
-                    CollectKillRows(planet, astroFilter, timeLevel,
-                        statWin != null ? statWin.killFavoriteMask : 0, FavRowsPerColumn);
-                    return;
-                }
                 // Only factory stats within the scope that have both index and pool arrays are
                 // kept, so the per-item loop needs no further null checks on those arrays.
                 FactoryProductionStat[] stats = ps.factoryStatPool;
@@ -1949,7 +1943,7 @@ namespace DSPBlueprintOffset
                     }
                 }
                 // Kill rows fill whatever is left of the 15 rows: 12 item rows leave room for at
-                // most 3 kill rows, and 15 leave none.
+                // most 3 kill rows, 15 leave none, and no favourite items leave all 15.
                 CollectKillRows(planet, astroFilter, timeLevel,
                     statWin != null ? statWin.killFavoriteMask : 0, FavRowsPerColumn - _favItemIds.Count);   // 剩余行放击杀
             }
